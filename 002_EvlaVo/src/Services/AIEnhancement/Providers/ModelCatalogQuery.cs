@@ -1,0 +1,10 @@
+namespace EvlaVo.Services.AIEnhancement.Providers;
+
+/// <summary>
+/// Chooses whether a catalog lookup lists text models or image models.
+/// </summary>
+public enum ModelCatalogQuery
+{
+    Text,
+    Image,
+}

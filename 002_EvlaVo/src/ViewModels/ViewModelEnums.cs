@@ -1,0 +1,15 @@
+namespace EvlaVo.ViewModels;
+
+public enum ApiKeyStatus
+{
+    Unknown,
+    Valid,
+    Invalid,
+}
+
+public enum LicenseActivityKind
+{
+    Progress,
+    Success,
+    Failure,
+}

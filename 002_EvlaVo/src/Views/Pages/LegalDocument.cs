@@ -1,0 +1,7 @@
+namespace EvlaVo.Views.Pages;
+
+public enum LegalDocument
+{
+    Eula,
+    Privacy,
+}
