@@ -120,8 +120,8 @@ public partial class App : Application, IAppLifetime
 
                         // Here the token reaches the dialog, unlike in the redo picker, so
                         // cancellation can also end a dialog that is already showing.
-                        return await ShowEnhancementOptionsDialogAsync(
-                            root, true, pickerContext, "Generate Image", "Generate", ct);
+                        return await ShowEnhancementDialogAsync(
+                            root, "Generate Image", "Generate", true, pickerContext, ct);
                     }
                 }
                 finally
@@ -220,8 +220,8 @@ public partial class App : Application, IAppLifetime
                         // The caller's token is not passed here: once the dialog is open,
                         // cancellation can no longer end it, and only the checks made before this
                         // point can abandon the request.
-                        selection = await ShowEnhancementOptionsDialogAsync(
-                            root, isImageGeneration, capturedContext, title, primaryButtonText, default);
+                        selection = await ShowEnhancementDialogAsync(
+                            root, title, primaryButtonText, isImageGeneration, capturedContext, default);
                     }
                 }
                 finally

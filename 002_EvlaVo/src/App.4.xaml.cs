@@ -162,7 +162,7 @@ public partial class App : Application, IAppLifetime
 
     public static async Task<MainViewModel.TranscriptionRetrySelection?> ShowTranscriptionRetryOptionsAsync(
         Microsoft.UI.Xaml.XamlRoot xamlRoot,
-        MainViewModel.TranscriptionRetryRequest request)
+        MainViewModel.TranscriptionRetryPickerRequest request)
     {
         var dialog = new Views.Dialogs.TranscriptionRetryOptionsDialog(request) { XamlRoot = xamlRoot };
         var result = await dialog.ShowAsync();

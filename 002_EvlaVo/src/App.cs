@@ -17,7 +17,6 @@ using EvlaVo.Services;
 using EvlaVo.Services.AIEnhancement;
 using EvlaVo.Services.AIEnhancement.LocalEngine;
 using EvlaVo.Services.Data;
-using EvlaVo.Services.Powers;
 using EvlaVo.Services.Transcription;
 using EvlaVo.Services.Updates;
 using EvlaVo.Services.Input;
@@ -33,6 +32,7 @@ using WinUIEx;
 using Sentry;
 using SystemCollections = System.Collections;
 using EvlaVo.Models;
+using Serilog;
 
 namespace EvlaVo;
 
@@ -150,7 +150,7 @@ public partial class App : Application, EvlaVo.Services.IAppLifetime
             outputTemplate: "{Timestamp:yyyy-MM-dd HH:mm:ss.fff} [{Level:u3}] {SourceContext}: {Message:lj}{NewLine}{Exception}",
             rollingInterval: Serilog.RollingInterval.Day,
             retainedFileCountLimit: 14,
-            fileLifecycleHooks: new EvlaVo.Helpers.VerifiedLogFileHooks());
+            hooks: new EvlaVo.Helpers.VerifiedLogFileHooks());
         // Sampled here and not at call time, so SentrySinkState reports what this pipeline was
         // actually built with. If Sentry is initialized only after the logger is created, errors
         // never reach Sentry until the logger is rebuilt.

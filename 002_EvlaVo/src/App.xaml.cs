@@ -45,8 +45,6 @@ public partial class App : Application, IAppLifetime
     private static readonly TimeSpan QuitTranscriptionWaitBound = TimeSpan.FromSeconds(60);
     private static readonly TimeSpan QuitImageJobGenerationBound = TimeSpan.FromSeconds(5);
 
-    private readonly PickerForegroundHolder _pickerForeground = new();
-
     private void OnSessionSwitch(object? sender, SessionSwitchEventArgs e)
     {
         // Only events after which the session becomes usable again need the hook reinstalled; lock

@@ -28,10 +28,10 @@ public partial class App
         string title,
         string primaryButtonText,
         bool isImageGeneration,
-        MainViewModel.EnhancementDialogContext capturedContext,
+        MainViewModel.RedoContext capturedContext,
         CancellationToken ct)
     {
-        var state = new EnhancementDialogState();
+        var state = new RedoDialogState();
         state.isImageGeneration = isImageGeneration;
         state.capturedContext = capturedContext;
         state.app = this;
@@ -101,31 +101,31 @@ public partial class App
         state.thinkingAsk = new QualitySelectionTracker(state.capturedContext.PreviousImageThinking ?? state.capturedContext.Prompt?.ImageThinking);
         if (state.isImageGeneration)
         {
-            var thinkingHandler = new ThinkingSelectionHandler();
-            thinkingHandler.owner = state;
-            thinkingHandler.owner.aspectCombo = new ComboBox { HorizontalAlignment = Microsoft.UI.Xaml.HorizontalAlignment.Stretch };
-            thinkingHandler.owner.sizeCombo = new ComboBox { HorizontalAlignment = Microsoft.UI.Xaml.HorizontalAlignment.Stretch };
-            thinkingHandler.owner.qualityCombo = new ComboBox { HorizontalAlignment = Microsoft.UI.Xaml.HorizontalAlignment.Stretch };
+            var thinkingHandler = new ThinkingPickHandler();
+            thinkingHandler.dialogState = state;
+            thinkingHandler.dialogState.aspectCombo = new ComboBox { HorizontalAlignment = Microsoft.UI.Xaml.HorizontalAlignment.Stretch };
+            thinkingHandler.dialogState.sizeCombo = new ComboBox { HorizontalAlignment = Microsoft.UI.Xaml.HorizontalAlignment.Stretch };
+            thinkingHandler.dialogState.qualityCombo = new ComboBox { HorizontalAlignment = Microsoft.UI.Xaml.HorizontalAlignment.Stretch };
             // Thinking starts collapsed and is only shown once the image-option regate finds the
             // selected model supports it.
-            thinkingHandler.owner.thinkingCombo = new ComboBox
+            thinkingHandler.dialogState.thinkingCombo = new ComboBox
             {
                 HorizontalAlignment = Microsoft.UI.Xaml.HorizontalAlignment.Stretch,
                 Visibility = Visibility.Collapsed
             };
-            thinkingHandler.thinkingComboRef = thinkingHandler.owner.thinkingCombo;
-            thinkingHandler.owner.thinkingCombo.SelectionChanged += thinkingHandler.OnThinkingSelectionChanged;
-            thinkingHandler.owner.versionsCombo = new ComboBox { HorizontalAlignment = Microsoft.UI.Xaml.HorizontalAlignment.Stretch };
-            AppTheme.UsePlainListPanel(thinkingHandler.owner.versionsCombo);
-            thinkingHandler.owner.qualityCombo.SelectionChanged += thinkingHandler.owner.OnQualitySelectionChanged;
-            ComboSelectionBoxGuard.Attach(thinkingHandler.owner.aspectCombo, "aspect", null);
-            ComboSelectionBoxGuard.Attach(thinkingHandler.owner.sizeCombo, "size", null);
+            thinkingHandler.thinkingComboRef = thinkingHandler.dialogState.thinkingCombo;
+            thinkingHandler.dialogState.thinkingCombo.SelectionChanged += thinkingHandler.OnSelectionChanged;
+            thinkingHandler.dialogState.versionsCombo = new ComboBox { HorizontalAlignment = Microsoft.UI.Xaml.HorizontalAlignment.Stretch };
+            AppTheme.UsePlainListPanel(thinkingHandler.dialogState.versionsCombo);
+            thinkingHandler.dialogState.qualityCombo.SelectionChanged += thinkingHandler.dialogState.OnQualitySelectionChanged;
+            ComboSelectionBoxGuard.Attach(thinkingHandler.dialogState.aspectCombo, "aspect", null);
+            ComboSelectionBoxGuard.Attach(thinkingHandler.dialogState.sizeCombo, "size", null);
             // Quality and thinking get a suppression hook, so guard-driven changes to the
             // selection box are not recorded as user choices. Aspect, size and versions keep no
             // ask state, so they need none.
-            ComboSelectionBoxGuard.Attach(thinkingHandler.owner.qualityCombo, "quality", new Func<IDisposable>(thinkingHandler.owner.SuppressQualityTracking));
-            ComboSelectionBoxGuard.Attach(thinkingHandler.owner.thinkingCombo, "thinking", new Func<IDisposable>(thinkingHandler.owner.SuppressThinkingTracking));
-            ComboSelectionBoxGuard.Attach(thinkingHandler.owner.versionsCombo, "versions", null);
+            ComboSelectionBoxGuard.Attach(thinkingHandler.dialogState.qualityCombo, "quality", new Func<IDisposable>(thinkingHandler.dialogState.BeginQualityPopulate));
+            ComboSelectionBoxGuard.Attach(thinkingHandler.dialogState.thinkingCombo, "thinking", new Func<IDisposable>(thinkingHandler.dialogState.BeginThinkingPopulate));
+            ComboSelectionBoxGuard.Attach(thinkingHandler.dialogState.versionsCombo, "versions", null);
         }
         var panel = new StackPanel { Spacing = 12 };
         panel.Children.Add(inputLabel);
@@ -198,8 +198,8 @@ public partial class App
         state.pendingReferences = new System.Collections.Generic.List<ReferenceImageSelection>();
         if (state.isImageGeneration)
         {
-            var references = new ReferenceImagesSection();
-            references.owner = state;
+            var references = new ReferenceStripState();
+            references.dialogState = state;
             references.referenceNote = new TextBlock
             {
                 Foreground = AppTheme.Brush(AppTheme.WarningText),
@@ -239,7 +239,7 @@ public partial class App
             buttonRow.Children.Add(browseButton);
             // The advisory refresh is published on the shared state, so reference changes made
             // elsewhere can update the warning below the scroller.
-            references.owner.refreshReferenceAdvisory = references.RefreshAdvisory;
+            references.dialogState.refreshReferenceAdvisory = references.RefreshReferenceAdvisory;
             references.stripRenderGeneration = 0;
             useLastButton.Click += references.OnUseLastImageClick;
             browseButton.Click += references.OnBrowseClick;
@@ -248,7 +248,7 @@ public partial class App
             panel.Children.Add(buttonRow);
             panel.Children.Add(references.referenceNote);
             var anyMissing = false;
-            var previousReferences = references.owner.capturedContext.References;
+            var previousReferences = references.dialogState.capturedContext.References;
             // Previously used references are checked again by origin: app images and app
             // references must still be valid paths inside their own folders, while user-picked
             // files only need to exist. Any reference that fails, or that TryAddReference rejects,
@@ -274,7 +274,7 @@ public partial class App
                             usable = false;
                             break;
                     }
-                    if (!usable || !references.owner.TryAddReference(reference.Path, reference.Origin, out reason, true)) anyMissing = true;
+                    if (!usable || !references.dialogState.TryAddReference(reference.Path, reference.Origin, out reason, true)) anyMissing = true;
                 }
             }
             references.ShowReferenceNote(anyMissing ? "Some previous reference images are no longer available." : null);
@@ -287,8 +287,8 @@ public partial class App
         // provider and model changes, so later changes run the same logic again.
         state.RegateImageOptions();
         state.regateImageOptions = state.RegateImageOptions;
-        state.providerCombo.SelectionChanged += state.OnProviderChangedForImageOptions;
-        state.modelCombo.SelectionChanged += state.OnModelChangedForImageOptions;
+        state.providerCombo.SelectionChanged += state.OnProviderSelectionRegate;
+        state.modelCombo.SelectionChanged += state.OnModelSelectionRegate;
         FrameworkElement content = AppTheme.CreateDialogScroller(panel);
         // The advisory sits in a fixed row below the scrolling content, so it stays visible
         // however far the user scrolls.
@@ -323,7 +323,7 @@ public partial class App
         state.dialogRef = state.dialog;
         state.dialog.Closed += state.OnDialogClosed;
         state.dialog.Opened += state.OnDialogOpened;
-        state.updateConfirmEnabled = state.UpdateConfirmButton;
+        state.updateConfirmEnabled = state.UpdateConfirmEnabled;
         state.inputBox.TextChanged += state.OnInputTextChanged;
         // Confirm stays disabled until the model load and the input text allow it through
         // UpdateConfirmButton.
@@ -334,7 +334,7 @@ public partial class App
         initialLoad.ContinueWith(t => Log.Warning(t.Exception, "Initial model load for enhancement dialog failed"), TaskContinuationOptions.OnlyOnFaulted);
         // Cancelling the token closes an open dialog. The registration is disposed when the method
         // returns, so a late cancel does nothing.
-        using var cancelRegistration = ct.CanBeCanceled ? ct.Register(state.CancelDialog) : default;
+        using var cancelRegistration = ct.CanBeCanceled ? ct.Register(state.RequestHide) : default;
         if (state.isImageGeneration)
         {
             // Only image mode checks the primary click, which can keep the dialog open.

@@ -91,6 +91,7 @@ internal enum CapturedFocusOwner
     None = 0,
     Recording = 1,
     Redo = 2,
+    Retry = 3,
 }
 
 internal enum CapturedProbeKind
@@ -462,6 +463,7 @@ public enum LocalCompute
 {
     Cpu = 0,
     Gpu = 1,
+    Unverified = 2,
 }
 
 public enum LocalOutputVerdict

@@ -111,6 +111,9 @@ public enum ParakeetLaunchMode
 {
     Auto,
     Cpu,
+    PinnedCpu = Cpu,
+    Default = Auto,
+    Native = Auto,
 }
 
 /// <summary>

@@ -38,20 +38,20 @@ internal sealed class BuiltInModelAdoption
     private static ILogger Logger => Log.ForContext<BuiltInModelAdoption>();
 
     internal BuiltInModelAdoption(SettingsService settings,
-        LocalModelStore store, Action<string> useModel,
-        Action<string> startFirstUseCheck,
+        LocalModelStore store, Action<string> applyCleanupModel,
+        Action<string> onMustWorkModelActive,
         Action? aiSwitchRemoved = null,
-        Func<AIProvider>? activeTextProvider = null,
-        Func<string>? activeBuiltInModel = null,
-        Func<bool>? activePromptIsImage = null,
-        Func<PromptRoute>? promptThatWillRun = null,
-        Func<bool>? setupOpen = null,
-        Action? syncResidency = null,
+        Func<AIProvider>? activeMustWorkLane = null,
+        Func<string>? activeMustWorkModel = null,
+        Func<bool>? activePromptIsImageGeneration = null,
+        Func<PromptRoute>? activePromptRoutingForSwitch = null,
+        Func<bool>? isOnboardingActive = null,
+        Action? onMustWorkSwitchSettled = null,
         Func<string, Task>? whenCheckSettled = null)
         : this(settings, store.StartDownload, store.IsInstalled,
-            useModel, startFirstUseCheck, aiSwitchRemoved,
-            activeTextProvider, activeBuiltInModel, activePromptIsImage,
-            promptThatWillRun, setupOpen, syncResidency, whenCheckSettled)
+            applyCleanupModel, onMustWorkModelActive, aiSwitchRemoved,
+            activeMustWorkLane, activeMustWorkModel, activePromptIsImageGeneration,
+            activePromptRoutingForSwitch, isOnboardingActive, onMustWorkSwitchSettled, whenCheckSettled)
     {
         // A cancelled download must not leave the AI switch on with nothing
         // to serve it.

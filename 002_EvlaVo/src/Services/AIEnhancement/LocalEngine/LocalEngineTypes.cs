@@ -31,6 +31,8 @@ internal enum LlamaLaunchMode
 {
     Auto,
     Cpu,
+    Default = Auto,
+    CpuOnly = Cpu,
 }
 
 internal enum LlamaRoute

@@ -7,4 +7,5 @@ public enum ModelCatalogQuery
 {
     Text,
     Image,
+    ImageGeneration = Image,
 }

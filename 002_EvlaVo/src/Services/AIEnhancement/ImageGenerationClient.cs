@@ -1,0 +1,79 @@
+using System.Net.Http.Headers;
+using System.Net.Http.Json;
+using System.Text.Json;
+using EvlaVo.Helpers;
+using EvlaVo.Models;
+
+namespace EvlaVo.Services.AIEnhancement;
+
+internal sealed record GeneratedImage(byte[] Bytes, ImageBytesKind Kind);
+
+/// <summary>
+/// Calls an OpenAI-style images API: /images/generations, or /images/edits when reference images go along.
+/// </summary>
+internal sealed class ImageGenerationClient(HttpClient http)
+{
+    public async Task<GeneratedImage> GenerateAsync(Uri baseUrl, string? apiKey, ImageGenJobRequest job, CancellationToken ct)
+    {
+        var p = job.Prompt;
+        var size = ImageOptions.SizeFor(p?.ImageAspect, p?.ImageSizeTier);
+        var edit = job.References is { Count: > 0 };
+        using var request = new HttpRequestMessage(HttpMethod.Post, new Uri(baseUrl, edit ? "images/edits" : "images/generations"));
+        if (apiKey != null) request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", apiKey);
+        if (edit)
+        {
+            var form = new MultipartFormDataContent { { new StringContent(job.Model), "model" }, { new StringContent(job.Text), "prompt" } };
+            if (size != null) form.Add(new StringContent(size), "size");
+            if (p?.ImageQuality != null) form.Add(new StringContent(p.ImageQuality), "quality");
+            foreach (var r in job.References!)
+            {
+                var part = new ByteArrayContent(await File.ReadAllBytesAsync(r.Path, ct));
+                var ext = Path.GetExtension(r.Path).TrimStart('.').ToLowerInvariant();
+                part.Headers.ContentType = new MediaTypeHeaderValue("image/" + (ext == "jpg" ? "jpeg" : ext));
+                form.Add(part, "image[]", Path.GetFileName(r.Path));
+            }
+            request.Content = form;
+        }
+        else
+        {
+            var body = new Dictionary<string, object> { ["model"] = job.Model, ["prompt"] = job.Text, ["n"] = 1 };
+            if (size != null) body["size"] = size;
+            if (p?.ImageQuality != null) body["quality"] = p.ImageQuality;
+            request.Content = JsonContent.Create(body);
+        }
+        using var response = await http.SendAsync(request, ct);
+        var json = await response.Content.ReadAsStringAsync(ct);
+        using var doc = ParseOrNull(json);
+        if (!response.IsSuccessStatusCode)
+        {
+            var message = doc?.RootElement.TryGetProperty("error", out var e) == true && e.ValueKind == JsonValueKind.Object
+                && e.TryGetProperty("message", out var m) ? m.GetString() : null;
+            throw new HttpRequestException(message ?? $"Image request failed ({(int)response.StatusCode})", null, response.StatusCode);
+        }
+        var item = doc?.RootElement.GetProperty("data")[0] ?? throw new InvalidDataException("Image response is not JSON");
+        var bytes = item.TryGetProperty("b64_json", out var b64) && b64.GetString() is { } s
+            ? Convert.FromBase64String(s)
+            : await http.GetByteArrayAsync(item.GetProperty("url").GetString(), ct);
+        return new GeneratedImage(bytes, Sniff(bytes));
+    }
+
+    private static JsonDocument? ParseOrNull(string json)
+    {
+        try { return JsonDocument.Parse(json); }
+        catch (JsonException) { return null; }
+    }
+
+    internal static ImageBytesKind Sniff(byte[] b)
+    {
+        bool At(int offset, string ascii) => b.Length >= offset + ascii.Length
+            && ascii.Select((c, i) => b[offset + i] == c).All(x => x);
+        return b.Length > 3 && b[0] == 0xFF && b[1] == 0xD8 && b[2] == 0xFF ? ImageBytesKind.Jpeg
+            : At(1, "PNG") && b[0] == 0x89 ? ImageBytesKind.Png
+            : At(0, "RIFF") && At(8, "WEBP") ? ImageBytesKind.WebP
+            : At(0, "GIF8") ? ImageBytesKind.Gif
+            : At(0, "BM") ? ImageBytesKind.Bmp
+            : At(4, "ftypavif") ? ImageBytesKind.Avif
+            : At(4, "ftyphei") || At(4, "ftypmif1") ? ImageBytesKind.Heif
+            : ImageBytesKind.Unknown;
+    }
+}

@@ -1,0 +1,90 @@
+using Microsoft.Extensions.DependencyInjection;
+using Microsoft.UI.Xaml;
+using Microsoft.UI.Xaml.Controls;
+using EvlaVo.Controls;
+using EvlaVo.Helpers;
+using EvlaVo.Services.Audio;
+using EvlaVo.Services.System;
+using EvlaVo.ViewModels;
+using EvlaVo.Views.Pages;
+
+namespace EvlaVo.Views;
+
+internal static class MainWindowIdentity
+{
+    public const string Title = "EvlaVo";
+
+    public static bool MatchesTitle(string title) => title == Title;
+}
+
+/// <summary>
+/// The main window: a first-run welcome that ends with the legal terms, then the home panel
+/// holding the dictation button, file transcription, the downloads card and the microphone check.
+/// </summary>
+public sealed class MainWindow : Window
+{
+    private readonly Grid _root = new() { Padding = new Thickness(32) };
+    private readonly SettingsService _settings = App.Services.GetRequiredService<SettingsService>();
+
+    public bool IsOnboarding { get; private set; }
+
+    public MainWindow()
+    {
+        Title = MainWindowIdentity.Title;
+        Content = _root;
+        AppWindow.Resize(new Windows.Graphics.SizeInt32(900, 700));
+        AppWindow.Closing += (sender, e) =>
+        {
+            // Closing keeps EvlaVo running in the tray; only Quit really closes the window.
+            if (((App)Application.Current).IsQuitting) return;
+            e.Cancel = true;
+            sender.Hide();
+        };
+        IsOnboarding = !_settings.GetBool("hasCompletedOnboarding", false);
+        _root.Children.Add(IsOnboarding ? BuildWelcome() : BuildHome());
+    }
+
+    private UIElement BuildWelcome()
+    {
+        var start = AppTheme.CreateAccentButton("Get started", async (_, _) =>
+        {
+            _settings.SetBool("hasCompletedOnboarding", true);
+            IsOnboarding = false;
+            // The same gate as at startup: declining the terms quits.
+            if (!await ((App)Application.Current).EnsureLegalAcceptedAtStartupAsync()) return;
+            _root.Children.Clear();
+            _root.Children.Add(BuildHome());
+        });
+        return Stack(
+            Heading("Welcome to EvlaVo"),
+            new TextBlock { Text = "Hold your hotkey, speak, and EvlaVo types the text where your cursor is.", TextWrapping = TextWrapping.Wrap },
+            start);
+    }
+
+    private UIElement BuildHome()
+    {
+        var vm = App.Services.GetRequiredService<MainViewModel>();
+        var speak = AppTheme.CreateAccentButton("Speak", async (_, _) => await vm.ToggleRecordAsync());
+        var microphone = new MicrophoneCheckPanel(App.Services.GetRequiredService<Func<MicrophoneCheckRecorder>>()());
+        Closed += (_, _) => microphone.Close();
+        return new ScrollViewer
+        {
+            Content = Stack(
+                Heading("EvlaVo"),
+                new TextBlock { Text = "Press your hotkey or use Speak in the tray to dictate.", TextWrapping = TextWrapping.Wrap },
+                speak,
+                new AudioTranscribePage(),
+                new DownloadsCard("Downloads").Element,
+                microphone),
+        };
+    }
+
+    private static TextBlock Heading(string text) => new() { Text = text, FontSize = 24, FontWeight = Microsoft.UI.Text.FontWeights.SemiBold };
+
+    private static StackPanel Stack(params UIElement[] children)
+    {
+        var panel = new StackPanel { Spacing = 16 };
+        foreach (var child in children) panel.Children.Add(child);
+        return panel;
+    }
+}

@@ -1,0 +1,78 @@
+using EvlaVo.Services.AIEnhancement;
+using EvlaVo.Services.AIEnhancement.LocalEngine;
+using EvlaVo.Services.System;
+using Microsoft.Extensions.DependencyInjection;
+using Xunit;
+
+namespace EvlaVo.Tests.AIEnhancement;
+
+public class BuiltInModelAdoptionTests
+{
+    private const string Model = "qwen2.5-1.5b";
+    private string? _used;
+    private readonly List<string> _checks = [];
+
+    public BuiltInModelAdoptionTests()
+    {
+        // The built-in engine is offered where its server program ships beside the app.
+        Directory.CreateDirectory(Path.GetDirectoryName(OnThisPcAvailability.ServerExePath)!);
+        if (!File.Exists(OnThisPcAvailability.ServerExePath)) File.WriteAllBytes(OnThisPcAvailability.ServerExePath, []);
+    }
+
+    private (SettingsService, LocalModelStore, BuiltInModelAdoption) Setup(RawHttpServer server)
+    {
+        var dir = Directory.CreateTempSubdirectory().FullName;
+        var services = new ServiceCollection();
+        services.AddHttpClient("models", c => c.BaseAddress = server.Url);
+        var store = new LocalModelStore(services.BuildServiceProvider().GetRequiredService<IHttpClientFactory>(), Path.Combine(dir, "llm"), () => false);
+        var settings = new SettingsService(Path.Combine(dir, "settings.json"));
+        return (settings, store, new BuiltInModelAdoption(settings, store, applyCleanupModel: id => _used = id, onMustWorkModelActive: _checks.Add));
+    }
+
+    [Fact]
+    public async Task APickedModelIsDownloadedAndPutInUseForCleanup()
+    {
+        var bytes = Enumerable.Range(0, 300_000).Select(i => (byte)i).ToArray();
+        using var server = new RawHttpServer(async (_, s) =>
+        {
+            await RawHttpServer.Write(s, RawHttpServer.Head("application/octet-stream", bytes.Length));
+            await s.WriteAsync(bytes);
+        });
+        var (settings, store, adoption) = Setup(server);
+
+        await adoption.Start(Model).WaitAsync(TimeSpan.FromSeconds(20));
+
+        Assert.StartsWith("GET /Qwen/Qwen2.5-1.5B-Instruct-GGUF/", Assert.Single(server.Requests));
+        Assert.Equal(bytes, File.ReadAllBytes(store.PathOf(Model)));
+        Assert.Equal(Model, _used);
+        Assert.Equal([Model], _checks);
+        Assert.False(settings.Contains("expressBuiltInPending"));
+    }
+
+    [Fact]
+    public async Task ACancelledDownloadLeavesTheCleanupChoiceAsItWas()
+    {
+        var sending = new TaskCompletionSource();
+        using var server = new RawHttpServer(async (_, s) =>
+        {
+            await RawHttpServer.Write(s, RawHttpServer.Head("application/octet-stream", 1_000_000) + new string('x', 1000));
+            sending.TrySetResult();
+        });
+        var (settings, store, adoption) = Setup(server);
+        settings.SetString("aiProvider", nameof(AIProvider.OpenAI));
+        settings.SetString(AppDefaults.AiModelKey(AIProvider.OnThisPc), "qwen2.5-3b");
+
+        var run = adoption.Start(Model);
+        await sending.Task.WaitAsync(TimeSpan.FromSeconds(20));
+        store.StartDownload(Model).Cancel();
+        await run.WaitAsync(TimeSpan.FromSeconds(20));
+
+        Assert.Null(_used);
+        Assert.Empty(_checks);
+        Assert.Equal(nameof(AIProvider.OpenAI), settings.GetString("aiProvider", ""));
+        Assert.Equal("qwen2.5-3b", settings.GetString(AppDefaults.AiModelKey(AIProvider.OnThisPc), ""));
+        Assert.False(store.IsInstalled(Model));
+        Assert.False(File.Exists(store.PathOf(Model) + ".part"));
+        Assert.False(settings.Contains("expressBuiltInPending"));
+    }
+}
