@@ -1,0 +1,117 @@
+using Microsoft.EntityFrameworkCore;
+using Microsoft.Extensions.DependencyInjection;
+using Microsoft.UI.Xaml;
+using Microsoft.Win32;
+using EvlaVo.Helpers;
+using EvlaVo.Models.Enums;
+using EvlaVo.Services.AIEnhancement;
+using EvlaVo.Services.AIEnhancement.LocalEngine;
+using EvlaVo.Services.Audio;
+using EvlaVo.Services.Data;
+using EvlaVo.Services.Input;
+using EvlaVo.Services.Licensing;
+using EvlaVo.Services.System;
+using EvlaVo.Services.Transcription;
+using EvlaVo.Services.Updates;
+using EvlaVo.ViewModels;
+
+namespace EvlaVo;
+
+public partial class App
+{
+    // A recording key held at least this long is push-to-talk: its release stops the recording.
+    private static readonly TimeSpan PushToTalkHold = TimeSpan.FromMilliseconds(400);
+    private DateTime _recordKeyDownUtc;
+
+    protected override async void OnLaunched(LaunchActivatedEventArgs args)
+    {
+        _startMinimizedIntentThisLaunch = Environment.GetCommandLineArgs().Contains("--minimized");
+        var settings = Services.GetRequiredService<SettingsService>();
+        _dbFactoryForSeed = Services.GetRequiredService<IDbContextFactory<EvlaVoDbContext>>();
+        _databaseCreatedThisLaunch = EvlaVoDbContext.EnsureCreated(_dbFactoryForSeed);
+
+        var vm = _viewModel;
+        _imageJobService = Services.GetRequiredService<ImageGenerationJobService>();
+        _pcppBackend = Services.GetService<IParakeetPcppBackend>();
+        _onThisPcEngine = Services.GetRequiredService<OnThisPcEngine>();
+        vm.ShowTranscriptionRetryPickerRequested += ShowTranscriptionRetryPicker;
+        vm.ShowModelPickerRequested += ShowRedoModelPicker;
+        vm.ShowRedoChoiceRequested += ct => ShowPickerDialogAsync<RedoChoice?>(vm, "Redo choice", ct, async root =>
+            await new Microsoft.UI.Xaml.Controls.ContentDialog
+            {
+                XamlRoot = root,
+                Title = "Redo",
+                Content = "Transcribe the last recording again, or enhance its text again?",
+                PrimaryButtonText = "Transcribe again",
+                SecondaryButtonText = "Enhance again",
+                CloseButtonText = "Cancel",
+            }.ShowAsync() switch
+            {
+                Microsoft.UI.Xaml.Controls.ContentDialogResult.Primary => RedoChoice.Transcribe,
+                Microsoft.UI.Xaml.Controls.ContentDialogResult.Secondary => RedoChoice.Enhance,
+                _ => null,
+            });
+        vm.GpuSelfTestRefused += refusal => _mainWindow?.DispatcherQueue.TryEnqueue(() => _ = ShowGpuSelfTestRefusalRestartOffer(refusal));
+
+        CreateMainWindow();
+        if (!_startMinimizedIntentThisLaunch) _mainWindow!.Activate();
+        SetupTrayIcon(vm);
+        SetupMiniRecorder(vm);
+
+        _hotkeyService = Services.GetRequiredService<HotkeyService>();
+        _hotkeyService.Pressed += role => OnUi(() => OnHotkey(vm, role, true));
+        _hotkeyService.Released += role => OnUi(() => OnHotkey(vm, role, false));
+        _hotkeyService.PromptHotkeyPressed += id => OnUi(() => vm.ToggleRecordAsync(id));
+        await _hotkeyService.StartAsync();
+        RegisterPromptHotkeys();
+        Services.GetRequiredService<HotkeyEventTrace>().Start();
+        Services.GetRequiredService<DebugHeartbeat>().Start();
+
+        _standingCaptureService = Services.GetRequiredService<StandingCaptureService>();
+        _ = _standingCaptureService.EnsureHealthyAsync("startup");
+        SystemEvents.PowerModeChanged += OnPowerModeChanged;
+        SystemEvents.SessionSwitch += OnSessionSwitch;
+
+        _updateRuntime = Services.GetRequiredService<UpdateRuntimeCoordinator>();
+        _updateRuntime.Start();
+        _licenseRevalidation = Services.GetRequiredService<LicenseRevalidationScheduler>();
+        _licenseRevalidation.Start();
+
+        // The seed and the metrics row come before the first cleanup pass, which stamps into that row.
+        var factory = _dbFactoryForSeed;
+        var created = _databaseCreatedThisLaunch;
+        await Task.Run(() => SeedDictionary(factory, settings, created));
+        StartTranscriptionCleanupTimer();
+        _ = InitializeLifetimeMetricsAndRunStartupCleanupAsync();
+
+        if (!await EnsureLegalAcceptedAtStartupAsync()) return;
+        await ShowWhatsNewIfNeededAsync();
+    }
+
+    private void OnUi(Func<Task> action) => _mainWindow?.DispatcherQueue.TryEnqueue(async () =>
+    {
+        try { await action(); }
+        catch (Exception ex) { Serilog.Log.Error(ex, "Hotkey action failed"); }
+    });
+
+    private Task OnHotkey(MainViewModel vm, HotkeyRole role, bool down)
+    {
+        switch (role)
+        {
+            case HotkeyRole.Recording when down:
+                _recordKeyDownUtc = DateTime.UtcNow;
+                return vm.ToggleRecordAsync(pushToTalk: vm.RecordingState == RecordingState.Idle);
+            case HotkeyRole.Recording when vm.RecordingState == RecordingState.Recording
+                                          && DateTime.UtcNow - _recordKeyDownUtc >= PushToTalkHold:
+                return vm.ToggleRecordAsync();
+            case HotkeyRole.PasteLast when down && !string.IsNullOrEmpty(vm.LastTranscription):
+                return Services.GetRequiredService<ClipboardService>().PasteAsync(vm.LastTranscription, NativeInterop.GetForegroundWindow());
+            case HotkeyRole.RedoLast when down:
+                return vm.RedoOrRetryLastAsync();
+            case HotkeyRole.GenerateImage when down:
+                vm.RequestNewImageGeneration();
+                break;
+        }
+        return Task.CompletedTask;
+    }
+}
