@@ -74,6 +74,8 @@ public partial class App
 
         _updateRuntime = Services.GetRequiredService<UpdateRuntimeCoordinator>();
         _updateRuntime.Start();
+        // The tryout begins on the first run; the tattoo keeps later launches from restarting it.
+        Services.GetRequiredService<LicenseService>().StartTryout();
         _licenseRevalidation = Services.GetRequiredService<LicenseRevalidationScheduler>();
         _licenseRevalidation.Start();
 

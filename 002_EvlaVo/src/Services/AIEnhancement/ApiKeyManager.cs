@@ -59,7 +59,7 @@ internal sealed class ApiKeyManager(SettingsService settings)
     [DllImport("crypt32.dll", SetLastError = true)]
     private static extern bool CryptUnprotectData(ref Blob input, IntPtr description, IntPtr entropy, IntPtr reserved, IntPtr prompt, int flags, out Blob output);
 
-    private static byte[] Dpapi(byte[] data, bool protect)
+    internal static byte[] Dpapi(byte[] data, bool protect)
     {
         var handle = GCHandle.Alloc(data, GCHandleType.Pinned);
         try

@@ -24,10 +24,13 @@ internal sealed class FirstRunTattoo(ITrialStampStore store)
         return store.Write(new Reading(nowUtc)) ? TrialStartOutcome.Started : TrialStartOutcome.PersistenceFailed;
     }
 
-    /// <summary>Whole days left in the tryout; null when it never started or its stamp cannot be read.</summary>
+    /// <summary>
+    /// Whole days left in the tryout; null when it never started or its stamp cannot be read. A start
+    /// stamped in the future cannot lengthen the tryout: it counts as ended.
+    /// </summary>
     public int? DaysLeft(DateTime nowUtc) =>
         store.Read() is { Outcome: TrialStampReadOutcome.Present, Stamp: { } s }
-            ? Math.Max(0, (int)Math.Ceiling((s.StartedUtc.AddDays(TryoutDays) - nowUtc).TotalDays))
+            ? s.StartedUtc > nowUtc ? 0 : Math.Max(0, (int)Math.Ceiling((s.StartedUtc.AddDays(TryoutDays) - nowUtc).TotalDays))
             : null;
 }
 
