@@ -106,12 +106,8 @@ public partial class App
         _pillMessageActionHandler = h => RunPillAction(h, () =>
         {
             if (_pillMessage?.Action == PillMessageAction.OpenLicensePage) RestoreMainWindow();
-            else
-            {
-                var package = new Windows.ApplicationModel.DataTransfer.DataPackage();
-                package.SetText(vm.LastTranscription);
-                Windows.ApplicationModel.DataTransfer.Clipboard.SetContent(package);
-            }
+            else if (_pillMessage?.Action == PillMessageAction.CopyEnhancedText) vm.CopyFirstUseFollowUp(SetClipboardText);
+            else SetClipboardText(vm.LastTranscription);
             return Task.CompletedTask;
         });
         window.StopRequested += _pillStopHandler;
@@ -128,6 +124,22 @@ public partial class App
     }
 
     private (string Text, MiniRecorderTone Tone, PillMessageAction Action)? _pillMessage;
+
+    private static bool SetClipboardText(string text)
+    {
+        try
+        {
+            var package = new Windows.ApplicationModel.DataTransfer.DataPackage();
+            package.SetText(text);
+            Windows.ApplicationModel.DataTransfer.Clipboard.SetContent(package);
+            return true;
+        }
+        catch (Exception ex)
+        {
+            Serilog.Log.Warning(ex, "Clipboard write failed");
+            return false;
+        }
+    }
 
     private async void RunPillAction(PillHandle handle, Func<Task> action)
     {

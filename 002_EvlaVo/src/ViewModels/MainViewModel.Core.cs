@@ -5,6 +5,7 @@ using EvlaVo.Models;
 using EvlaVo.Models.Enums;
 using EvlaVo.Models.Entities;
 using EvlaVo.Services.AIEnhancement;
+using EvlaVo.Services.AIEnhancement.LocalEngine;
 using EvlaVo.Services.AppMode;
 using EvlaVo.Services.Audio;
 using EvlaVo.Services.Data;
@@ -160,6 +161,7 @@ public partial class MainViewModel
         }
         SpeechSpeedCheck.Current?.CancelForUserWork();
         RecordingState = RecordingState.Starting;
+        Interlocked.Increment(ref _recordingEpoch);
         IsMiniRecorderVisible = true;
         _recordingIsPushToTalk = pushToTalk;
         _recordingPrompt = PromptById(promptId);
@@ -274,6 +276,7 @@ public partial class MainViewModel
             return;
         }
         string? enhanced = null;
+        BuiltInModelWarmingUpException? warmingUp = null;
         ProviderPillText? failure = null;
         var failureTone = MiniRecorderTone.Error;
         if (prompt is not null)
@@ -289,6 +292,7 @@ public partial class MainViewModel
                 Logger.Warning(ex, "AI enhancement failed — pasting the transcript");
                 failure = ProviderPillReasonForEnhancementFallback(ex);
                 failureTone = EnhancementFallbackTone(ex);
+                warmingUp = ex as BuiltInModelWarmingUpException;
             }
             catch (OperationCanceledException)
             {
@@ -317,7 +321,12 @@ public partial class MainViewModel
         }
         ArmedAffordance = prompt is null ? ArmedAffordance.None : ArmedAffordance.Redo;
         FinishPipeline(cts);
-        if (failure is not null || outcome is PasteAttemptOutcome.ClipboardSetFailed)
+        if (warmingUp is not null && FirstUseFollowUpPolicy.ShouldTrack(true, outcome == PasteAttemptOutcome.Pasted, false))
+        {
+            TrackFirstUseFollowUp(new(raw, prompt!, vocabulary, warmingUp.ModelId, write.Id, warmingUp.Settled));
+            EmitMiniRecorderError(FirstUseFollowUpPolicy.WaitingMessage, MiniRecorderTone.Warning);
+        }
+        else if (failure is not null || outcome is PasteAttemptOutcome.ClipboardSetFailed)
         {
             var (status, tone) = EnhancementFallbackPresentation(outcome, failure, failureTone);
             EmitMiniRecorderError(status, tone);
@@ -326,6 +335,42 @@ public partial class MainViewModel
             EmitMiniRecorderError("Copied — press Ctrl+V to paste", MiniRecorderTone.Warning);
         else
             IsMiniRecorderVisible = ArmedAffordance != ArmedAffordance.None;
+    }
+
+    private long _followUpGeneration;
+    private long _recordingEpoch;
+
+    // The AI version of a take pasted raw while the built-in model warmed up; a newer take supersedes it.
+    private void TrackFirstUseFollowUp(FirstUseFollowUpRequest request)
+    {
+        var followUp = Get<FirstUseEnhancementFollowUp>();
+        followUp.Settled -= OnFirstUseFollowUpSettled;
+        followUp.Settled += OnFirstUseFollowUpSettled;
+        _followUpGeneration = followUp.Track(request);
+    }
+
+    private void OnFirstUseFollowUpSettled(FirstUseFollowUpResult result)
+    {
+        if (result.Generation != _followUpGeneration || RecordingState != RecordingState.Idle) return;
+        var shown = FirstUseFollowUpPolicy.Present(result.Kind, ArmedAffordance == ArmedAffordance.Redo);
+        if (shown.ClearSourceRedo) ClearRedoStatePublic();
+        if (shown.RearmSourceRedo) ArmedAffordance = ArmedAffordance.Redo;
+        MiniRecorderMessage?.Invoke(shown.Message, shown.OffersCopy ? MiniRecorderTone.Success : MiniRecorderTone.Warning,
+            shown.OffersCopy ? PillMessageAction.CopyEnhancedText : PillMessageAction.None);
+    }
+
+    /// <summary>The pill's copy click on a ready AI version; a recording started since makes it stale.</summary>
+    public void CopyFirstUseFollowUp(Func<string, bool> setClipboard)
+    {
+        var epochAtClick = _recordingEpoch;
+        var copied = Get<FirstUseEnhancementFollowUp>().TryCopy(_followUpGeneration, setClipboard);
+        if (!FirstUseFollowUpPolicy.ShowsCopyResult(RecordingState == RecordingState.Idle, epochAtClick, _recordingEpoch)) return;
+        EmitMiniRecorderError(copied switch
+        {
+            FirstUseCopyResult.Copied => "AI version copied",
+            FirstUseCopyResult.ClipboardFailed => "Couldn't copy the text to the clipboard",
+            _ => FirstUseFollowUpPolicy.NotMadeMessage,
+        }, copied == FirstUseCopyResult.Copied ? MiniRecorderTone.Success : MiniRecorderTone.Warning);
     }
 
     /// <summary>Raised when the GPU self-test refused the engine, so App can offer a restart.</summary>
