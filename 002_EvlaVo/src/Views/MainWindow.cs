@@ -5,6 +5,7 @@ using EvlaVo.Controls;
 using EvlaVo.Helpers;
 using EvlaVo.Services.Audio;
 using EvlaVo.Services.System;
+using EvlaVo.Services.TextProcessing;
 using EvlaVo.ViewModels;
 using EvlaVo.Views.Pages;
 
@@ -75,8 +76,30 @@ public sealed class MainWindow : Window
                 speak,
                 new AudioTranscribePage(),
                 new DownloadsCard("Downloads").Element,
-                microphone),
+                microphone,
+                BuildReplacements()),
         };
+    }
+
+    // The dictionary's word replacements, one heard -> replacement row each.
+    private UIElement BuildReplacements()
+    {
+        var rows = new StackPanel { Spacing = 4 };
+        var section = Stack(Heading("Word replacements"), rows);
+        _ = FillAsync();
+        return section;
+
+        async Task FillAsync()
+        {
+            foreach (var r in await App.Services.GetRequiredService<WordReplacementService>().GetAllAsync())
+            {
+                var row = new ReplacementRowPanel();
+                row.Children.Add(new TextBlock { Text = r.Original, TextWrapping = TextWrapping.Wrap });
+                row.Children.Add(new TextBlock { Text = "  →  ", Foreground = AppTheme.Brush(AppTheme.SubtleText) });
+                row.Children.Add(new TextBlock { Text = r.Replacement, TextWrapping = TextWrapping.Wrap });
+                rows.Children.Add(row);
+            }
+        }
     }
 
     private static TextBlock Heading(string text) => new() { Text = text, FontSize = 24, FontWeight = Microsoft.UI.Text.FontWeights.SemiBold };
