@@ -77,8 +77,30 @@ public sealed class MainWindow : Window
                 new AudioTranscribePage(),
                 new DownloadsCard("Downloads").Element,
                 microphone,
-                BuildReplacements()),
+                BuildReplacements(),
+                BuildDiagnostics()),
         };
+    }
+
+    // Crash-report consent and the log reset: both rebuild the log pipeline so its sinks match.
+    private UIElement BuildDiagnostics()
+    {
+        var crashReports = new ToggleSwitch { Header = "Send crash reports", IsOn = _settings.GetBool(CrashOptInReader.Key, false) };
+        crashReports.Toggled += (_, _) =>
+        {
+            _settings.SetBool(CrashOptInReader.Key, crashReports.IsOn);
+            if (crashReports.IsOn) SentryInitializer.TryInit(PreBootSetting.True);
+            else SentryInitializer.Shutdown();
+            App.ReattachLogSinks();
+        };
+        var verbose = new ToggleSwitch { Header = "Verbose logging", IsOn = _settings.GetBool(VerboseLoggingReader.Key, false) };
+        verbose.Toggled += (_, _) =>
+        {
+            _settings.SetBool(VerboseLoggingReader.Key, verbose.IsOn);
+            LogLevelControl.Apply(verbose.IsOn);
+        };
+        var clearLogs = AppTheme.CreateSecondaryButton("Clear logs", (_, _) => App.ClearAndReinitializeLogs());
+        return Stack(Heading("Diagnostics"), crashReports, verbose, clearLogs);
     }
 
     // The dictionary's word replacements, one heard -> replacement row each.
