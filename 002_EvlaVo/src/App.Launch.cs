@@ -36,6 +36,7 @@ public partial class App
         _onThisPcEngine = Services.GetRequiredService<OnThisPcEngine>();
         vm.ShowTranscriptionRetryPickerRequested += ShowTranscriptionRetryPicker;
         vm.ShowModelPickerRequested += ShowRedoModelPicker;
+        vm.ShowImageOptionsPickerRequested += ShowImageOptionsPicker;
         vm.ShowRedoChoiceRequested += ct => ShowPickerDialogAsync<RedoChoice?>(vm, "Redo choice", ct, async root =>
             await new Microsoft.UI.Xaml.Controls.ContentDialog
             {

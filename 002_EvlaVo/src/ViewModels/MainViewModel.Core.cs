@@ -93,6 +93,7 @@ public partial class MainViewModel
     public event Func<TranscriptionRetryPickerRequest, CancellationToken, Task<TranscriptionRetrySelection?>>? ShowTranscriptionRetryPickerRequested;
     public event Func<CancellationToken, Task<RedoChoice?>>? ShowRedoChoiceRequested;
     public event Func<bool, RedoContext, CancellationToken, Task?>? ShowModelPickerRequested;
+    public event Func<RedoContext, CancellationToken, Task<EnhancementDialogSelection?>>? ShowImageOptionsPickerRequested;
 
     public MainViewModel(IServiceProvider services)
     {
@@ -270,8 +271,22 @@ public partial class MainViewModel
         if (prompt?.IsImageGeneration == true)
         {
             FinishPipeline(cts);
-            StartImageGeneration(new ImageGenJobRequest(raw, prompt, ResolvePromptProvider(prompt),
-                _enhancement.ResolveEffectiveImageModel(prompt, ResolvePromptProvider(prompt)), null, 1,
+            var imageProvider = ResolvePromptProvider(prompt);
+            var imageModel = _enhancement.ResolveEffectiveImageModel(prompt, imageProvider);
+            // The spoken prompt opens the image options picker, which can edit it and add references.
+            if (ShowImageOptionsPickerRequested is { } pick)
+            {
+                var picked = await pick(new RedoContext(raw, null, prompt, true, target, pushToTalk, model, language,
+                    PreviousProvider: imageProvider, PreviousModel: imageModel), CancellationToken.None);
+                if (picked is null) return;
+                var chosen = prompt.Clone();
+                (chosen.ImageAspect, chosen.ImageSizeTier, chosen.ImageQuality, chosen.ImageThinking) =
+                    (picked.Aspect, picked.SizeTier, picked.Quality, picked.Thinking);
+                StartImageGeneration(new ImageGenJobRequest(picked.EditedText, chosen, picked.Provider ?? imageProvider, picked.Model,
+                    picked.References, ImageBatchPolicy.ClampCount(picked.Count), model, language, pushToTalk, false));
+                return;
+            }
+            StartImageGeneration(new ImageGenJobRequest(raw, prompt, imageProvider, imageModel, null, 1,
                 model, language, pushToTalk, false));
             return;
         }
