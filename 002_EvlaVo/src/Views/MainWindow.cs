@@ -6,6 +6,7 @@ using EvlaVo.Helpers;
 using EvlaVo.Services.Audio;
 using EvlaVo.Services.System;
 using EvlaVo.Services.TextProcessing;
+using EvlaVo.Services.Transcription;
 using EvlaVo.ViewModels;
 using EvlaVo.Views.Pages;
 
@@ -100,7 +101,19 @@ public sealed class MainWindow : Window
             LogLevelControl.Apply(verbose.IsOn);
         };
         var clearLogs = AppTheme.CreateSecondaryButton("Clear logs", (_, _) => App.ClearAndReinitializeLogs());
-        return Stack(Heading("Diagnostics"), crashReports, verbose, clearLogs);
+        var speedResult = new TextBlock { TextWrapping = TextWrapping.Wrap };
+        var speedCheck = AppTheme.CreateSecondaryButton("Check transcription speed", async (_, _) =>
+        {
+            var model = _settings.GetString("selectedModelName", "ggml-small-q8_0");
+            try
+            {
+                speedResult.Text = SpeechSpeedCheck.Current is { } check
+                    ? $"{model}: {await check.RunAsync(model, CancellationToken.None):F1}× faster than real time"
+                    : "The speed check is not ready yet";
+            }
+            catch (Exception ex) { speedResult.Text = ex.Message; }
+        });
+        return Stack(Heading("Diagnostics"), crashReports, verbose, clearLogs, speedCheck, speedResult);
     }
 
     // The dictionary's word replacements, one heard -> replacement row each.
