@@ -425,6 +425,8 @@ public partial class App : Application, IAppLifetime
             // cut off.
             await Services.GetRequiredService<TranscriptionCleanupService>()
                 .CleanupAsync(CancellationToken.None);
+            // The pass may have removed the last transcription's row; its text goes with it.
+            await _viewModel.SyncLastTranscriptionWithHistoryAsync();
         }
         catch (Exception ex)
         {

@@ -9,6 +9,7 @@ using Xunit;
 
 namespace EvlaVo.Tests.Quit;
 
+[Collection("App.Services")]
 public class QuitDrainTests
 {
     private readonly App _app = (App)RuntimeHelpers.GetUninitializedObject(typeof(App));

@@ -9,6 +9,7 @@ using Xunit;
 
 namespace EvlaVo.Tests.ViewModels;
 
+[Collection("App.Services")]
 public class RetryTranscriptionTests
 {
     private sealed class PlainHttp : IHttpClientFactory
