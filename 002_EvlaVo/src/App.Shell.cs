@@ -92,7 +92,9 @@ public partial class App
         _miniRecorderViewModel = vm;
         _miniRecorderWindow = window;
         _pillController = controller;
-        _pillStopHandler = h => RunPillAction(h, () => vm.ToggleRecordAsync());
+        // Stop ends a recording; pressed while transcribing or enhancing it cancels that step.
+        _pillStopHandler = h => RunPillAction(h, () =>
+            vm.RecordingState is RecordingState.Transcribing or RecordingState.Enhancing ? vm.CancelPipelineAsync() : vm.ToggleRecordAsync());
         _pillActionHandler = h => RunPillAction(h, vm.RedoOrRetryLastAsync);
         _pillDismissHandler = h => RunPillAction(h, () =>
         {
