@@ -9,6 +9,7 @@ using EvlaVo.Services.AIEnhancement.LocalEngine;
 using EvlaVo.Services.Audio;
 using EvlaVo.Services.Data;
 using EvlaVo.Services.Input;
+using EvlaVo.Services.Legal;
 using EvlaVo.Services.Licensing;
 using EvlaVo.Services.System;
 using EvlaVo.Services.Transcription;
@@ -55,13 +56,20 @@ public partial class App
         vm.GpuSelfTestRefused += refusal => _mainWindow?.DispatcherQueue.TryEnqueue(() => _ = ShowGpuSelfTestRefusalRestartOffer(refusal));
 
         CreateMainWindow();
-        if (!_startMinimizedIntentThisLaunch) _mainWindow!.Activate();
+        // The terms dialog needs a shown window, so a pending prompt overrides the minimized start.
+        if (!_startMinimizedIntentThisLaunch || Services.GetRequiredService<LegalAcceptanceService>().RequiresPromptAtStartup())
+            _mainWindow!.Activate();
         SetupTrayIcon(vm);
         SetupMiniRecorder(vm);
 
         _hotkeyService = Services.GetRequiredService<HotkeyService>();
-        _hotkeyService.Pressed += role => OnUi(() => OnHotkey(vm, role, true));
-        _hotkeyService.Released += role => OnUi(() => OnHotkey(vm, role, false));
+        // The hold is timed when the key moves, not when the UI thread gets to it.
+        _hotkeyService.Pressed += role =>
+        {
+            if (role == HotkeyRole.Recording) _recordKeyDownUtc = DateTime.UtcNow;
+            OnUi(() => OnHotkey(vm, role, true, TimeSpan.Zero));
+        };
+        _hotkeyService.Released += role => OnUi(() => OnHotkey(vm, role, false, DateTime.UtcNow - _recordKeyDownUtc));
         _hotkeyService.PromptHotkeyPressed += id => OnUi(() => vm.ToggleRecordAsync(id));
         await _hotkeyService.StartAsync();
         RegisterPromptHotkeys();
@@ -97,15 +105,13 @@ public partial class App
         catch (Exception ex) { Serilog.Log.Error(ex, "Hotkey action failed"); }
     });
 
-    private Task OnHotkey(MainViewModel vm, HotkeyRole role, bool down)
+    private Task OnHotkey(MainViewModel vm, HotkeyRole role, bool down, TimeSpan held)
     {
         switch (role)
         {
             case HotkeyRole.Recording when down:
-                _recordKeyDownUtc = DateTime.UtcNow;
                 return vm.ToggleRecordAsync(pushToTalk: vm.RecordingState == RecordingState.Idle);
-            case HotkeyRole.Recording when vm.RecordingState == RecordingState.Recording
-                                          && DateTime.UtcNow - _recordKeyDownUtc >= PushToTalkHold:
+            case HotkeyRole.Recording when vm.RecordingState == RecordingState.Recording && held >= PushToTalkHold:
                 return vm.ToggleRecordAsync();
             case HotkeyRole.PasteLast when down && !string.IsNullOrEmpty(vm.LastTranscription):
                 return Services.GetRequiredService<ClipboardService>().PasteAsync(vm.LastTranscription, NativeInterop.GetForegroundWindow());

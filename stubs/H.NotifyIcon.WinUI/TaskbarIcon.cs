@@ -11,13 +11,22 @@ public sealed class TaskbarIcon : IDisposable
     private readonly TrayIcon _tray = new();
     private Icon? _icon;
 
-    public TaskbarIcon() => _tray.MessageWindow.MouseEventReceived += (_, e) => (e.MouseEvent switch
+    public TaskbarIcon()
     {
-        MouseEvent.IconLeftMouseUp => LeftClickCommand,
-        MouseEvent.IconLeftDoubleClick => DoubleClickCommand,
-        MouseEvent.IconRightMouseUp => RightClickCommand,
-        _ => null,
-    })?.Execute(null);
+        _tray.MessageWindow.MouseEventReceived += (_, e) => (e.MouseEvent switch
+        {
+            MouseEvent.IconLeftMouseUp => LeftClickCommand,
+            MouseEvent.IconLeftDoubleClick => DoubleClickCommand,
+            MouseEvent.IconRightMouseUp => RightClickCommand,
+            _ => null,
+        })?.Execute(null);
+        // A restarted Explorer forgets every icon; this one adds itself again.
+        _tray.MessageWindow.TaskbarCreated += (_, _) =>
+        {
+            _tray.TryRemove();
+            _tray.Create();
+        };
+    }
 
     public string ToolTipText { get => _tray.ToolTip; set => _tray.ToolTip = value; }
 

@@ -11,6 +11,7 @@ using EvlaVo.Services.Audio;
 using EvlaVo.Services.Data;
 using EvlaVo.Services.Input;
 using EvlaVo.Services.Interaction;
+using EvlaVo.Services.Legal;
 using EvlaVo.Services.Licensing;
 using EvlaVo.Services.System;
 using EvlaVo.Services.TextProcessing;
@@ -153,6 +154,12 @@ public partial class MainViewModel
         if (_pickerWait.BlocksRecording)
         {
             EmitMiniRecorderError("Finish the open dialog first", MiniRecorderTone.Warning);
+            return;
+        }
+        // Nothing is recorded before the welcome and the legal terms are through.
+        if (!_settings.GetBool("hasCompletedOnboarding", false) || Get<LegalAcceptanceService>().RequiresPromptAtStartup())
+        {
+            EmitMiniRecorderError("Finish setting up EvlaVo first", MiniRecorderTone.Warning);
             return;
         }
         if (!IsLicenseAllowingRecording(out var message, out _))

@@ -173,7 +173,11 @@ public sealed class HotkeyService : IDisposable
                 if (id == null) _events.Writer.TryWrite((role, false, null));
                 return swallow;
             }
-            if (repeat) return swallow && _active.Contains(key);
+            if (repeat)
+            {
+                if (_active.Contains(key)) return swallow;
+                continue;
+            }
             if (binding.Modifiers != held) continue;
             _active.Add(key);
             _events.Writer.TryWrite((role, true, id));
@@ -202,8 +206,18 @@ public sealed class HotkeyService : IDisposable
     private void CheckHookAlive()
     {
         var info = new LastInputInfo { Size = (uint)Marshal.SizeOf<LastInputInfo>() };
-        if (_threadId == 0 || !GetLastInputInfo(ref info)) return;
         long now = Environment.TickCount64;
+        // A hook that failed to install is retried on the same spacing.
+        if (_threadId == 0)
+        {
+            if (!_disposed && now - _lastWatchdogRestartMs >= WatchdogRestartGapMs)
+            {
+                _lastWatchdogRestartMs = now;
+                _ = RestartAsync("watchdog: hook not installed");
+            }
+            return;
+        }
+        if (!GetLastInputInfo(ref info)) return;
         bool recentInput = (uint)Environment.TickCount - info.Time < 10_000;
         if (!recentInput || now - _lastHookMs < HookSilentMs || now - _lastWatchdogRestartMs < WatchdogRestartGapMs
             || _foreground.ExplainsHookSilence())

@@ -43,9 +43,13 @@ internal sealed class RegistryTrialStampStore : ITrialStampStore
         try
         {
             using var key = Registry.CurrentUser.OpenSubKey(KeyPath);
-            return key?.GetValue(ValueName) is long ticks
-                ? new(TrialStampReadOutcome.Present, new FirstRunTattoo.Reading(new DateTime(ticks, DateTimeKind.Utc)))
-                : new(TrialStampReadOutcome.Missing, null);
+            // A value of another kind is unreadable, not missing, so no new tryout is written over it.
+            return key?.GetValue(ValueName) switch
+            {
+                long ticks => new(TrialStampReadOutcome.Present, new FirstRunTattoo.Reading(new DateTime(ticks, DateTimeKind.Utc))),
+                null => new(TrialStampReadOutcome.Missing, null),
+                _ => new(TrialStampReadOutcome.Unavailable, null),
+            };
         }
         catch (Exception ex)
         {
