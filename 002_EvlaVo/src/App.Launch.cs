@@ -3,6 +3,7 @@ using Microsoft.Extensions.DependencyInjection;
 using Microsoft.UI.Xaml;
 using Microsoft.Win32;
 using EvlaVo.Helpers;
+using EvlaVo.Models;
 using EvlaVo.Models.Enums;
 using EvlaVo.Services.AIEnhancement;
 using EvlaVo.Services.AIEnhancement.LocalEngine;
@@ -35,6 +36,9 @@ public partial class App
         _imageJobService = Services.GetRequiredService<ImageGenerationJobService>();
         _pcppBackend = Services.GetService<IParakeetPcppBackend>();
         _onThisPcEngine = Services.GetRequiredService<OnThisPcEngine>();
+        // A built-in model pick whose download had not finished goes on.
+        _ = Services.GetRequiredService<BuiltInModelAdoption>().ResumePending();
+        BackgroundDownloads.Instance.RestartRequested += key => _ = DownloadModelAgainAsync(key);
         vm.ShowTranscriptionRetryPickerRequested += ShowTranscriptionRetryPicker;
         vm.ShowModelPickerRequested += ShowRedoModelPicker;
         vm.ShowImageOptionsPickerRequested += ShowImageOptionsPicker;
@@ -99,6 +103,23 @@ public partial class App
         await ShowWhatsNewIfNeededAsync();
     }
 
+    // The downloads card's Download on a stopped row: the model comes down again in the background.
+    private static async Task DownloadModelAgainAsync(string key)
+    {
+        if (PredefinedModels.Find(key) is not { } model) return;
+        using var cancel = new CancellationTokenSource();
+        using var row = BackgroundDownloads.Instance.Begin(model.Name, model.DisplayName, model.FileSizeBytes, cancel.Cancel, false);
+        try
+        {
+            await Services.GetRequiredService<ModelDownloadManager>()
+                .DownloadModelAsync(model, new SynchronousProgress<double>(row.Report), cancel.Token);
+        }
+        catch (Exception ex)
+        {
+            Serilog.Log.Warning(ex, "Download of {Model} failed", model.Name);
+        }
+    }
+
     private void OnUi(Func<Task> action) => _mainWindow?.DispatcherQueue.TryEnqueue(async () =>
     {
         try { await action(); }
@@ -110,9 +131,9 @@ public partial class App
         switch (role)
         {
             case HotkeyRole.Recording when down:
-                return vm.ToggleRecordAsync(pushToTalk: vm.RecordingState == RecordingState.Idle);
-            case HotkeyRole.Recording when vm.RecordingState == RecordingState.Recording && held >= PushToTalkHold:
                 return vm.ToggleRecordAsync();
+            case HotkeyRole.Recording when vm.RecordingState == RecordingState.Recording && held >= PushToTalkHold:
+                return vm.ToggleRecordAsync(pushToTalk: true);
             case HotkeyRole.PasteLast when down && !string.IsNullOrEmpty(vm.LastTranscription):
                 return Services.GetRequiredService<ClipboardService>().PasteAsync(vm.LastTranscription, NativeInterop.GetForegroundWindow());
             case HotkeyRole.RedoLast when down:

@@ -277,7 +277,7 @@ public partial class App
                     if (!usable || !references.dialogState.TryAddReference(reference.Path, reference.Origin, out reason, true)) anyMissing = true;
                 }
             }
-            references.ShowReferenceNote(anyMissing ? "Some previous reference images are no longer available." : null);
+            references.RenderReferenceStrip(anyMissing ? "Some previous reference images are no longer available." : null);
         }
         // The combo array can hold nulls in text mode, because these combos are only created for
         // images.

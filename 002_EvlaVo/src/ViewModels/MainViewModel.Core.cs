@@ -138,6 +138,8 @@ public partial class MainViewModel
     {
         if (RecordingState == RecordingState.Recording)
         {
+            // Whether the take was held or tapped is known only when it stops.
+            _recordingIsPushToTalk = pushToTalk;
             await StopAndTranscribeAsync();
             return;
         }
@@ -184,7 +186,10 @@ public partial class MainViewModel
             var model = _settings.GetString("selectedModelName", "ggml-small-q8_0");
             if (PredefinedModels.Find(model)?.IsLocal != false)
                 await EnsureModelReadyAsync(cts.Token, null, null);
-            await Get<AudioRecorderService>().StartRecordingAsync();
+            var recorder = Get<AudioRecorderService>();
+            recorder.MicrophoneCheckSuggested -= OnMicrophoneCheckSuggested;
+            recorder.MicrophoneCheckSuggested += OnMicrophoneCheckSuggested;
+            await recorder.StartRecordingAsync();
             RecordingState = RecordingState.Recording;
             StatusText = "Recording...";
         }
@@ -193,7 +198,7 @@ public partial class MainViewModel
             Logger.Write(StartFailureLogLevel(ex, cts.IsCancellationRequested), ex, "Recording could not start");
             var cancelled = cts.IsCancellationRequested;
             FinishPipeline(cts);
-            if (!cancelled) EmitMiniRecorderError(DescribeTranscriptionFailure(ex), MiniRecorderTone.Error);
+            if (!cancelled) EmitMiniRecorderError(DescribePreflightFailure(ex), MiniRecorderTone.Error);
         }
     }
 
@@ -263,7 +268,7 @@ public partial class MainViewModel
             Logger.Error(ex, "Transcription failed");
             ArmRetry(BuildRetryContext(wav, model, language, "", prompt, target, pushToTalk, retry));
             FinishPipeline(cts);
-            EmitMiniRecorderError(DescribeTranscriptionFailure(ex), MiniRecorderTone.Error);
+            EmitMiniRecorderError(DescribePreflightFailure(ex), MiniRecorderTone.Error);
             if (ex is GpuSelfTestRefusedException refusal) GpuSelfTestRefused?.Invoke(refusal);
             return;
         }
@@ -331,6 +336,7 @@ public partial class MainViewModel
             AIProvider = enhanced is null ? null : ResolvePromptProvider(prompt).ToString(),
             AIModel = enhanced is null ? null : _enhancement.ResolveModelForPrompt(prompt),
             PromptName = prompt?.Title, AppName = PasteTargetAppName, WasPushToTalk = pushToTalk,
+            DurationSeconds = WavSeconds(wav),
         }, CancellationToken.None);
         _lastTranscriptionHistoryId = write.Id;
         ClearRetryState(disarmRedoCard: false);
@@ -355,6 +361,8 @@ public partial class MainViewModel
         }
         else if (outcome != PasteAttemptOutcome.Pasted)
             EmitMiniRecorderError("Copied — press Ctrl+V to paste", MiniRecorderTone.Warning);
+        else if (Interlocked.Exchange(ref _suggestMicrophoneCheck, 0) == 1)
+            EmitMiniRecorderError("Speech keeps cutting out — try the microphone check", MiniRecorderTone.Warning);
         else
             IsMiniRecorderVisible = ArmedAffordance != ArmedAffordance.None;
     }
@@ -415,6 +423,7 @@ public partial class MainViewModel
         if (Interlocked.CompareExchange(ref _pipelineCts, null, cts) == cts) cts.Dispose();
         RecordingState = RecordingState.Idle;
         StatusText = "";
+        _pasteSuppressedByPicker = false;
         ReleaseCapturedFocusedElement(CapturedFocusOwner.Recording);
     }
 
@@ -438,6 +447,13 @@ public partial class MainViewModel
     /// </summary>
     private async Task RedoEnhancementAsync(string modelId, AIProvider? providerOverride, RedoContext ctx, string? heldWav)
     {
+        // A redo runs the AI again, possibly on edited text: it stands behind the same licence gate.
+        if (!IsLicenseAllowingRecording(out var refusal, out _))
+        {
+            ReleaseCapturedFocusedElement(CapturedFocusOwner.Redo);
+            EmitLicenseRefusalPill(refusal);
+            return;
+        }
         var provider = providerOverride ?? ResolvePromptProvider(ctx.Prompt);
         var redo = ctx with { PreviousProvider = provider, PreviousModel = modelId };
         _redoCoordinator.LastContext = redo;
@@ -506,10 +522,34 @@ public partial class MainViewModel
         StatusText = "Generating image...";
     }
 
+    private string? _lastSavedImagePath;
+
+    // The model check and download word their own failures (a cancelled or corrupt download).
+    private static string DescribePreflightFailure(Exception ex) =>
+        ex is InvalidDataException or InvalidOperationException { Message: DownloadCancelledMessage } ? ex.Message : DescribeTranscriptionFailure(ex);
+
+    // Raised while the take is still transcribing; the pill shows it once the paste is through.
+    private int _suggestMicrophoneCheck;
+    private void OnMicrophoneCheckSuggested() => Interlocked.Exchange(ref _suggestMicrophoneCheck, 1);
+
+    private static double WavSeconds(string wav)
+    {
+        try
+        {
+            using var reader = new NAudio.Wave.WaveFileReader(wav);
+            return reader.TotalTime.TotalSeconds;
+        }
+        catch (Exception ex) when (ex is IOException or FormatException)
+        {
+            return 0;
+        }
+    }
+
     private async Task<ImageItemPersist> PersistImageItemAsync(ImageGenJobRequest req, GeneratedImage image)
     {
         var path = await SaveGeneratedImageAsync(image.Bytes, image.Kind);
         if (path is null) return new(ImageItemPersistOutcome.SaveFailed, null);
+        _lastSavedImagePath = path;
         var refs = req.References is { Count: > 0 } r ? string.Join('\n', r.Select(x => x.Path)) : null;
         var p = req.Prompt;
         var write = await _historyWriter.TryWriteWithDispositionAsync(BuildImageRow(req, "[Image generated]", path,
@@ -536,7 +576,8 @@ public partial class MainViewModel
         }
         (string, MiniRecorderTone)? copied = null;
         if (result.Stop == ImageBatchRunner.BatchStop.Completed && result.Total == 1)
-            copied = result.LastCommitted is { } item && Get<ClipboardService>().TrySetImage(item.ImagePath)
+            // With history off no row is committed, so the copy takes the file just saved.
+            copied = (result.LastCommitted?.ImagePath ?? _lastSavedImagePath) is { } saved && Get<ClipboardService>().TrySetImage(saved)
                 ? ("Image copied to clipboard", MiniRecorderTone.Success)
                 : ("Image saved — couldn't copy it", MiniRecorderTone.Warning);
         var done = ComposeBatchCompletion(result.Stop, result.Completed, result.Total, req.Text, req.Prompt, req.Provider,

@@ -3,6 +3,7 @@ using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Controls;
 using EvlaVo.Controls;
 using EvlaVo.Helpers;
+using EvlaVo.Services.AIEnhancement.LocalEngine;
 using EvlaVo.Services.Audio;
 using EvlaVo.Services.System;
 using EvlaVo.Services.TextProcessing;
@@ -78,6 +79,7 @@ public sealed class MainWindow : Window
                 new AudioTranscribePage(),
                 new DownloadsCard("Downloads").Element,
                 microphone,
+                BuildBuiltInModel(),
                 BuildReplacements(),
                 BuildDiagnostics()),
         };
@@ -114,6 +116,15 @@ public sealed class MainWindow : Window
             catch (Exception ex) { speedResult.Text = ex.Message; }
         });
         return Stack(Heading("Diagnostics"), crashReports, verbose, clearLogs, speedCheck, speedResult);
+    }
+
+    // Downloads the built-in AI model and adopts it for clean-up; only where llama-server ships.
+    private static UIElement BuildBuiltInModel()
+    {
+        if (!OnThisPcAvailability.IsOffered) return new StackPanel();
+        var model = LocalModelCatalog.Models[0];
+        return AppTheme.CreateSecondaryButton($"Use the built-in AI model ({model.DisplayName})", (_, _) =>
+            _ = App.Services.GetRequiredService<BuiltInModelAdoption>().Start(model.Id));
     }
 
     // The dictionary's word replacements, one heard -> replacement row each.

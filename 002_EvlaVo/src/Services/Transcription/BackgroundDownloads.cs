@@ -11,6 +11,7 @@ internal sealed class BackgroundDownloads
 
     public event Action? Changed;
     public event Action<string>? CancelledByUser;
+    public event Action<string>? RestartRequested;
 
     public Handle Begin(string key, string displayName, long? totalBytes, Action? cancel, bool hidden)
     {
@@ -55,7 +56,7 @@ internal sealed class BackgroundDownloads
         Changed?.Invoke();
     }
 
-    // A stopped row's restart clears it and the user's cancel, so the next use of the model downloads it again.
+    // A stopped row's restart clears it and the user's cancel, and asks for the download again.
     public void Restart(string key)
     {
         lock (_gate)
@@ -65,6 +66,7 @@ internal sealed class BackgroundDownloads
             _cancelledByUser.Remove(key);
         }
         Changed?.Invoke();
+        RestartRequested?.Invoke(key);
     }
 
     private void Report(string key, double fraction)

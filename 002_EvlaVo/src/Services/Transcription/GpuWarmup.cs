@@ -90,10 +90,18 @@ internal sealed class GpuWarmup
         {
             using var ready = CancellationTokenSource.CreateLinkedTokenSource(c);
             ready.CancelAfter(ServerReadyBudget);
-            while (!await p.Client.ProbeAsync(child.BaseUri, ready.Token).ConfigureAwait(false))
+            try
             {
-                if (child.HasExited) throw new InvalidOperationException("parakeet-server exited during the GPU self-test");
-                await Task.Delay(500, ready.Token).ConfigureAwait(false);
+                while (!await p.Client.ProbeAsync(child.BaseUri, ready.Token).ConfigureAwait(false))
+                {
+                    if (child.HasExited) throw new InvalidOperationException("parakeet-server exited during the GPU self-test");
+                    await Task.Delay(500, ready.Token).ConfigureAwait(false);
+                }
+            }
+            catch (OperationCanceledException) when (!c.IsCancellationRequested)
+            {
+                // A slow first load says nothing about the GPU.
+                throw new TimeoutException("parakeet-server was not ready in time");
             }
             var wav = Path.Combine(Path.GetTempPath(), $"evlavo-selftest-{Guid.NewGuid():N}.wav");
             try
@@ -111,6 +119,11 @@ internal sealed class GpuWarmup
         string? text;
         try { text = await decode(clip?.Samples ?? new float[GpuSelfTestClip.SampleRate * 2], ct).ConfigureAwait(false); }
         catch (OperationCanceledException) when (ct.IsCancellationRequested) { return; }
+        catch (TimeoutException ex)
+        {
+            Log.Information("GPU self-test: {Engine} gave no verdict ({Reason})", engine, ex.Message);
+            return;
+        }
         catch (Exception ex)
         {
             Log.Warning(ex, "GPU self-test: {Engine} failed to decode on the GPU", engine);

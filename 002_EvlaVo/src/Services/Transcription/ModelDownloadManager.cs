@@ -53,7 +53,7 @@ internal sealed class ModelDownloadManager(IHttpClientFactory httpFactory, strin
                     await dst.WriteAsync(buffer.AsMemory(0, n), ct).ConfigureAwait(false);
                     hash.AppendData(buffer, 0, n);
                     done += n;
-                    if (total > 0) progress.Report(Math.Min(1, (double)done / total.Value));
+                    if (total > 0) progress.Report(Math.Min(0.999, (double)done / total.Value));
                 }
             }
             if (model.Sha256 is { } expected && !Convert.ToHexString(hash.GetHashAndReset()).Equals(expected, StringComparison.OrdinalIgnoreCase))
