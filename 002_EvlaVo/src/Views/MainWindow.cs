@@ -3,6 +3,7 @@ using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Controls;
 using EvlaVo.Controls;
 using EvlaVo.Helpers;
+using EvlaVo.Services.AIEnhancement;
 using EvlaVo.Services.AIEnhancement.LocalEngine;
 using EvlaVo.Services.Audio;
 using EvlaVo.Services.System;
@@ -80,6 +81,7 @@ public sealed class MainWindow : Window
                 new DownloadsCard("Downloads").Element,
                 microphone,
                 BuildBuiltInModel(),
+                BuildAiCleanup(),
                 BuildReplacements(),
                 BuildDiagnostics()),
         };
@@ -125,6 +127,40 @@ public sealed class MainWindow : Window
         var model = LocalModelCatalog.Models[0];
         return AppTheme.CreateSecondaryButton($"Use the built-in AI model ({model.DisplayName})", (_, _) =>
             _ = App.Services.GetRequiredService<BuiltInModelAdoption>().Start(model.Id));
+    }
+
+    // AI clean-up: the switch, the provider with its model, and the provider's API key.
+    private static UIElement BuildAiCleanup()
+    {
+        var ai = App.Services.GetRequiredService<AIEnhancementService>();
+        var vm = App.Services.GetRequiredService<EnhancementViewModel>();
+        var enabled = new ToggleSwitch { Header = "AI clean-up", IsOn = vm.IsEnabled };
+        enabled.Toggled += (_, _) => vm.IsEnabled = enabled.IsOn;
+        var provider = new ComboBox { Header = "Provider" };
+        AppTheme.AddProviderItems(provider, EnhancementViewModel.ProvidersIncluding(ai.SelectedProvider));
+        provider.SelectedItem = AIProviderDisplay.Label(ai.SelectedProvider);
+        var model = new TextBox { Header = "Model", Text = ai.SelectedModel };
+        provider.SelectionChanged += (_, _) =>
+        {
+            if (!AIProviderDisplay.TryParse(provider.SelectedItem as string, out var chosen)) return;
+            ai.SelectedProvider = chosen;
+            model.Text = ai.SelectedModel;
+            vm.ReloadFromSettings();
+        };
+        model.LostFocus += (_, _) => ai.SelectedModel = model.Text.Trim();
+        var key = new PasswordBox { Header = "API key" };
+        var note = new TextBlock { TextWrapping = TextWrapping.Wrap };
+        var save = AppTheme.CreateSecondaryButton("Save key", (_, _) =>
+        {
+            try
+            {
+                App.Services.GetRequiredService<ApiKeyManager>().SetKey(ai.SelectedProvider, key.Password);
+                key.Password = "";
+                note.Text = "Key saved";
+            }
+            catch (InvalidApiKeyFormatException ex) { note.Text = ex.UserMessage; }
+        });
+        return Stack(Heading("AI clean-up"), enabled, provider, model, key, save, note);
     }
 
     // The dictionary's word replacements, one heard -> replacement row each.
