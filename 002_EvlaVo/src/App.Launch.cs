@@ -61,7 +61,8 @@ public partial class App
 
         CreateMainWindow();
         // The terms dialog needs a shown window, so a pending prompt overrides the minimized start.
-        if (!_startMinimizedIntentThisLaunch || Services.GetRequiredService<LegalAcceptanceService>().RequiresPromptAtStartup())
+        var legal = Services.GetRequiredService<LegalAcceptanceService>();
+        if (!_startMinimizedIntentThisLaunch || !legal.BundleHealthy || legal.RequiresPromptAtStartup())
             _mainWindow!.Activate();
         SetupTrayIcon(vm);
         SetupMiniRecorder(vm);
@@ -82,8 +83,11 @@ public partial class App
 
         _standingCaptureService = Services.GetRequiredService<StandingCaptureService>();
         _ = _standingCaptureService.EnsureHealthyAsync("startup");
-        SystemEvents.PowerModeChanged += OnPowerModeChanged;
-        SystemEvents.SessionSwitch += OnSessionSwitch;
+        SystemEventsSubscription.Add(() =>
+        {
+            SystemEvents.PowerModeChanged += OnPowerModeChanged;
+            SystemEvents.SessionSwitch += OnSessionSwitch;
+        });
 
         _updateRuntime = Services.GetRequiredService<UpdateRuntimeCoordinator>();
         _updateRuntime.Start();

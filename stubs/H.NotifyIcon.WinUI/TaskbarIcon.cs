@@ -21,10 +21,12 @@ public sealed class TaskbarIcon : IDisposable
             _ => null,
         })?.Execute(null);
         // A restarted Explorer forgets every icon; this one adds itself again.
+        // Raised inside the window procedure: a failed re-add must not escape into native code.
         _tray.MessageWindow.TaskbarCreated += (_, _) =>
         {
             _tray.TryRemove();
-            _tray.Create();
+            try { _tray.Create(); }
+            catch (InvalidOperationException) { }
         };
     }
 

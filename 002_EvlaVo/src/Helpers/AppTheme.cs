@@ -22,12 +22,12 @@ internal static class AppTheme
     /// <summary>Raised on the system-events thread when the Windows app mode flips.</summary>
     internal static event Action? ThemeChanged;
 
-    static AppTheme() => SystemEvents.UserPreferenceChanged += (_, e) =>
+    static AppTheme() => EvlaVo.Services.System.SystemEventsSubscription.Add(() => SystemEvents.UserPreferenceChanged += (_, e) =>
     {
         if (e.Category != UserPreferenceCategory.General || IsDark == s_wasDark) return;
         s_wasDark = !s_wasDark;
         ThemeChanged?.Invoke();
-    };
+    });
 
     internal static bool IsDark => Registry.GetValue(PersonalizeKey, "AppsUseLightTheme", 1) is 0;
 

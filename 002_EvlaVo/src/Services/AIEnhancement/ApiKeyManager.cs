@@ -11,10 +11,13 @@ internal sealed class ApiKeyManager(SettingsService settings)
 {
     private static string KeyOf(AIProvider provider) => $"apiKey.{provider}";
 
-    internal string? GetKey(AIProvider provider) =>
-        settings.GetString(KeyOf(provider), "") is { Length: > 0 } sealedKey
-            ? Encoding.UTF8.GetString(Dpapi(Convert.FromBase64String(sealedKey), protect: false))
-            : null;
+    internal string? GetKey(AIProvider provider)
+    {
+        if (settings.GetString(KeyOf(provider), "") is not { Length: > 0 } sealedKey) return null;
+        // A key sealed by another Windows user or PC, or a damaged one, counts as no key.
+        try { return Encoding.UTF8.GetString(Dpapi(Convert.FromBase64String(sealedKey), protect: false)); }
+        catch (Exception ex) when (ex is FormatException or global::System.ComponentModel.Win32Exception) { return null; }
+    }
 
     internal void SetKey(AIProvider provider, string key)
     {

@@ -10,7 +10,7 @@ internal sealed class CsvExportService(TranscriptionHistoryService history)
         var rows = await history.GetRecentAsync(int.MaxValue, null, ct);
         var sb = new StringBuilder("Timestamp,Text,EnhancedText,DurationSeconds,TranscriptionModel,Language,AIProvider,AIModel,AppName\r\n");
         foreach (var r in rows)
-            sb.AppendJoin(',', new[] { r.Timestamp.ToString("O", CultureInfo.InvariantCulture), r.Text, r.EnhancedText,
+            sb.AppendJoin(',', new[] { DateTime.SpecifyKind(r.Timestamp, DateTimeKind.Utc).ToString("O", CultureInfo.InvariantCulture), r.Text, r.EnhancedText,
                 r.DurationSeconds.ToString(CultureInfo.InvariantCulture), r.TranscriptionModel, r.Language, r.AIProvider, r.AIModel, r.AppName }
                 .Select(Field)).Append("\r\n");
         await File.WriteAllTextAsync(path, sb.ToString(), new UTF8Encoding(true), ct);

@@ -1,3 +1,4 @@
+using EvlaVo.Helpers;
 using System.Security.Cryptography;
 using EvlaVo.Models;
 using EvlaVo.Services.System;
@@ -19,6 +20,8 @@ internal sealed class ReferencePersistence(IDbContextFactory<EvlaVoDbContext> db
     private int _inFlight;
     private bool _paused;
     private HashSet<string> _armed = new(StringComparer.OrdinalIgnoreCase);
+
+    internal bool Owns(string path) => VerifiedFileAccess.IsVerifiedUnder(path, referencesDir);
 
     public void SetArmedLiveReferences(IEnumerable<string>? paths)
     {

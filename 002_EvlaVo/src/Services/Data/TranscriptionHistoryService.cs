@@ -56,11 +56,13 @@ internal sealed class TranscriptionHistoryService(IDbContextFactory<EvlaVoDbCont
             m.RetiredAudioSeconds += rows.Sum(r => r.DurationSeconds);
         }
         await db.SaveChangesAsync(ct);
-        var files = rows.SelectMany(FilesOf).Distinct(StringComparer.OrdinalIgnoreCase).ToList();
-        // Reference copies are shared between rows by content, so one still named by a kept row stays, and so
-        // does one an open redo picker holds.
-        var stillUsed = (await db.Transcriptions.AsNoTracking().Where(r => r.ReferenceImagePaths != null)
-            .Select(r => r.ReferenceImagePaths!).ToListAsync(ct)).SelectMany(SplitPaths).ToHashSet(StringComparer.OrdinalIgnoreCase);
+        // Only the app's own reference copies go with a row: a picture the user picked stays where it is.
+        var files = rows.SelectMany(r => new[] { r.AudioFilePath, r.ImagePath }.OfType<string>()
+                .Concat(SplitPaths(r.ReferenceImagePaths).Where(references.Owns)))
+            .Distinct(StringComparer.OrdinalIgnoreCase).ToList();
+        // Files are shared between rows (reference copies by content, an image used as another's reference), so
+        // one still named by a kept row stays, and so does one an open redo picker holds.
+        var stillUsed = await AllFilePathsAsync(ct);
         foreach (var f in files.Where(f => !stillUsed.Contains(f) && !references.IsArmed(f)))
         {
             try { File.Delete(f); }

@@ -108,6 +108,22 @@ internal static class UninstallQuitSignal
     }
 }
 
+/// <summary>
+/// SystemEvents calls a handler through the context current when it was added, with Send, which
+/// WinUI's DispatcherQueueSynchronizationContext refuses, and then drops the handler. Handlers are
+/// added with no context, so they run on the system-events thread.
+/// </summary>
+internal static class SystemEventsSubscription
+{
+    internal static void Add(Action subscribe)
+    {
+        var context = SynchronizationContext.Current;
+        SynchronizationContext.SetSynchronizationContext(null);
+        try { subscribe(); }
+        finally { SynchronizationContext.SetSynchronizationContext(context); }
+    }
+}
+
 /// <summary>Forwards display configuration changes (monitors, resolution, DPI) until disposed.</summary>
 internal sealed class DisplayChangeListener : IDisposable
 {
@@ -116,7 +132,7 @@ internal sealed class DisplayChangeListener : IDisposable
     internal DisplayChangeListener(EventHandler handler)
     {
         _handler = handler;
-        SystemEvents.DisplaySettingsChanged += _handler;
+        SystemEventsSubscription.Add(() => SystemEvents.DisplaySettingsChanged += _handler);
     }
 
     public void Dispose() => SystemEvents.DisplaySettingsChanged -= _handler;

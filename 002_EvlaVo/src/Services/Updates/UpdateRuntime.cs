@@ -84,7 +84,8 @@ internal sealed class AutoUpdateInstaller(IUpdateScheduler scheduler, IUpdateSer
             {
                 var r = await updates.ApplyAndRestartAsync(cts.Token);
                 Log.Information("Automatic update {Version}: {Outcome}", version, r.Outcome);
-                if (r.Outcome != ApplyOutcome.Blocked) return;
+                // A blocked apply waits its turn; a failed download is tried again later.
+                if (r.Outcome is not (ApplyOutcome.Blocked or ApplyOutcome.Error)) return;
                 try { await Task.Delay(RetryAfter, cts.Token); } catch (OperationCanceledException) { return; }
             }
         });

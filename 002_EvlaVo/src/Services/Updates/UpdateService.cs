@@ -74,13 +74,9 @@ internal sealed class UpdateService(SettingsService settings, IMaintenanceGate g
     {
         var pending = _pending;
         if (pending is null) return Complete(new(ApplyOutcome.NotPending));
-        if (!gate.TryBeginUpdateApply(out var lease)) return Complete(new(ApplyOutcome.Blocked, "Another task is running; the update waits for it."));
-        if (Interlocked.Exchange(ref _applyInFlight, 1) == 1)
-        {
-            lease.Dispose();
-            return new(ApplyOutcome.Blocked, "An update is already being applied.");
-        }
+        if (Interlocked.Exchange(ref _applyInFlight, 1) == 1) return new(ApplyOutcome.Blocked, "An update is already being applied.");
         ApplyInFlightChanged?.Invoke(true);
+        IDisposable? lease = null;
         try
         {
             var source = Source();
@@ -99,6 +95,8 @@ internal sealed class UpdateService(SettingsService settings, IMaintenanceGate g
                     await Task.Delay(TimeSpan.FromSeconds(2 * attempt), ct);
                 }
             }
+            // The exclusive lease covers the apply alone, so dictation goes on while the update downloads.
+            if (!gate.TryBeginUpdateApply(out lease)) return Ended(new(ApplyOutcome.Blocked, "Another task is running; the update waits for it."));
             source.ApplyDownloadedUpdate(token);
             Log.Information("Update {Version} downloaded; quitting so the installer can apply it", pending.Version);
             // The lease stays held: the app is quitting into the update and nothing else may start meanwhile.
@@ -108,11 +106,16 @@ internal sealed class UpdateService(SettingsService settings, IMaintenanceGate g
         catch (Exception ex)
         {
             Log.Error(ex, "Update apply failed");
-            lease.Dispose();
+            lease?.Dispose();
+            return Ended(new(ApplyOutcome.Error, ex.Message));
+        }
+
+        ApplyResult Ended(ApplyResult r)
+        {
             ApplyProgressPercent = null;
             Volatile.Write(ref _applyInFlight, 0);
             ApplyInFlightChanged?.Invoke(false);
-            return Complete(new(ApplyOutcome.Error, ex.Message));
+            return Complete(r);
         }
 
         void Progress(int p)
