@@ -48,9 +48,16 @@ public class HistoryTests
         var newWav = Path.Combine(recordings, "new.wav");
         File.WriteAllText(oldWav, "a");
         File.WriteAllText(newWav, "b");
+        // An image row's references: the app's own copy goes with the row, a picture the user picked stays.
+        var refs = Directory.CreateDirectory(Path.Combine(_dir, "refs")).FullName;
+        var copy = Path.Combine(refs, "copy.png");
+        var picked = Path.Combine(_dir, "picked.png");
+        File.WriteAllText(copy, "c");
+        File.WriteAllText(picked, "p");
         await using (var ctx = await _db.CreateDbContextAsync())
         {
-            ctx.Transcriptions.Add(new TranscriptionRecord { Text = "old one two", Timestamp = DateTime.UtcNow.AddDays(-40), AudioFilePath = oldWav });
+            ctx.Transcriptions.Add(new TranscriptionRecord { Text = "old one two", Timestamp = DateTime.UtcNow.AddDays(-40), AudioFilePath = oldWav,
+                ReferenceImagePaths = copy + "\n" + picked });
             ctx.Transcriptions.Add(new TranscriptionRecord { Text = "new", Timestamp = DateTime.UtcNow.AddDays(-2), AudioFilePath = newWav });
             await ctx.SaveChangesAsync();
         }
@@ -58,7 +65,7 @@ public class HistoryTests
         await metrics.InitializeAsync();
         var settingsFile = Path.Combine(_dir, "retention.json");
         File.WriteAllText(settingsFile, "{\"historyRetentionDays\":30}");
-        var history = new TranscriptionHistoryService(_db, new ReferencePersistence(_db, _dir, () => "k"));
+        var history = new TranscriptionHistoryService(_db, new ReferencePersistence(_db, refs, () => "k"));
         var cleanup = new TranscriptionCleanupService(history, new SettingsService(settingsFile), new RetainedWavLedger(),
             new ImageGenerationJobService(new ServiceCollection().AddHttpClient().BuildServiceProvider().GetRequiredService<IHttpClientFactory>()),
             recordings, Path.Combine(_dir, "reports"), Path.Combine(_dir, "tmp"), Path.Combine(_dir, "img"), Path.Combine(_dir, "t.db"));
@@ -69,6 +76,8 @@ public class HistoryTests
         Assert.Equal("new", Assert.Single(left).Text);
         Assert.False(File.Exists(oldWav));
         Assert.True(File.Exists(newWav));
+        Assert.False(File.Exists(copy));
+        Assert.True(File.Exists(picked));
         // The removed row still counts in the lifetime totals, once.
         var totals = await metrics.GetTotalsAsync();
         Assert.Equal((2L, 4L), (totals.Transcriptions, totals.Words));
