@@ -6,6 +6,7 @@ using EvlaVo.Helpers;
 using EvlaVo.Services.AIEnhancement;
 using EvlaVo.Services.AIEnhancement.LocalEngine;
 using EvlaVo.Services.Audio;
+using EvlaVo.Services.Licensing;
 using EvlaVo.Services.System;
 using EvlaVo.Services.TextProcessing;
 using EvlaVo.Services.Transcription;
@@ -80,6 +81,7 @@ public sealed class MainWindow : Window
                 new AudioTranscribePage(),
                 new DownloadsCard("Downloads").Element,
                 microphone,
+                BuildLicence(),
                 BuildBuiltInModel(),
                 BuildAiCleanup(),
                 BuildReplacements(),
@@ -118,6 +120,20 @@ public sealed class MainWindow : Window
             catch (Exception ex) { speedResult.Text = ex.Message; }
         });
         return Stack(Heading("Diagnostics"), crashReports, verbose, clearLogs, speedCheck, speedResult);
+    }
+
+    // Where the licence-refusal pill leads: the licence's state and the key entry the server decides on.
+    private static UIElement BuildLicence()
+    {
+        var license = App.Services.GetRequiredService<LicenseService>();
+        var status = new TextBlock { Text = $"Licence: {license.GetCachedStatus()}", TextWrapping = TextWrapping.Wrap };
+        var key = new TextBox { Header = "Licence key", Text = license.StoredKey };
+        var activate = AppTheme.CreateSecondaryButton("Activate", async (_, _) =>
+        {
+            var (_, message) = await license.ActivateAsync(key.Text);
+            status.Text = $"Licence: {license.GetCachedStatus()}" + (message is null ? "" : $" — {message}");
+        });
+        return Stack(Heading("Licence"), status, key, activate);
     }
 
     // Downloads the built-in AI model and adopts it for clean-up; only where llama-server ships.

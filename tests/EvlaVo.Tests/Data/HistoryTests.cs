@@ -72,15 +72,15 @@ public class HistoryTests
 
         await cleanup.CleanupAsync(CancellationToken.None);
 
-        var left = await history.GetRecentAsync(10);
-        Assert.Equal("new", Assert.Single(left).Text);
+        await using var db = await _db.CreateDbContextAsync();
+        Assert.Equal("new", Assert.Single(db.Transcriptions).Text);
         Assert.False(File.Exists(oldWav));
         Assert.True(File.Exists(newWav));
         Assert.False(File.Exists(copy));
         Assert.True(File.Exists(picked));
         // The removed row still counts in the lifetime totals, once.
-        var totals = await metrics.GetTotalsAsync();
-        Assert.Equal((2L, 4L), (totals.Transcriptions, totals.Words));
+        var m = await db.LifetimeMetrics.SingleAsync();
+        Assert.Equal((1L, 3L), (m.RetiredTranscriptions, m.RetiredWords));
     }
 
     [Fact]

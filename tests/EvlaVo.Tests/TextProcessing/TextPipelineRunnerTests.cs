@@ -1,3 +1,4 @@
+using EvlaVo.Models.Entities;
 using EvlaVo.Services.Data;
 using EvlaVo.Services.System;
 using EvlaVo.Services.TextProcessing;
@@ -25,8 +26,12 @@ public class TextPipelineRunnerTests
         using var sp = services.BuildServiceProvider();
         var dbFactory = sp.GetRequiredService<IDbContextFactory<EvlaVoDbContext>>();
         DefaultDictionarySeed.Run(dbFactory, sp.GetRequiredService<SettingsService>(), EvlaVoDbContext.EnsureCreated(dbFactory));
-        Assert.True(await sp.GetRequiredService<WordReplacementService>().SaveAsync("gonna", "going to"));
-        Assert.True(await sp.GetRequiredService<WordReplacementService>().SaveAsync("kinda", "kind of", isEnabled: false));
+        await using (var db = await dbFactory.CreateDbContextAsync())
+        {
+            db.WordReplacements.Add(new WordReplacement { Original = "gonna", Replacement = "going to" });
+            db.WordReplacements.Add(new WordReplacement { Original = "kinda", Replacement = "kind of", IsEnabled = false });
+            await db.SaveChangesAsync();
+        }
 
         var text = sp.GetRequiredService<TextPipelineRunner>()
             .Run(" Um, I'm gonna send it, uh, kinda late. New line. Thanks [BLANK_AUDIO]");

@@ -33,7 +33,7 @@ public class LastTranscriptionSyncTests
         await vm.SyncLastTranscriptionWithHistoryAsync();
         Assert.Equal("hello there", vm.LastTranscription);
 
-        Assert.True(await services.GetRequiredService<TranscriptionHistoryService>().DeleteAsync(write.Id!.Value));
+        Assert.Equal(1, await services.GetRequiredService<TranscriptionHistoryService>().DeleteWhereAsync(r => r.Id == write.Id, CancellationToken.None));
         await vm.SyncLastTranscriptionWithHistoryAsync();
         Assert.Equal("", vm.LastTranscription);
     }

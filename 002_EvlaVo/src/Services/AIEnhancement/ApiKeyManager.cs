@@ -27,12 +27,6 @@ internal sealed class ApiKeyManager(SettingsService settings)
         settings.Flush();
     }
 
-    internal void RemoveKey(AIProvider provider)
-    {
-        settings.Remove(KeyOf(provider));
-        settings.Flush();
-    }
-
     internal static string? FormatProblem(AIProvider provider, string key)
     {
         var prefix = provider switch

@@ -16,8 +16,6 @@ internal sealed class AudioDeviceManager
 {
     private volatile IReadOnlyList<AudioDeviceInfo> _devices = [];
 
-    public IReadOnlyList<AudioDeviceInfo> Devices => _devices;
-
     public string? FindCachedName(string id) => _devices.FirstOrDefault(d => d.Id == id)?.Name;
 
     public Task<IReadOnlyList<AudioDeviceInfo>> RefreshDevicesFreshAsync() => Task.Run(() =>

@@ -15,15 +15,6 @@ internal sealed class TranscriptionHistoryService(IDbContextFactory<EvlaVoDbCont
         return await db.Transcriptions.AsNoTracking().FirstOrDefaultAsync(r => r.Id == id, ct);
     }
 
-    public async Task<List<TranscriptionRecord>> GetRecentAsync(int take, string? search = null, CancellationToken ct = default)
-    {
-        await using var db = await dbFactory.CreateDbContextAsync(ct);
-        var q = db.Transcriptions.AsNoTracking();
-        if (!string.IsNullOrWhiteSpace(search))
-            q = q.Where(r => EF.Functions.Like(r.Text, $"%{search}%") || EF.Functions.Like(r.EnhancedText ?? "", $"%{search}%"));
-        return await q.OrderByDescending(r => r.Timestamp).Take(take).ToListAsync(ct);
-    }
-
     public async Task<string?> TryGetLatestUsableImagePathAsync(CancellationToken ct = default)
     {
         await using var db = await dbFactory.CreateDbContextAsync(ct);
@@ -35,9 +26,6 @@ internal sealed class TranscriptionHistoryService(IDbContextFactory<EvlaVoDbCont
             if (ReferenceImagePolicy.IsUsableAppImagePath(p, AppPaths.ImagesDir, out var canonical)) return canonical;
         return null;
     }
-
-    public async Task<bool> DeleteAsync(int id, CancellationToken ct = default) =>
-        await DeleteWhereAsync(r => r.Id == id, ct) > 0;
 
     /// <summary>
     /// Removes the rows and the files only they point at, folding the rows into the lifetime totals in the

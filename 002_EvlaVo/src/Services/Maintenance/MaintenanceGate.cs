@@ -3,10 +3,7 @@ using Serilog;
 
 namespace EvlaVo.Services.Maintenance;
 
-public sealed record MaintenanceStatus(string? Operation, IReadOnlyList<string> Blockers)
-{
-    public bool IsIdle => Operation is null && Blockers.Count == 0;
-}
+public sealed record MaintenanceStatus(string? Operation, IReadOnlyList<string> Blockers);
 
 internal sealed class MaintenanceGate : IMaintenanceGate
 {

@@ -7,6 +7,4 @@ internal sealed class FoundUsReport(SettingsService settings)
     private const string Key = "foundUsChannel";
 
     public string? Channel => settings.GetString(Key, "") is { Length: > 0 } c ? c : null;
-
-    public void Record(string channel) => settings.SetString(Key, channel.Trim());
 }

@@ -1,6 +1,5 @@
 using System.Diagnostics;
 using System.Reflection;
-using Microsoft.Win32;
 using Serilog;
 using EvlaVo.Helpers;
 using EvlaVo.Services.Maintenance;
@@ -65,33 +64,7 @@ internal sealed class AppRestartService(SettingsService settings, IMaintenanceGa
     }
 }
 
-internal sealed class AutostartRegistrationService(LauncherDiscovery launchers)
-{
-    private const string RunKey = @"Software\Microsoft\Windows\CurrentVersion\Run", ValueName = "EvlaVo";
-
-    public bool IsEnabled
-    {
-        get
-        {
-            using var key = Registry.CurrentUser.OpenSubKey(RunKey);
-            return key?.GetValue(ValueName) is string;
-        }
-    }
-
-    public bool SetEnabled(bool enabled)
-    {
-        using var key = Registry.CurrentUser.CreateSubKey(RunKey);
-        if (!enabled)
-        {
-            key.DeleteValue(ValueName, false);
-            return true;
-        }
-        var launcher = launchers.Discover();
-        if (launcher.Kind == LauncherKind.Unavailable) return false;
-        key.SetValue(ValueName, $"\"{launcher.FileName}\" {launcher.Arguments}".TrimEnd());
-        return true;
-    }
-}
+internal sealed class AutostartRegistrationService(LauncherDiscovery launchers);
 
 // A line a minute at verbose logging, so a log shows when the app stalled or grew.
 internal sealed class DebugHeartbeat : IDisposable

@@ -1,7 +1,5 @@
-using EvlaVo.Helpers;
 using NAudio.Wave;
 using NAudio.Wave.SampleProviders;
-using Whisper.net;
 
 namespace EvlaVo.Services.Transcription;
 
@@ -20,31 +18,4 @@ internal sealed class AudioFileProcessor
     }, ct);
 }
 
-internal sealed class VoiceActivityDetectionService : IDisposable
-{
-    private WhisperVadFactory? _factory;
-
-    public static string ModelPath => Path.Combine(AppPaths.ModelsDir, "ggml-silero-v5.1.2.bin");
-
-    // Speech spans of 16 kHz mono samples; any outcome but Ok means the caller keeps the whole recording.
-    public (VadSegmentationOutcome Outcome, IReadOnlyList<(TimeSpan Start, TimeSpan End)> Segments) Segment(float[] samples, int sampleRate)
-    {
-        if (!VadFeature.IsEnabled) return (VadSegmentationOutcome.Disabled, []);
-        if (sampleRate != 16000) return (VadSegmentationOutcome.UnsupportedSampleRate, []);
-        if (samples.Length < sampleRate / 2) return (VadSegmentationOutcome.InputTooShort, []);
-        if (!File.Exists(ModelPath)) return (VadSegmentationOutcome.ModelMissing, []);
-        try
-        {
-            _factory ??= WhisperVadFactory.FromPath(ModelPath);
-            using var vad = _factory.CreateBuilder().Build();
-            return (VadSegmentationOutcome.Ok, vad.DetectSpeech(samples).Select(s => (s.Start, s.End)).ToList());
-        }
-        catch (Exception ex) when (ex is not OutOfMemoryException)
-        {
-            Serilog.Log.Warning(ex, "Voice activity detection failed");
-            return (VadSegmentationOutcome.NativeFailure, []);
-        }
-    }
-
-    public void Dispose() => _factory?.Dispose();
-}
+internal sealed class VoiceActivityDetectionService;

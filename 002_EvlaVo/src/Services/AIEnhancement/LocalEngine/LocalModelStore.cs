@@ -37,11 +37,9 @@ internal static class OnThisPcAvailability
 internal sealed class LocalModelDownloadAttempt(string id)
 {
     private readonly CancellationTokenSource cts = new();
-    internal string Id { get; } = id;
     internal Task<LocalModelDownloadOutcome> Completion { get; set; } = null!;
     internal bool IsCancellationRequested => cts.IsCancellationRequested;
     internal CancellationToken Token => cts.Token;
-    internal double Progress { get; set; }
     internal void Cancel() => cts.Cancel();
 }
 
@@ -90,18 +88,14 @@ internal sealed class LocalModelStore(IHttpClientFactory http, string directory,
             using var client = http.CreateClient("models");
             using var response = await client.GetAsync(entry.SourcePath, HttpCompletionOption.ResponseHeadersRead, attempt.Token).ConfigureAwait(false);
             response.EnsureSuccessStatusCode();
-            var total = response.Content.Headers.ContentLength;
             await using (var source = await response.Content.ReadAsStreamAsync(attempt.Token).ConfigureAwait(false))
             await using (var file = File.Create(part))
             {
                 var buffer = new byte[81920];
-                long done = 0;
                 int read;
                 while ((read = await source.ReadAsync(buffer, attempt.Token).ConfigureAwait(false)) > 0)
                 {
                     await file.WriteAsync(buffer.AsMemory(0, read), attempt.Token).ConfigureAwait(false);
-                    done += read;
-                    if (total > 0) attempt.Progress = (double)done / total.Value;
                 }
             }
             File.Move(part, target, overwrite: true);
