@@ -16,7 +16,11 @@ internal sealed class ImageGenerationClient(HttpClient http)
     public async Task<GeneratedImage> GenerateAsync(Uri baseUrl, string? apiKey, ImageGenJobRequest job, CancellationToken ct)
     {
         var p = job.Prompt;
-        var size = ImageOptions.SizeFor(p?.ImageAspect, p?.ImageSizeTier);
+        // Options carried over from another model (a redo keeps the prompt's) go only where this model takes them.
+        var caps = ImageModelCapabilities.For(job.Provider, job.Model);
+        string? Offered(string? value, IReadOnlyList<string> allowed) => value is not null && allowed.Contains(value) ? value : null;
+        var size = ImageOptions.SizeFor(Offered(p?.ImageAspect, caps.Aspects), Offered(p?.ImageSizeTier, caps.SizeTiers));
+        var quality = Offered(p?.ImageQuality, caps.Qualities);
         var edit = job.References is { Count: > 0 };
         using var request = new HttpRequestMessage(HttpMethod.Post, new Uri(baseUrl, edit ? "images/edits" : "images/generations"));
         if (apiKey != null) request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", apiKey);
@@ -24,13 +28,14 @@ internal sealed class ImageGenerationClient(HttpClient http)
         {
             var form = new MultipartFormDataContent { { new StringContent(job.Model), "model" }, { new StringContent(job.Text), "prompt" } };
             if (size != null) form.Add(new StringContent(size), "size");
-            if (p?.ImageQuality != null) form.Add(new StringContent(p.ImageQuality), "quality");
+            if (quality != null) form.Add(new StringContent(quality), "quality");
             foreach (var r in job.References!)
             {
                 var part = new ByteArrayContent(await File.ReadAllBytesAsync(r.Path, ct));
                 var ext = Path.GetExtension(r.Path).TrimStart('.').ToLowerInvariant();
                 part.Headers.ContentType = new MediaTypeHeaderValue("image/" + (ext == "jpg" ? "jpeg" : ext));
-                form.Add(part, "image[]", Path.GetFileName(r.Path));
+                // dall-e-2 takes its one image under "image"; the gpt-image models take "image[]".
+                form.Add(part, job.Model.Equals("dall-e-2", StringComparison.OrdinalIgnoreCase) ? "image" : "image[]", Path.GetFileName(r.Path));
             }
             request.Content = form;
         }
@@ -38,7 +43,7 @@ internal sealed class ImageGenerationClient(HttpClient http)
         {
             var body = new Dictionary<string, object> { ["model"] = job.Model, ["prompt"] = job.Text, ["n"] = 1 };
             if (size != null) body["size"] = size;
-            if (p?.ImageQuality != null) body["quality"] = p.ImageQuality;
+            if (quality != null) body["quality"] = quality;
             request.Content = JsonContent.Create(body);
         }
         using var response = await http.SendAsync(request, ct);

@@ -14,7 +14,8 @@ internal sealed record ProviderEndpoint(AIProvider Provider, Uri BaseUrl, string
 internal sealed class AIProviderRegistry
 {
     private static readonly string[] ImageMarkers = ["image", "dall-e", "imagen", "flux", "stable-diffusion", "sdxl"];
-    private static readonly string[] NotChatMarkers = ["embed", "whisper", "tts", "moderation", "transcribe", "audio", "rerank", "guard"];
+    private static readonly string[] NotChatMarkers = ["embed", "whisper", "tts", "moderation", "transcribe", "audio", "rerank", "guard",
+        "realtime", "codex", "computer-use", "deep-research", "sora"];
     // A local server streams; its first text may wait on a model load, so the first window is wide.
     private static readonly LocalReplyWindows LocalWindows = new(TimeSpan.FromSeconds(120), TimeSpan.FromSeconds(30), MsPerPromptChar: 5);
     private static readonly LocalReplyWindows CloudWindows = new(null, null, Enforce: false);
@@ -69,8 +70,14 @@ internal sealed class AIProviderRegistry
             local ? LocalWindows : CloudWindows, system.Length + text.Length, new LocalReplyProgress(), OnThisPcEngine.EnsureSuccessAsync,
             (reason, _) => OnThisPcEngine.Unusable(reason), _ => new InvalidOperationException(LocalReplyStream.StreamErrorReason), ct)
             .ConfigureAwait(false);
-        return OnThisPcEngine.ReplyText(result.Streamed);
+        return StripThinking(OnThisPcEngine.ReplyText(result.Streamed));
     }
+
+    // Some reasoning models put their reasoning before the answer in the same text; only the answer is pasted.
+    private static string StripThinking(string reply) =>
+        reply.TrimStart().StartsWith("<think>", StringComparison.Ordinal) && reply.IndexOf("</think>", StringComparison.Ordinal) is >= 0 and var end
+            ? reply[(end + "</think>".Length)..].TrimStart()
+            : reply;
 
     private static HttpRequestMessage Request(HttpMethod method, ProviderEndpoint endpoint, string path)
     {
