@@ -133,6 +133,10 @@ public partial class App : Application, IAppLifetime
             return false;
         }
 
+        // One dialog at a time: a picker or a second gate call waits, and terms accepted meanwhile are not asked again.
+        using var dialogLease = await EvlaVo.Helpers.DialogLease.MainWindow.AcquireAsync(System.Threading.CancellationToken.None);
+        if (!acceptance.RequiresPromptAtStartup()) return true;
+
         try
         {
             var dialog = new EvlaVo.Views.Dialogs.LegalAcceptanceDialog(acceptance)

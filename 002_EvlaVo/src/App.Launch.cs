@@ -74,7 +74,11 @@ public partial class App
             if (role == HotkeyRole.Recording) _recordKeyDownUtc = DateTime.UtcNow;
             OnUi(() => OnHotkey(vm, role, true, TimeSpan.Zero));
         };
-        _hotkeyService.Released += role => OnUi(() => OnHotkey(vm, role, false, DateTime.UtcNow - _recordKeyDownUtc));
+        _hotkeyService.Released += role =>
+        {
+            var held = DateTime.UtcNow - _recordKeyDownUtc;
+            OnUi(() => OnHotkey(vm, role, false, held));
+        };
         _hotkeyService.PromptHotkeyPressed += id => OnUi(() => vm.ToggleRecordAsync(id));
         await _hotkeyService.StartAsync();
         RegisterPromptHotkeys();

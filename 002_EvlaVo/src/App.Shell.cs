@@ -100,6 +100,7 @@ public partial class App
         {
             _pillMessage = null;
             vm.DiscardLastRecording();
+            vm.ClearRetryState();
             vm.ClearRedoStatePublic();
             PresentPill();
             return Task.CompletedTask;
@@ -126,6 +127,8 @@ public partial class App
     }
 
     private (string Text, MiniRecorderTone Tone, PillMessageAction Action)? _pillMessage;
+    private static readonly TimeSpan PillMessageLife = TimeSpan.FromSeconds(5);
+    private DateTime _pillMessageUntilUtc;
 
     private static bool SetClipboardText(string text)
     {
@@ -155,6 +158,7 @@ public partial class App
         _miniRecorderWindow?.DispatcherQueue.TryEnqueue(() =>
         {
             _pillMessage = (text, tone, action);
+            _pillMessageUntilUtc = DateTime.UtcNow + PillMessageLife;
             PresentPill();
         });
 
@@ -169,8 +173,10 @@ public partial class App
     {
         if (_miniRecorderViewModel is not { } vm || _pillController is null) return;
         var state = vm.RecordingState;
-        // A message belongs to the idle pill it was raised on; the next recording replaces it.
-        if (state != RecordingState.Idle) _pillMessage = null;
+        // A message belongs to the idle pill it was raised on; the next recording replaces it, and a plain
+        // one that has faded does not come back with a later redraw.
+        if (state != RecordingState.Idle
+            || _pillMessage is { Action: PillMessageAction.None } && DateTime.UtcNow >= _pillMessageUntilUtc) _pillMessage = null;
         AffordanceKind? affordance = vm.ArmedAffordance switch
         {
             ArmedAffordance.Redo => AffordanceKind.Redo,

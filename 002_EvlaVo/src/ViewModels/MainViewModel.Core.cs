@@ -381,6 +381,12 @@ public partial class MainViewModel
 
     private void OnFirstUseFollowUpSettled(FirstUseFollowUpResult result)
     {
+        // Settled comes from the thread pool; the redo state belongs to the UI thread.
+        if (_ui is not null && SynchronizationContext.Current != _ui)
+        {
+            _ui.Post(_ => OnFirstUseFollowUpSettled(result), null);
+            return;
+        }
         if (result.Generation != _followUpGeneration || RecordingState != RecordingState.Idle) return;
         var shown = FirstUseFollowUpPolicy.Present(result.Kind, ArmedAffordance == ArmedAffordance.Redo);
         if (shown.ClearSourceRedo) ClearRedoStatePublic();

@@ -69,7 +69,11 @@ public sealed class MainWindow : Window
     private UIElement BuildHome()
     {
         var vm = App.Services.GetRequiredService<MainViewModel>();
-        var speak = AppTheme.CreateAccentButton("Speak", async (_, _) => await vm.ToggleRecordAsync());
+        var speak = AppTheme.CreateAccentButton("Speak", async (_, _) =>
+        {
+            try { await vm.ToggleRecordAsync(); }
+            catch (Exception ex) { Serilog.Log.Error(ex, "Speak failed"); }
+        });
         var microphone = new MicrophoneCheckPanel(App.Services.GetRequiredService<Func<MicrophoneCheckRecorder>>()());
         Closed += (_, _) => microphone.Close();
         return new ScrollViewer

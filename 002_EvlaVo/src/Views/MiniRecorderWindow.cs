@@ -42,8 +42,13 @@ public sealed class MiniRecorderWindow : Window, IMiniRecorderRenderer, IPillSch
             presenter.IsResizable = presenter.IsMaximizable = presenter.IsMinimizable = false;
         }
         AppWindow.IsShownInSwitchers = false;
-        AppWindow.Resize(new SizeInt32(420, 44));
+        // Only Quit closes the pill; Alt+F4 on it must not leave App holding a closed window.
+        AppWindow.Closing += (_, e) => e.Cancel = !((App)Application.Current).IsQuitting;
+        Closed += (_, _) => _timer?.Stop();
     }
+
+    [System.Runtime.InteropServices.DllImport("user32.dll")]
+    private static extern uint GetDpiForWindow(IntPtr hwnd);
 
     public void Render(PillPresentation presentation)
     {
@@ -61,12 +66,15 @@ public sealed class MiniRecorderWindow : Window, IMiniRecorderRenderer, IPillSch
             MiniRecorderTone.Error => Colors.IndianRed,
             _ => Colors.White,
         });
-        _stop.Visibility = Shown(presentation.State == RecordingState.Recording);
+        _stop.Visibility = Shown(presentation.State is RecordingState.Recording or RecordingState.Transcribing or RecordingState.Enhancing);
         _action.Visibility = Shown(presentation.Affordance is not null);
         ToolTipService.SetToolTip(_action, presentation.Affordance == AffordanceKind.Retry ? "Retry" : "Redo");
         _message.Visibility = Shown(presentation.MessageAction != PillMessageAction.None);
         ToolTipService.SetToolTip(_message, presentation.MessageAction == PillMessageAction.CopyEnhancedText ? "Copy text" : "Open license");
         _dismiss.Visibility = Shown(presentation.State == RecordingState.Idle);
+        // AppWindow sizes in physical pixels; the pill's layout is in effective pixels.
+        var scale = GetDpiForWindow(WinRT.Interop.WindowNative.GetWindowHandle(this)) / 96.0;
+        AppWindow.Resize(new SizeInt32((int)(420 * scale), (int)(44 * scale)));
         Place(new MonitorPlacement(DisplayArea.GetFromWindowId(AppWindow.Id, DisplayAreaFallback.Primary).WorkArea));
         AppWindow.Show(false);
     }

@@ -30,10 +30,21 @@ internal sealed class AudioTranscribePage : Page
 
     private async void OnPickClick(object sender, RoutedEventArgs e)
     {
-        var picker = new FileOpenPicker { SuggestedStartLocation = PickerLocationId.MusicLibrary };
-        foreach (var ext in new[] { ".wav", ".mp3", ".m4a", ".wma", ".aac", ".mp4" }) picker.FileTypeFilter.Add(ext);
-        WinRT.Interop.InitializeWithWindow.Initialize(picker, WinRT.Interop.WindowNative.GetWindowHandle(App.MainWindow));
-        var file = await picker.PickSingleFileAsync();
+        Windows.Storage.StorageFile? file;
+        try
+        {
+            var picker = new FileOpenPicker { SuggestedStartLocation = PickerLocationId.MusicLibrary };
+            foreach (var ext in new[] { ".wav", ".mp3", ".m4a", ".wma", ".aac", ".mp4" }) picker.FileTypeFilter.Add(ext);
+            WinRT.Interop.InitializeWithWindow.Initialize(picker, WinRT.Interop.WindowNative.GetWindowHandle(App.MainWindow));
+            file = await picker.PickSingleFileAsync();
+        }
+        catch (Exception ex)
+        {
+            // The picker refuses to open in an elevated process, among others.
+            Serilog.Log.Warning(ex, "File picker failed");
+            _status.Text = "The file picker could not open.";
+            return;
+        }
         if (file is null || s_transcribing) return;
         s_transcribing = true;
         _pick.IsEnabled = false;
