@@ -3,6 +3,7 @@ using Xunit;
 
 namespace EvlaVo.Tests.Helpers;
 
+[Collection("App.Services")]
 public sealed class LogResetTests : IDisposable
 {
     private readonly string _root = Directory.CreateTempSubdirectory("evlavo-logs-").FullName;

@@ -7,7 +7,7 @@ using Xunit;
 
 namespace EvlaVo.Tests.Maintenance;
 
-// App.Services is process-wide: the classes that read it run one at a time.
+// App.Services and AppPaths are process-wide: the classes that set them run one at a time.
 [Collection("App.Services")]
 public class CleanupPassGateTests
 {
