@@ -45,7 +45,8 @@ internal static class AppTheme
 
     private static Color Pick(uint dark, uint light)
     {
-        var v = IsDark ? dark : light;
+        // The tracked mode, not a registry read per brush.
+        var v = s_wasDark ? dark : light;
         return Color.FromArgb((byte)(v >> 24), (byte)(v >> 16), (byte)(v >> 8), (byte)v);
     }
 

@@ -43,10 +43,9 @@ internal sealed class RetainedWavLedger
         catch (AggregateException ex) { Log.Warning(ex, "A retained recording disposal failed before the drain"); }
         string[] paths;
         lock (_paths) paths = _paths.ToArray();
-        var kept = Path.GetFullPath(keptDir).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
         foreach (var path in paths)
         {
-            if (Path.GetFullPath(path).StartsWith(kept, StringComparison.OrdinalIgnoreCase)) TryRelease(path);
+            if (VerifiedFileAccess.IsVerifiedUnder(path, keptDir)) TryRelease(path);
             else RetainedWavDisposal.Dispose(path, this, keepForDebug, debugDir, "quit");
         }
     }

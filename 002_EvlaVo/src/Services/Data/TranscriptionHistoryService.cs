@@ -62,7 +62,10 @@ internal sealed class TranscriptionHistoryService(IDbContextFactory<EvlaVoDbCont
     internal async Task<HashSet<string>> AllFilePathsAsync(CancellationToken ct)
     {
         await using var db = await dbFactory.CreateDbContextAsync(ct);
-        var rows = await db.Transcriptions.AsNoTracking().ToListAsync(ct);
+        // Only the path columns: the transcripts themselves are not needed to know which files are in use.
+        var rows = await db.Transcriptions.AsNoTracking()
+            .Select(r => new TranscriptionRecord { AudioFilePath = r.AudioFilePath, ImagePath = r.ImagePath, ReferenceImagePaths = r.ReferenceImagePaths })
+            .ToListAsync(ct);
         return rows.SelectMany(FilesOf).ToHashSet(StringComparer.OrdinalIgnoreCase);
     }
 

@@ -38,7 +38,9 @@ internal sealed class LegalAcceptanceService
         }
     });
 
-    public string BundleVersion => Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(
+    // The documents ship with the app and cannot change while it runs, so they are hashed once.
+    private string? _bundleVersion;
+    public string BundleVersion => _bundleVersion ??= Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(
         string.Concat(Enum.GetValues<LegalDocument>().Select(GetText)))))[..16];
 
     public bool RequiresPromptAtStartup() => _settings.GetString(AcceptedKey, "") != BundleVersion;

@@ -16,7 +16,7 @@ internal sealed class CloudTranscriptionService(string model, string apiKey, Uri
     {
         using var client = httpFactory.CreateClient(nameof(CloudTranscriptionService));
         client.Timeout = TimeSpan.FromMinutes(5);
-        var prompt = hints.Prompt ?? (hints.Terms.Count > 0 ? string.Join(", ", hints.Terms) : null);
+        var prompt = hints.EffectivePrompt;
         return await PostAsync(client, new Uri(baseUrl, "audio/transcriptions"), audioFilePath, apiKey, model, language, prompt, ct).ConfigureAwait(false);
     }
 

@@ -18,8 +18,7 @@ internal static class HealthGate
     {
         if (provider != ModelProvider.Local) return HealthState.Healthy;
         if (path is null || !(File.Exists(path) || Directory.Exists(path))) return HealthState.Missing;
-        if (!Path.GetFullPath(path).StartsWith(Path.GetFullPath(modelsDir).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase))
-            return HealthState.OutsideModels;
+        if (!VerifiedFileAccess.IsVerifiedUnder(path, modelsDir)) return HealthState.OutsideModels;
         var file = Directory.Exists(path) ? Directory.EnumerateFiles(path, "*.gguf").FirstOrDefault() : path;
         if (file is null) return HealthState.Damaged;
         try

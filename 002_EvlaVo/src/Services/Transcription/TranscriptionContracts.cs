@@ -10,6 +10,9 @@ public interface ITranscriptionService
 public sealed record TranscriptionHints(string? Prompt, IReadOnlyList<string> Terms)
 {
     public static readonly TranscriptionHints None = new(null, []);
+
+    // Without a prompt of its own, an engine is primed with the vocabulary terms.
+    public string? EffectivePrompt => Prompt ?? (Terms.Count > 0 ? string.Join(", ", Terms) : null);
 }
 
 public sealed record TranscriptionDecode(string Text, TimeSpan Lost);

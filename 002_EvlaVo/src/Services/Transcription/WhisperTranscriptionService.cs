@@ -38,7 +38,7 @@ internal sealed class WhisperTranscriptionService : IProgressReportingTranscribe
         if (GpuWarmup.Instance.WhisperPinToCarry is not null) throw new GpuSelfTestRefusedException(WhisperBackendLog.ObservedGpuName);
         GpuWarmup.Instance.Cancel(GpuWarmupCancelReason.TranscriptionAcquire);
         await using var audio = File.OpenRead(audioFilePath);
-        return await DecodeAsync(p => p.ProcessAsync(audio, ct), language, hints.Prompt ?? (hints.Terms.Count > 0 ? string.Join(", ", hints.Terms) : null), progress, ct)
+        return await DecodeAsync(p => p.ProcessAsync(audio, ct), language, hints.EffectivePrompt, progress, ct)
             .ConfigureAwait(false);
     }
 
