@@ -140,7 +140,7 @@ public partial class App
         {
             case HotkeyRole.Recording when down:
                 return vm.ToggleRecordAsync();
-            case HotkeyRole.Recording when vm.RecordingState == RecordingState.Recording && held >= PushToTalkHold:
+            case HotkeyRole.Recording when vm.RecordingState is RecordingState.Recording or RecordingState.Starting && held >= PushToTalkHold:
                 return vm.ToggleRecordAsync(pushToTalk: true);
             case HotkeyRole.PasteLast when down && !string.IsNullOrEmpty(vm.LastTranscription):
                 return Services.GetRequiredService<ClipboardService>().PasteAsync(vm.LastTranscription, NativeInterop.GetForegroundWindow());

@@ -136,6 +136,12 @@ public partial class MainViewModel
     /// </summary>
     public async Task ToggleRecordAsync(string? promptId = null, bool pushToTalk = false)
     {
+        // A held key released while the model still loads stops the take as soon as it records.
+        if (RecordingState == RecordingState.Starting && pushToTalk)
+        {
+            _stopWhenStarted = true;
+            return;
+        }
         if (RecordingState == RecordingState.Recording)
         {
             // Whether the take was held or tapped is known only when it stops.
@@ -171,18 +177,19 @@ public partial class MainViewModel
         }
         SpeechSpeedCheck.Current?.CancelForUserWork();
         RecordingState = RecordingState.Starting;
+        _stopWhenStarted = false;
         Interlocked.Increment(ref _recordingEpoch);
         IsMiniRecorderVisible = true;
         _recordingIsPushToTalk = pushToTalk;
-        _recordingPrompt = PromptById(promptId);
-        _pasteSuppressedByPicker = false;
-        _recordingTarget = NativeInterop.GetForegroundWindow();
-        PasteTargetAppName = Get<IActiveWindowService>().GetActiveProcessName();
-        _activeAppModeConfig = Get<AppModeManager>().ResolveFor(PasteTargetAppName);
-        _focusSlot.Capture(CapturedFocusOwner.Recording, _recordingTarget);
         var cts = _pipelineCts = new CancellationTokenSource();
         try
         {
+            _recordingPrompt = PromptById(promptId);
+            _pasteSuppressedByPicker = false;
+            _recordingTarget = NativeInterop.GetForegroundWindow();
+            PasteTargetAppName = Get<IActiveWindowService>().GetActiveProcessName();
+            _activeAppModeConfig = Get<AppModeManager>().ResolveFor(PasteTargetAppName);
+            _focusSlot.Capture(CapturedFocusOwner.Recording, _recordingTarget);
             var model = _settings.GetString("selectedModelName", "ggml-small-q8_0");
             if (PredefinedModels.Find(model)?.IsLocal != false)
                 await EnsureModelReadyAsync(cts.Token, null, null);
@@ -199,8 +206,17 @@ public partial class MainViewModel
             var cancelled = cts.IsCancellationRequested;
             FinishPipeline(cts);
             if (!cancelled) EmitMiniRecorderError(DescribePreflightFailure(ex), MiniRecorderTone.Error);
+            return;
+        }
+        if (_stopWhenStarted && RecordingState == RecordingState.Recording)
+        {
+            _stopWhenStarted = false;
+            _recordingIsPushToTalk = true;
+            await StopAndTranscribeAsync();
         }
     }
+
+    private bool _stopWhenStarted;
 
     /// <summary>
     /// The stop tap's cancel: a recording is dropped, a transcription abandoned, and an enhancement
@@ -227,7 +243,16 @@ public partial class MainViewModel
         RecordingState = RecordingState.Transcribing;
         IsMiniRecorderVisible = true;
         var cts = _pipelineCts ??= new CancellationTokenSource();
-        var wav = retry?.WavPath ?? await Get<AudioRecorderService>().StopRecordingAsync();
+        string? wav;
+        try { wav = retry?.WavPath ?? await Get<AudioRecorderService>().StopRecordingAsync(); }
+        catch (Exception ex)
+        {
+            // A take that cannot be saved (a full disk, a locked file) must not leave the pipeline busy.
+            Logger.Error(ex, "Recording could not be stopped");
+            FinishPipeline(cts);
+            EmitMiniRecorderError("Recording could not be saved", MiniRecorderTone.Error);
+            return;
+        }
         if (wav is null)
         {
             FinishPipeline(cts);
@@ -243,6 +268,9 @@ public partial class MainViewModel
         var prompt = retry?.HotkeyPromptOverride ?? ActivePromptForRecording();
         var take = new TranscriptionRetryContext(wav, model, language, "", prompt, target, pushToTalk);
         _lastRecording.Hold(take);
+        // Holding this take let the previous one go, so a retry armed on that WAV goes with it.
+        if (_redoCoordinator.LastRetryContext?.WavPath is { } armedWav && !string.Equals(armedWav, wav, StringComparison.OrdinalIgnoreCase))
+            ClearRetryState();
         string raw;
         List<string> vocabulary = [];
         try
@@ -314,7 +342,7 @@ public partial class MainViewModel
             {
                 enhanced = await _enhancement.EnhanceAsync(raw, prompt, vocabulary: vocabulary, ct: cts.Token);
             }
-            catch (Exception ex) when (!cts.IsCancellationRequested)
+            catch (Exception ex) when (ex is not OperationCanceledException || !cts.IsCancellationRequested)
             {
                 Logger.Warning(ex, "AI enhancement failed — pasting the transcript");
                 failure = ProviderPillReasonForEnhancementFallback(ex);
@@ -391,6 +419,7 @@ public partial class MainViewModel
         var shown = FirstUseFollowUpPolicy.Present(result.Kind, ArmedAffordance == ArmedAffordance.Redo);
         if (shown.ClearSourceRedo) ClearRedoStatePublic();
         if (shown.RearmSourceRedo) ArmedAffordance = ArmedAffordance.Redo;
+        IsMiniRecorderVisible = true;
         MiniRecorderMessage?.Invoke(shown.Message, shown.OffersCopy ? MiniRecorderTone.Success : MiniRecorderTone.Warning,
             shown.OffersCopy ? PillMessageAction.CopyEnhancedText : PillMessageAction.None);
     }

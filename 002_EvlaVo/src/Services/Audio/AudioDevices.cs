@@ -271,13 +271,20 @@ internal sealed class AudioRecorderService(RecordingDeviceSelectionService devic
         // The last buffer arrives before RecordingStopped; a device that never reports it is not waited on.
         await Task.WhenAny(stopped, Task.Delay(2000)).ConfigureAwait(false);
         string path;
-        lock (_gate)
+        try
         {
-            if (_writer == null) return null;
-            path = _path!;
-            Reset()?.Dispose();
+            lock (_gate)
+            {
+                if (_writer == null) return null;
+                path = _path!;
+                Reset()?.Dispose();
+            }
         }
-        mute.RestoreAfterRecording();
+        finally
+        {
+            // A writer that fails to close (a full disk) must not leave the system muted.
+            mute.RestoreAfterRecording();
+        }
         sounds.PlayStop();
         _ = standing.EnsureHealthyAsync("recording-stopped");
         var prepared = preparation.Prepare(path);
