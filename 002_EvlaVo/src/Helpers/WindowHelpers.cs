@@ -38,26 +38,25 @@ internal sealed class DialogLease
     internal async Task<IDisposable> AcquireAsync(CancellationToken ct)
     {
         await _slot.WaitAsync(ct);
-        return new Lease(_slot);
+        return new ReleaseOnDispose(() => _slot.Release());
     }
 
     /// <summary>Null when another dialog holds the lease.</summary>
     internal IDisposable? TryAcquire(string purpose)
     {
-        if (_slot.Wait(0)) return new Lease(_slot);
+        if (_slot.Wait(0)) return new ReleaseOnDispose(() => _slot.Release());
         Log.Information("{Purpose} skipped: another dialog is open", purpose);
         return null;
     }
 
-    private sealed class Lease(SemaphoreSlim slot) : IDisposable
-    {
-        private int _released;
+}
 
-        public void Dispose()
-        {
-            if (Interlocked.Exchange(ref _released, 1) == 0) slot.Release();
-        }
-    }
+/// <summary>Runs its action once, on the first Dispose.</summary>
+internal sealed class ReleaseOnDispose(Action release) : IDisposable
+{
+    private Action? _release = release;
+
+    public void Dispose() => Interlocked.Exchange(ref _release, null)?.Invoke();
 }
 
 /// <summary>

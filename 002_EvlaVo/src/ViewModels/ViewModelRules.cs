@@ -47,9 +47,3 @@ internal sealed class SynchronousProgress<T>(Action<T> report) : IProgress<T>
     public void Report(T value) => report(value);
 }
 
-internal sealed class ReleaseOnDispose(Action release) : IDisposable
-{
-    private Action? _release = release;
-
-    public void Dispose() => Interlocked.Exchange(ref _release, null)?.Invoke();
-}

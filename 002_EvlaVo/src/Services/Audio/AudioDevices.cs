@@ -158,7 +158,7 @@ internal sealed class StandingCaptureService(RecordingDeviceSelectionService dev
             _preRoll.Clear();
             _preRollBytes = 0;
             _claimant = sink;
-            claim = new Release(() => { lock (_gate) if (_claimant == sink) _claimant = null; });
+            claim = new ReleaseOnDispose(() => { lock (_gate) if (_claimant == sink) _claimant = null; });
             return verdict;
         }
     }
@@ -200,11 +200,6 @@ internal sealed class StandingCaptureService(RecordingDeviceSelectionService dev
             _disposed = true;
             StopLocked();
         }
-    }
-
-    private sealed class Release(Action release) : IDisposable
-    {
-        public void Dispose() => release();
     }
 }
 

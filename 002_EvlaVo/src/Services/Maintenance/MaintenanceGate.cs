@@ -1,3 +1,4 @@
+using EvlaVo.Helpers;
 using Microsoft.Extensions.DependencyInjection;
 using Serilog;
 
@@ -24,7 +25,7 @@ internal sealed class MaintenanceGate : IMaintenanceGate
     public IDisposable Register(IMaintenanceStatusSource source)
     {
         lock (_lock) _sources.Add(source);
-        return new Lease(() => { lock (_lock) _sources.Remove(source); });
+        return new ReleaseOnDispose(() => { lock (_lock) _sources.Remove(source); });
     }
 
     public MaintenanceStatus Check()
@@ -51,7 +52,7 @@ internal sealed class MaintenanceGate : IMaintenanceGate
             }
             _operation = operation;
         }
-        lease = new Lease(() => { lock (_lock) _operation = null; });
+        lease = new ReleaseOnDispose(() => { lock (_lock) _operation = null; });
         return true;
     }
 
@@ -65,12 +66,6 @@ internal sealed class MaintenanceGate : IMaintenanceGate
             catch (Exception ex) { list.Add($"{s.Name}: {ex.Message}"); }
         }
         return list;
-    }
-
-    private sealed class Lease(Action release) : IDisposable
-    {
-        private Action? _release = release;
-        public void Dispose() => Interlocked.Exchange(ref _release, null)?.Invoke();
     }
 }
 

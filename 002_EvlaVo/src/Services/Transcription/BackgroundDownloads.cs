@@ -1,3 +1,4 @@
+using EvlaVo.Helpers;
 namespace EvlaVo.Services.Transcription;
 
 internal sealed class BackgroundDownloads
@@ -31,7 +32,7 @@ internal sealed class BackgroundDownloads
             if (!_listeners.TryGetValue(key, out var list)) _listeners[key] = list = [];
             list.Add(onProgress);
         }
-        return new Unlisten(() => { lock (_gate) _listeners[key].Remove(onProgress); });
+        return new ReleaseOnDispose(() => { lock (_gate) _listeners[key].Remove(onProgress); });
     }
 
     public bool WasCancelledByUser(string key) { lock (_gate) return _cancelledByUser.Contains(key); }
@@ -96,11 +97,6 @@ internal sealed class BackgroundDownloads
     {
         public void Report(double fraction) => owner.Report(key, fraction);
         public void Dispose() => owner.End(key);
-    }
-
-    private sealed class Unlisten(Action undo) : IDisposable
-    {
-        public void Dispose() => undo();
     }
 }
 
