@@ -43,6 +43,7 @@ public sealed class HotkeyService : IDisposable
         _settings = settings;
         _foreground = foreground;
         Configuration = HotkeyConfiguration.Load(settings);
+        Rebind();
         _proc = Callback;
         _ = Task.Run(DispatchAsync);
         _watchdog = new Timer(_ => CheckHookAlive(), null, WatchdogPeriod, WatchdogPeriod);
@@ -79,6 +80,7 @@ public sealed class HotkeyService : IDisposable
             else Log.Warning("Prompt {Id} hotkey {Hotkey} ignored: {Error}", id, text, error);
         }
         _prompts = bound;
+        Rebind();
         Log.Information("{Count} prompt hotkeys registered", bound.Count);
     }
 
@@ -88,6 +90,7 @@ public sealed class HotkeyService : IDisposable
         {
             if (_disposed || _threadId != 0) return !_disposed;
             Configuration = HotkeyConfiguration.Load(_settings);
+            Rebind();
             var ready = new TaskCompletionSource<bool>();
             _thread = new Thread(() => Run(ready)) { IsBackground = true, Name = "HotkeyHook", Priority = ThreadPriority.AboveNormal };
             _thread.Start();
@@ -151,6 +154,14 @@ public sealed class HotkeyService : IDisposable
         return NativeInterop.CallNextHookEx(_hook, nCode, wParam, lParam);
     }
 
+    private IReadOnlyList<(string Key, HotkeyRole Role, string? Id, int Vk, HotkeyBinding Binding)> _bindings = [];
+
+    // Built when the bindings change, not on every key the hook sees.
+    private void Rebind() => _bindings = Configuration.Bound()
+        .Select(b => (b.Role.ToString(), b.Role, (string?)null, MapKeyCodeToVk(b.Binding.Trigger), b.Binding))
+        .Concat(_prompts.Select(p => ("prompt:" + p.Id, HotkeyRole.Recording, (string?)p.Id, MapKeyCodeToVk(p.Binding.Trigger), p.Binding)))
+        .ToList();
+
     private bool Handle(int vk, bool down)
     {
         HotkeyModifiers held;
@@ -161,11 +172,9 @@ public sealed class HotkeyService : IDisposable
             if (!down) _down.Remove(vk);
             held = _down.Where(k => k != vk).Aggregate(HotkeyModifiers.None, (m, k) => m | HotkeyBinding.ModifierOfVk(k));
         }
-        var bindings = Configuration.Bound().Select(b => (Key: b.Role.ToString(), b.Role, Id: (string?)null, b.Binding))
-            .Concat(_prompts.Select(p => (Key: "prompt:" + p.Id, Role: HotkeyRole.Recording, Id: (string?)p.Id, p.Binding)));
-        foreach (var (key, role, id, binding) in bindings)
+        foreach (var (key, role, id, bindingVk, binding) in _bindings)
         {
-            if (MapKeyCodeToVk(binding.Trigger) != vk) continue;
+            if (bindingVk != vk) continue;
             bool swallow = !binding.IsModifierTrigger;
             if (!down)
             {
