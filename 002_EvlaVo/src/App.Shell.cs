@@ -8,6 +8,7 @@ using EvlaVo.Helpers;
 using EvlaVo.Models;
 using EvlaVo.Models.Enums;
 using EvlaVo.Services.AIEnhancement;
+using EvlaVo.Services.Input;
 using EvlaVo.Services.System;
 using EvlaVo.ViewModels;
 using EvlaVo.Views;
@@ -109,8 +110,8 @@ public partial class App
         _pillMessageActionHandler = h => RunPillAction(h, () =>
         {
             if (_pillMessage?.Action == PillMessageAction.OpenLicensePage) RestoreMainWindow();
-            else if (_pillMessage?.Action == PillMessageAction.CopyEnhancedText) vm.CopyFirstUseFollowUp(SetClipboardText);
-            else SetClipboardText(vm.LastTranscription);
+            else if (_pillMessage?.Action == PillMessageAction.CopyEnhancedText) vm.CopyFirstUseFollowUp(ClipboardService.TrySetText);
+            else ClipboardService.TrySetText(vm.LastTranscription);
             return Task.CompletedTask;
         });
         window.StopRequested += _pillStopHandler;
@@ -130,21 +131,6 @@ public partial class App
     private static readonly TimeSpan PillMessageLife = TimeSpan.FromSeconds(5);
     private DateTime _pillMessageUntilUtc;
 
-    private static bool SetClipboardText(string text)
-    {
-        try
-        {
-            var package = new Windows.ApplicationModel.DataTransfer.DataPackage();
-            package.SetText(text);
-            Windows.ApplicationModel.DataTransfer.Clipboard.SetContent(package);
-            return true;
-        }
-        catch (Exception ex)
-        {
-            Serilog.Log.Warning(ex, "Clipboard write failed");
-            return false;
-        }
-    }
 
     private async void RunPillAction(PillHandle handle, Func<Task> action)
     {

@@ -23,8 +23,7 @@ internal sealed class ClipboardService(SettingsService settings, HotkeyService h
     {
         bool restore = settings.GetBool("restoreClipboardAfterPaste", true);
         var saved = restore ? Snapshot() : null;
-        if (!SetData([(CfUnicodeText, Encoding.Unicode.GetBytes(text + "\0"))]))
-            return PasteAttemptOutcome.ClipboardSetFailed;
+        if (!TrySetText(text)) return PasteAttemptOutcome.ClipboardSetFailed;
         if (!Native.IsWindow(target)) return PasteAttemptOutcome.TargetGone;
 
         NativeInterop.SetForegroundWindow(target);
@@ -114,6 +113,8 @@ internal sealed class ClipboardService(SettingsService settings, HotkeyService h
         }
         finally { Native.CloseClipboard(); }
     }
+
+    internal static bool TrySetText(string text) => SetData([(CfUnicodeText, Encoding.Unicode.GetBytes(text + "\0"))]);
 
     private static bool SetData(IReadOnlyList<(uint Format, byte[] Data)> items)
     {
