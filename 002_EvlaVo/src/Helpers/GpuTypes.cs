@@ -61,6 +61,18 @@ internal sealed record GpuSelfTestClip(float[] Samples, string[] Words)
         : Words.Intersect(Normalize(text)).Count() >= Words.Distinct().Count() * 0.6 ? GpuSelfTestOutcome.Pass
         : GpuSelfTestOutcome.Fail;
 
+    // The clip as a temporary WAV for an engine that reads files; it is gone once the engine is done.
+    public static async Task<T> WithTempWavAsync<T>(float[] samples, string tag, Func<string, Task<T>> use)
+    {
+        var wav = Path.Combine(Path.GetTempPath(), $"evlavo-{tag}-{Guid.NewGuid():N}.wav");
+        try
+        {
+            WriteWav(samples, wav);
+            return await use(wav).ConfigureAwait(false);
+        }
+        finally { File.Delete(wav); }
+    }
+
     public static void WriteWav(float[] samples, string path)
     {
         using var writer = new WaveFileWriter(path, new WaveFormat(SampleRate, 16, 1));

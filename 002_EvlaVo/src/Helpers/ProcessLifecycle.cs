@@ -4,6 +4,17 @@ using Serilog;
 
 namespace EvlaVo.Helpers;
 
+/// <summary>A port on 127.0.0.1 free at this moment, for an engine child process to listen on.</summary>
+internal static class LoopbackPort
+{
+    internal static int Free()
+    {
+        using var probe = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+        probe.Start();
+        return ((System.Net.IPEndPoint)probe.LocalEndpoint).Port;
+    }
+}
+
 internal sealed record MemoryStateSnapshot(long WorkingSetBytes, long PrivateBytes, long AvailablePhysicalBytes, long? ChildWorkingSetBytes);
 
 /// <summary>

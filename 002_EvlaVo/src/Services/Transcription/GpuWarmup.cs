@@ -103,13 +103,8 @@ internal sealed class GpuWarmup
                 // A slow first load says nothing about the GPU.
                 throw new TimeoutException("parakeet-server was not ready in time");
             }
-            var wav = Path.Combine(Path.GetTempPath(), $"evlavo-selftest-{Guid.NewGuid():N}.wav");
-            try
-            {
-                GpuSelfTestClip.WriteWav(samples, wav);
-                return await p.Client.TranscribeAsync(child.BaseUri, wav, "auto", c).ConfigureAwait(false);
-            }
-            finally { File.Delete(wav); }
+            return await GpuSelfTestClip.WithTempWavAsync(samples, "selftest",
+                wav => p.Client.TranscribeAsync(child.BaseUri, wav, "auto", c)).ConfigureAwait(false);
         }, ct).ConfigureAwait(false);
     }
 

@@ -34,13 +34,15 @@ internal sealed class SpeechSpeedCheck(
         var samples = loadClip() ?? throw new InvalidOperationException("The speed-check clip is missing — reinstall EvlaVo");
         using var cts = CancellationTokenSource.CreateLinkedTokenSource(ct);
         if (Interlocked.CompareExchange(ref _running, cts, null) is not null) throw new InvalidOperationException("A speed check is already running");
-        var wav = Path.Combine(Path.GetTempPath(), $"evlavo-speed-{Guid.NewGuid():N}.wav");
         try
         {
-            GpuSelfTestClip.WriteWav(samples, wav);
-            var watch = Stopwatch.StartNew();
-            await service.TranscribeAsync(wav, "auto", TranscriptionHints.None, cts.Token).ConfigureAwait(false);
-            var factor = samples.Length / (double)GpuSelfTestClip.SampleRate / watch.Elapsed.TotalSeconds;
+            var elapsed = await GpuSelfTestClip.WithTempWavAsync(samples, "speed", async wav =>
+            {
+                var watch = Stopwatch.StartNew();
+                await service.TranscribeAsync(wav, "auto", TranscriptionHints.None, cts.Token).ConfigureAwait(false);
+                return watch.Elapsed;
+            }).ConfigureAwait(false);
+            var factor = samples.Length / (double)GpuSelfTestClip.SampleRate / elapsed.TotalSeconds;
             var snapshot = computeSnapshot();
             var compute = snapshot is null ? LocalCompute.Unverified : runtime == LocalRuntimeKind.Parakeet ? snapshot.Parakeet : snapshot.Whisper;
             store.Record(modelName, compute, factor);
@@ -48,7 +50,6 @@ internal sealed class SpeechSpeedCheck(
         }
         finally
         {
-            File.Delete(wav);
             Volatile.Write(ref _running, null);
         }
     }
