@@ -329,14 +329,8 @@ namespace EvlaVo
                     null,
                     preparedBackend);
             });
-            // First throws if the name matches no predefined model; the comparison ignores case. A
-            // model that is not installed yields a null path.
             services.AddSingleton<ILocalTranscriptionRuntime>(sp => new ParakeetLocalRuntime(
                 sp.GetRequiredService<ParakeetTranscriptionService>(),
-                name => sp.GetRequiredService<ModelDownloadManager>()
-                          .TryGetInstalledLocation(
-                              Models.PredefinedModels.Models.First(m =>
-                                  string.Equals(m.Name, name, StringComparison.OrdinalIgnoreCase)))?.Path,
                 sp.GetService<IParakeetPcppBackend>()));
 
             services.AddSingleton<LocalModelPreparer>();

@@ -271,6 +271,16 @@ public partial class MainViewModel
         // Holding this take let the previous one go, so a retry armed on that WAV goes with it.
         if (_redoCoordinator.LastRetryContext?.WavPath is { } armedWav && !string.Equals(armedWav, wav, StringComparison.OrdinalIgnoreCase))
             ClearRetryState();
+        // The no-speech gate: a silent take is held back from the engine, and Retry sends it anyway.
+        if (retry?.SkipNoSpeechGate != true && Get<VoiceActivityDetectionService>().Check(wav) == NoSpeechVerdict.NoSpeech)
+        {
+            Logger.Information("No speech heard in the recording — not sent to the engine");
+            ArmRetry(BuildRetryContext(wav, model, language, "", prompt, target, pushToTalk, retry, armFromNoSpeechBlock: true));
+            FinishPipeline(cts);
+            EmitMiniRecorderError("No speech detected", MiniRecorderTone.Warning);
+            return;
+        }
+        var effective = EffectiveTranscriptionLanguage.ForModelName(model, language).Language;
         string raw;
         List<string> vocabulary = [];
         try
@@ -279,7 +289,6 @@ public partial class MainViewModel
             if (info?.IsLocal != false)
                 await EnsureModelReadyAsync(cts.Token, retry is null ? null : model, retry is null ? null : language);
             SetPreflightStatus("Transcribing...");
-            var effective = EffectiveTranscriptionLanguage.ForModelName(model, language).Language;
             vocabulary = (await Get<CustomVocabularyService>().GetAllAsync()).Select(w => w.Word).ToList();
             var heard = await _transcriptionRegistry.GetService(model)
                 .TranscribeAsync(wav, effective, new TranscriptionHints(null, vocabulary), cts.Token);
@@ -308,6 +317,8 @@ public partial class MainViewModel
             EmitMiniRecorderError("No speech detected", MiniRecorderTone.Warning);
             return;
         }
+        // History and the redo keep the language the engine ran with, not the one asked for.
+        language = effective;
         if (prompt?.IsImageGeneration == true)
         {
             FinishPipeline(cts);
@@ -471,10 +482,14 @@ public partial class MainViewModel
     private async Task<PasteAttemptOutcome> PasteAsync(string text, IntPtr target)
     {
         // A picker open over the target would take the keystrokes, so the text is only copied.
-        if (_pasteSuppressedByPicker || IsPickerDialogVisible) return PasteAttemptOutcome.NoTargetPickerOpen;
-        if (target == IntPtr.Zero) return PasteAttemptOutcome.NoTarget;
+        if (_pasteSuppressedByPicker || IsPickerDialogVisible) return CopyOnly(text, PasteAttemptOutcome.NoTargetPickerOpen);
+        if (target == IntPtr.Zero) return CopyOnly(text, PasteAttemptOutcome.NoTarget);
         return await Get<ClipboardService>().PasteAsync(text, target);
     }
+
+    // Text that is not pasted is left on the clipboard, as the "press Ctrl+V" pill says.
+    private static PasteAttemptOutcome CopyOnly(string text, PasteAttemptOutcome outcome) =>
+        ClipboardService.TrySetText(text) ? outcome : PasteAttemptOutcome.ClipboardSetFailed;
 
     /// <summary>
     /// Runs the redo's prompt again with the chosen model: text is re-enhanced and pasted, an image
@@ -689,7 +704,7 @@ public partial class MainViewModel
         return !blocked;
     }
 
-    private void EmitLicenseRefusalPill(string message)
+    internal void EmitLicenseRefusalPill(string message)
     {
         IsMiniRecorderVisible = true;
         MiniRecorderMessage?.Invoke(message, MiniRecorderTone.Warning, PillMessageAction.OpenLicensePage);

@@ -141,6 +141,23 @@ public partial class MainViewModel : ObservableObject
         RetryTranscriptionAsync(RetrySource.Failure, targetAlreadyCaptured: false);
 
     /// <summary>
+    /// The models a take can run on, as the retry picker and the main window's Transcription section
+    /// list them: downloaded healthy local ones and keyed cloud ones, plus the attempt's model when healthy.
+    /// </summary>
+    internal IReadOnlyList<TranscriptionModelInfo> RunnableModelsWith(string attemptModel)
+    {
+        Func<TranscriptionModelInfo, bool> isHealthy = m =>
+            HealthGate.Evaluate(m.DownloadedPath, _modelDownloader.ModelsDir, m.Provider) == HealthState.Healthy;
+        // WithRetryTarget gets the same health predicate, so the failed attempt's model is
+        // judged exactly as the resolved list was.
+        return RunnableTranscriptionModels.WithRetryTarget(
+            RunnableTranscriptionModels.Resolve(
+                _modelDownloader.GetDownloadedModels(), _transcriptionRegistry.HasKeyFor, isHealthy),
+            attemptModel,
+            isHealthy);
+    }
+
+    /// <summary>
     /// The flow runs in this order: resolve the context, check the gates, list the runnable models,
     /// claim the dialog flag, show the picker, then check everything again before transcribing.
     /// Every early exit releases the captured focus so the focus owner is never left holding it.
@@ -176,6 +193,13 @@ public partial class MainViewModel : ObservableObject
             ReleaseCapturedFocusedElement(CapturedFocusOwner.Retry);
             return;
         }
+        // A retry transcribes, cleans up and pastes again: it stands behind the same licence gate as a take.
+        if (!IsLicenseAllowingRecording(out var refusal, out _))
+        {
+            ReleaseCapturedFocusedElement(CapturedFocusOwner.Retry);
+            EmitLicenseRefusalPill(refusal);
+            return;
+        }
         // This runs only after the busy and update gates pass, so a blocked retry never cancels
         // the speech speed check.
         SpeechSpeedCheck.Current?.CancelForUserWork();
@@ -198,15 +222,7 @@ public partial class MainViewModel : ObservableObject
         IReadOnlyList<TranscriptionModelInfo> runnable;
         try
         {
-            Func<TranscriptionModelInfo, bool> isHealthy = m =>
-                HealthGate.Evaluate(m.DownloadedPath, _modelDownloader.ModelsDir, m.Provider) == HealthState.Healthy;
-            // WithRetryTarget gets the same health predicate, so the failed attempt's model is
-            // judged exactly as the resolved list was.
-            runnable = RunnableTranscriptionModels.WithRetryTarget(
-                RunnableTranscriptionModels.Resolve(
-                    _modelDownloader.GetDownloadedModels(), _transcriptionRegistry.HasKeyFor, isHealthy),
-                attemptModel,
-                isHealthy);
+            runnable = RunnableModelsWith(attemptModel);
         }
         catch (Exception ex)
         {

@@ -82,6 +82,7 @@ public sealed class MainWindow : Window
                 Heading("EvlaVo"),
                 new TextBlock { Text = "Press your hotkey or use Speak in the tray to dictate.", TextWrapping = TextWrapping.Wrap },
                 speak,
+                BuildTranscription(),
                 new AudioTranscribePage(),
                 new DownloadsCard("Downloads").Element,
                 microphone,
@@ -91,6 +92,30 @@ public sealed class MainWindow : Window
                 BuildReplacements(),
                 BuildDiagnostics()),
         };
+    }
+
+    // The model and language that takes and file transcription read, from the list the retry picker
+    // offers; the pills that say to pick another model lead here.
+    private UIElement BuildTranscription()
+    {
+        var selected = Models.ParakeetCatalog.CanonicalName(_settings.GetString("selectedModelName", "ggml-small-q8_0"));
+        var model = new ComboBox { Header = "Model" };
+        foreach (var m in App.Services.GetRequiredService<MainViewModel>().RunnableModelsWith(selected))
+        {
+            var item = new ComboBoxItem { Content = m.DisplayName, Tag = m.Name };
+            model.Items.Add(item);
+            if (m.Name == selected) model.SelectedItem = item;
+        }
+        model.SelectionChanged += (_, _) =>
+        {
+            if ((model.SelectedItem as ComboBoxItem)?.Tag is not string name) return;
+            _settings.SetString("selectedModelName", name);
+            App.Services.GetRequiredService<ModelManagementViewModel>().SelectedModelName = name;
+        };
+        var language = new TextBox { Header = "Language (auto, or a code such as en)", Text = _settings.GetString("SelectedLanguage", "auto") };
+        language.LostFocus += (_, _) =>
+            _settings.SetString("SelectedLanguage", string.IsNullOrWhiteSpace(language.Text) ? "auto" : language.Text.Trim());
+        return Stack(Heading("Transcription"), model, language);
     }
 
     // Crash-report consent and the log reset: both rebuild the log pipeline so its sinks match.

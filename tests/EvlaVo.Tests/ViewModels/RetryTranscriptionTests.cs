@@ -1,10 +1,13 @@
 using EvlaVo.Models.Enums;
 using EvlaVo.Services.AIEnhancement;
 using EvlaVo.Services.Audio;
+using EvlaVo.Services.Licensing;
 using EvlaVo.Services.System;
 using EvlaVo.Services.Transcription;
+using EvlaVo.Tests.Licensing;
 using EvlaVo.ViewModels;
 using Microsoft.Extensions.DependencyInjection;
+using NAudio.Wave;
 using Xunit;
 
 namespace EvlaVo.Tests.ViewModels;
@@ -20,6 +23,7 @@ public class RetryTranscriptionTests
     private readonly string _dir = Directory.CreateTempSubdirectory("evlavo-retry-").FullName;
     private readonly MainViewModel _vm;
     private readonly RedoCoordinator _redo;
+    private readonly LicenseServiceTests.Stamp _tryout = new(null);
     private readonly List<string> _messages = [];
     private readonly List<MainViewModel.TranscriptionRetryPickerRequest> _pickers = [];
     private MainViewModel.TranscriptionRetrySelection? _selection;
@@ -36,11 +40,15 @@ public class RetryTranscriptionTests
             .AddSingleton<ApiKeyManager>()
             .AddSingleton<LocalModelPreparer>()
             .AddSingleton<TranscriptionServiceRegistry>()
+            .AddSingleton(sp => new LicenseService(() => new HttpClient(), sp.GetRequiredService<SettingsService>(), _tryout))
+            .AddSingleton<VoiceActivityDetectionService>()
             .AddSingleton(sp => new ModelDownloadManager(sp.GetRequiredService<IHttpClientFactory>(), models))
             .AddSingleton<MainViewModel>()
             .BuildServiceProvider();
         _vm = services.GetRequiredService<MainViewModel>();
         _redo = services.GetRequiredService<RedoCoordinator>();
+        // As at the first launch: the tryout begins, and with it recording.
+        services.GetRequiredService<LicenseService>().StartTryout();
         _vm.MiniRecorderMessage += (text, _, _) => _messages.Add(text);
         _vm.ShowTranscriptionRetryPickerRequested += (request, _) =>
         {
@@ -56,10 +64,13 @@ public class RetryTranscriptionTests
         return ctx;
     }
 
-    private string Wav()
+    private string Wav(bool silent = false)
     {
         var path = Path.Combine(_dir, "take.wav");
         File.WriteAllBytes(path, new byte[44]);
+        // A muted microphone's take: a second of zero samples.
+        if (silent)
+            using (var w = new WaveFileWriter(path, new WaveFormat(16000, 16, 1))) w.Write(new byte[32000], 0, 32000);
         return path;
     }
 
@@ -114,6 +125,34 @@ public class RetryTranscriptionTests
         var rearmed = _redo.LastRetryContext!;
         Assert.Equal(("ggml-base", "de", RecordingState.Idle, ArmedAffordance.Retry),
             (rearmed.UserModelPick, rearmed.UserLanguagePick, _vm.RecordingState, _vm.ArmedAffordance));
-        Assert.Equal("Unknown speech model — pick one on Models", _messages[^1]);
+        Assert.Equal("Unknown speech model — pick one under Transcription", _messages[^1]);
+    }
+
+    [Fact]
+    public async Task SilentTakeStopsAtTheNoSpeechGateAndRetrySendsItAnyway()
+    {
+        InstallBaseModel();
+        Arm(Wav(silent: true));
+        _selection = new("ggml-base", "en");
+        await _vm.RetryTranscriptionAsync();
+        var rearmed = _redo.LastRetryContext!;
+        Assert.Equal(("No speech detected", true, RecordingState.Idle, ArmedAffordance.Retry),
+            (_messages[^1], rearmed.SkipNoSpeechGate, _vm.RecordingState, _vm.ArmedAffordance));
+
+        // The armed retry skips the gate, so the take reaches the engine.
+        await _vm.RetryTranscriptionAsync();
+        Assert.Equal("Unknown speech model — pick one under Transcription", _messages[^1]);
+    }
+
+    [Fact]
+    public async Task RetryIsRefusedOnceTheTryoutHasEnded()
+    {
+        InstallBaseModel();
+        var ctx = Arm(Wav());
+        _tryout.Write(new(DateTime.UtcNow.AddDays(-FirstRunTattoo.TryoutDays - 1)));
+        await _vm.RetryTranscriptionAsync();
+        Assert.Equal(new[] { "Tryout over — activate a license to record" }, _messages);
+        Assert.Empty(_pickers);
+        Assert.Same(ctx, _redo.LastRetryContext);
     }
 }

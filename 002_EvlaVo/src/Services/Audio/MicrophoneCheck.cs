@@ -33,6 +33,16 @@ internal sealed class SpeechLevelMeter
         _blockAlign = format.BlockAlign;
     }
 
+    internal static SpeechLevelMeter Measure(string wavPath)
+    {
+        using var reader = new WaveFileReader(wavPath);
+        var meter = new SpeechLevelMeter(reader.WaveFormat);
+        var buffer = new byte[reader.WaveFormat.AverageBytesPerSecond];
+        int read;
+        while ((read = reader.Read(buffer, 0, buffer.Length)) > 0) meter.Add(buffer.AsSpan(0, read));
+        return meter;
+    }
+
     internal double SpeechSeconds => _voiced * 0.02;
     internal double Seconds => _frames.Count * 0.02;
 

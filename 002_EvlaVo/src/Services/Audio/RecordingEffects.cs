@@ -146,11 +146,7 @@ internal sealed class SpeechCutTracker
 
     public bool ObserveAndShouldSuggestCheck(string wavPath)
     {
-        using var reader = new WaveFileReader(wavPath);
-        var meter = new SpeechLevelMeter(reader.WaveFormat);
-        var buffer = new byte[reader.WaveFormat.AverageBytesPerSecond];
-        int read;
-        while ((read = reader.Read(buffer, 0, buffer.Length)) > 0) meter.Add(buffer.AsSpan(0, read));
+        var meter = SpeechLevelMeter.Measure(wavPath);
         lock (_recent)
         {
             _recent.Enqueue(meter.CountCuts() >= CutsPerRecording);

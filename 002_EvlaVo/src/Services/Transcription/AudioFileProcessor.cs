@@ -1,5 +1,8 @@
 using NAudio.Wave;
 using NAudio.Wave.SampleProviders;
+using Serilog;
+using EvlaVo.Helpers;
+using EvlaVo.Services.Audio;
 
 namespace EvlaVo.Services.Transcription;
 
@@ -18,4 +21,26 @@ internal sealed class AudioFileProcessor
     }, ct);
 }
 
-internal sealed class VoiceActivityDetectionService;
+/// <summary>
+/// The no-speech gate: a take in which hardly a 20 ms frame reaches speech level (a muted or dead
+/// microphone) is not sent to an engine, which would only make text up for it.
+/// </summary>
+internal sealed class VoiceActivityDetectionService
+{
+    // Shorter than any word: a click or a bump alone is not speech.
+    private const double MinVoicedSeconds = 0.1;
+
+    public NoSpeechVerdict Check(string wavPath)
+    {
+        try
+        {
+            return SpeechLevelMeter.Measure(wavPath).SpeechSeconds < MinVoicedSeconds ? NoSpeechVerdict.NoSpeech : NoSpeechVerdict.SpeechDetected;
+        }
+        catch (Exception ex)
+        {
+            // An unreadable take is left to the engine, which reports its own failure.
+            Log.Warning(ex, "Recording could not be checked for speech: {Path}", wavPath);
+            return NoSpeechVerdict.Unavailable;
+        }
+    }
+}

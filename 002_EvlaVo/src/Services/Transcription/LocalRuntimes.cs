@@ -28,7 +28,7 @@ internal sealed class WhisperLocalRuntime(WhisperTranscriptionService whisper, M
     }
 }
 
-internal sealed class ParakeetLocalRuntime(ParakeetTranscriptionService parakeet, Func<string, string?> installedPath, IParakeetPcppBackend? backend)
+internal sealed class ParakeetLocalRuntime(ParakeetTranscriptionService parakeet, IParakeetPcppBackend? backend)
     : ILocalTranscriptionRuntime
 {
     public ITranscriptionService Service => parakeet;
@@ -37,8 +37,9 @@ internal sealed class ParakeetLocalRuntime(ParakeetTranscriptionService parakeet
 
     public async Task<RuntimePrepareResult> PrepareAsync(string modelName, string language, CancellationToken ct)
     {
-        if (installedPath(ParakeetCatalog.CanonicalName(modelName)) is null) return new(PrepareOutcome.NotDownloaded);
         if (backend is null) return new(PrepareOutcome.Unavailable, LocalEngineReport.For(ParakeetUnavailableCause.BuildLever));
+        // The backend judges the engine before the model file, so a PC that cannot run it is told so
+        // instead of downloading the model first.
         return await backend.PrepareAsync(ct).ConfigureAwait(false) switch
         {
             PcppPrepareOutcome.ServePcpp or PcppPrepareOutcome.ServeSherpa => new(PrepareOutcome.Loaded),

@@ -35,7 +35,7 @@ internal sealed class ModelDownloadManager(IHttpClientFactory httpFactory, strin
         Interlocked.Increment(ref _active);
         try
         {
-            using var client = httpFactory.CreateClient(nameof(ModelDownloadManager));
+            using var client = httpFactory.CreateClient("models");
             client.Timeout = Timeout.InfiniteTimeSpan;
             using var response = await client.GetAsync(model.DownloadUrl, HttpCompletionOption.ResponseHeadersRead, ct).ConfigureAwait(false);
             response.EnsureSuccessStatusCode();

@@ -3,6 +3,7 @@ using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Controls;
 using EvlaVo.Services.System;
 using EvlaVo.Services.Transcription;
+using EvlaVo.ViewModels;
 using Windows.Storage.Pickers;
 
 namespace EvlaVo.Views.Pages;
@@ -30,6 +31,13 @@ internal sealed class AudioTranscribePage : Page
 
     private async void OnPickClick(object sender, RoutedEventArgs e)
     {
+        // A file transcription stands behind the same licence gate as a take.
+        var vm = App.Services.GetRequiredService<MainViewModel>();
+        if (!vm.IsLicenseAllowingRecording(out var refusal, out _))
+        {
+            vm.EmitLicenseRefusalPill(refusal);
+            return;
+        }
         Windows.Storage.StorageFile? file;
         try
         {
