@@ -114,6 +114,8 @@ public partial class App
     // The downloads card's Download on a stopped row: the model comes down again in the background.
     private static async Task DownloadModelAgainAsync(string key)
     {
+        // A built-in AI model row was a pick of that model: it is picked again.
+        if (LocalModelCatalog.Find(key) is not null) _ = Services.GetRequiredService<BuiltInModelAdoption>().Start(key);
         if (PredefinedModels.Find(key) is not { } model) return;
         using var cancel = new CancellationTokenSource();
         using var row = BackgroundDownloads.Instance.Begin(model.Name, model.DisplayName, model.FileSizeBytes, cancel.Cancel, false);

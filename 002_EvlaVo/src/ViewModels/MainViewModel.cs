@@ -510,7 +510,7 @@ public partial class MainViewModel : ObservableObject
         // A blank context with the image flag set and a zero handle, so the picker opens with no
         // paste destination. Passing onHistory false tells the picker wait this did not come from
         // a history row.
-        RequestModelPickerWithContext(new RedoContext("", null, null, true, IntPtr.Zero, false, "", OnHistory: true),
+        RequestModelPickerWithContext(new RedoContext("", null, null, true, IntPtr.Zero, false, "", IsNewGeneration: true, OnHistory: true),
             fromChooser: false, targetAlreadyCaptured: false, onHistory: false);
     }
 
@@ -578,7 +578,7 @@ public partial class MainViewModel : ObservableObject
         string? previousImageAspect, string? previousImageSizeTier,
         string? previousImageQuality, string? previousImageThinking,
         IReadOnlyList<ReferenceImageSelection>? references) =>
-        new("", null, null, WasImageGeneration: true,
+        new("", null, null, WasImageGeneration: true, IsNewGeneration: true,
             ScreenshotSourceWindow: IntPtr.Zero, ScreenshotMatchedPid: false, SelectedText: "",
             PreviousProvider: previousProvider, PreviousModel: previousModel,
             PreviousImageAspect: previousImageAspect, PreviousImageSizeTier: previousImageSizeTier,

@@ -111,6 +111,13 @@ public sealed class MainWindow : Window
             LogLevelControl.Apply(verbose.IsOn);
         };
         var clearLogs = AppTheme.CreateSecondaryButton("Clear logs", (_, _) => App.ClearAndReinitializeLogs());
+        // The hourly clean-up retires history rows older than this.
+        var retention = new NumberBox
+        {
+            Header = "Keep history for N days (0 keeps all)", Minimum = 0, SmallChange = 1,
+            Value = _settings.GetInt("historyRetentionDays", 0), SpinButtonPlacementMode = NumberBoxSpinButtonPlacementMode.Compact,
+        };
+        retention.ValueChanged += (_, e) => { if (!double.IsNaN(e.NewValue)) _settings.SetInt("historyRetentionDays", (int)e.NewValue); };
         var speedResult = new TextBlock { TextWrapping = TextWrapping.Wrap };
         var speedCheck = AppTheme.CreateSecondaryButton("Check transcription speed", async (_, _) =>
         {
@@ -123,7 +130,7 @@ public sealed class MainWindow : Window
             }
             catch (Exception ex) { speedResult.Text = ex.Message; }
         });
-        return Stack(Heading("Diagnostics"), crashReports, verbose, clearLogs, speedCheck, speedResult);
+        return Stack(Heading("Diagnostics"), crashReports, verbose, clearLogs, retention, speedCheck, speedResult);
     }
 
     // Where the licence-refusal pill leads: the licence's state and the key entry the server decides on.
@@ -149,27 +156,54 @@ public sealed class MainWindow : Window
             _ = App.Services.GetRequiredService<BuiltInModelAdoption>().Start(model.Id));
     }
 
-    // AI clean-up: the switch, the provider with its model, and the provider's API key.
-    private static UIElement BuildAiCleanup()
+    // AI clean-up: the switch, the prompt that runs, the provider with its model (for a local server
+    // its address and API), and the provider's API key.
+    private UIElement BuildAiCleanup()
     {
         var ai = App.Services.GetRequiredService<AIEnhancementService>();
         var vm = App.Services.GetRequiredService<EnhancementViewModel>();
         var enabled = new ToggleSwitch { Header = "AI clean-up", IsOn = vm.IsEnabled };
         enabled.Toggled += (_, _) => vm.IsEnabled = enabled.IsOn;
+        // The active prompt decides what a take becomes: cleaned-up text, or with the image prompt an image.
+        var prompts = ai.GetPrompts();
+        var prompt = new ComboBox { Header = "Prompt" };
+        foreach (var p in prompts) prompt.Items.Add(p.Title);
+        prompt.SelectedIndex = prompts.Select(p => p.Id).ToList().IndexOf(ai.GetActivePrompt()?.Id ?? "");
+        prompt.SelectionChanged += (_, _) =>
+        {
+            if (prompt.SelectedIndex < 0) return;
+            _settings.SetString("activePromptId", prompts[prompt.SelectedIndex].Id);
+            ai.SyncOnThisPcResidency();
+        };
         var provider = new ComboBox { Header = "Provider" };
         AppTheme.AddProviderItems(provider, EnhancementViewModel.ProvidersIncluding(ai.SelectedProvider));
         provider.SelectedItem = AIProviderDisplay.Label(ai.SelectedProvider);
         var model = new TextBox { Header = "Model", Text = ai.SelectedModel };
+        var local = ai.EndpointFor(AIProvider.LocalServer);
+        var server = new TextBox { Header = "Server address", Text = local.BaseUrl.ToString() };
+        var api = new ComboBox { Header = "Server API", Items = { "Ollama", "OpenAI-compatible" }, SelectedIndex = (int)local.Api };
+        void ShowServer() => server.Visibility = api.Visibility =
+            ai.SelectedProvider == AIProvider.LocalServer ? Visibility.Visible : Visibility.Collapsed;
+        ShowServer();
         provider.SelectionChanged += (_, _) =>
         {
             if (!AIProviderDisplay.TryParse(provider.SelectedItem as string, out var chosen)) return;
             ai.SelectedProvider = chosen;
             model.Text = ai.SelectedModel;
             vm.ReloadFromSettings();
+            ShowServer();
         };
         model.LostFocus += (_, _) => ai.SelectedModel = model.Text.Trim();
         var key = new PasswordBox { Header = "API key" };
         var note = new TextBlock { TextWrapping = TextWrapping.Wrap };
+        server.LostFocus += (_, _) =>
+        {
+            // Routes are joined onto the address, so it is kept ending in "/".
+            var url = server.Text.Trim().TrimEnd('/') + "/";
+            if (!Uri.TryCreate(url, UriKind.Absolute, out _)) { note.Text = "Enter the server's address, like http://localhost:11434/"; return; }
+            _settings.SetString(AppDefaults.BaseUrlKey(AIProvider.LocalServer), server.Text = url);
+        };
+        api.SelectionChanged += (_, _) => _settings.SetString("localServerApi", ((LocalServerApi)api.SelectedIndex).ToString());
         var save = AppTheme.CreateSecondaryButton("Save key", (_, _) =>
         {
             try
@@ -180,7 +214,7 @@ public sealed class MainWindow : Window
             }
             catch (InvalidApiKeyFormatException ex) { note.Text = ex.UserMessage; }
         });
-        return Stack(Heading("AI clean-up"), enabled, provider, model, key, save, note);
+        return Stack(Heading("AI clean-up"), enabled, prompt, provider, model, server, api, key, save, note);
     }
 
     // The dictionary's word replacements, one heard -> replacement row each.

@@ -1,6 +1,7 @@
 using EvlaVo.Services.AIEnhancement;
 using EvlaVo.Services.AIEnhancement.LocalEngine;
 using EvlaVo.Services.System;
+using EvlaVo.Services.Transcription;
 using Microsoft.Extensions.DependencyInjection;
 using Xunit;
 
@@ -50,23 +51,23 @@ public class BuiltInModelAdoptionTests
     }
 
     [Fact]
-    public async Task ACancelledDownloadLeavesTheCleanupChoiceAsItWas()
+    public async Task CancelOnTheDownloadsRowLeavesTheCleanupChoiceAsItWas()
     {
-        var sending = new TaskCompletionSource();
         using var server = new RawHttpServer(async (_, s) =>
-        {
-            await RawHttpServer.Write(s, RawHttpServer.Head("application/octet-stream", 1_000_000) + new string('x', 1000));
-            sending.TrySetResult();
-        });
+            await RawHttpServer.Write(s, RawHttpServer.Head("application/octet-stream", 1_000_000) + new string('x', 1000)));
         var (settings, store, adoption) = Setup(server);
         settings.SetString("aiProvider", nameof(AIProvider.OpenAI));
         settings.SetString(AppDefaults.AiModelKey(AIProvider.OnThisPc), "qwen2.5-3b");
+        var progressed = new TaskCompletionSource<double>();
+        using var _ = BackgroundDownloads.Instance.Listen(Model, f => progressed.TrySetResult(f));
 
         var run = adoption.Start(Model);
-        await sending.Task.WaitAsync(TimeSpan.FromSeconds(20));
-        store.StartDownload(Model).Cancel();
+        Assert.InRange(await progressed.Task.WaitAsync(TimeSpan.FromSeconds(20)), 1e-6, 0.001);
+        BackgroundDownloads.Instance.Cancel(Model);
         await run.WaitAsync(TimeSpan.FromSeconds(20));
 
+        var row = Assert.Single(BackgroundDownloads.Instance.Snapshot(), r => r.Key == Model);
+        Assert.Equal((true, "Cancelled"), (row.Stopped, row.Note));
         Assert.Null(_used);
         Assert.Empty(_checks);
         Assert.Equal(nameof(AIProvider.OpenAI), settings.GetString("aiProvider", ""));

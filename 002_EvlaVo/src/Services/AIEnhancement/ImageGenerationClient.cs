@@ -49,12 +49,8 @@ internal sealed class ImageGenerationClient(HttpClient http)
         using var response = await http.SendAsync(request, ct);
         var json = await response.Content.ReadAsStringAsync(ct);
         using var doc = ParseOrNull(json);
-        if (!response.IsSuccessStatusCode)
-        {
-            var message = doc?.RootElement.TryGetProperty("error", out var e) == true && e.ValueKind == JsonValueKind.Object
-                && e.TryGetProperty("message", out var m) ? m.GetString() : null;
-            throw new HttpRequestException(message ?? $"Image request failed ({(int)response.StatusCode})", null, response.StatusCode);
-        }
+        // The provider's own reason (a safety refusal, a bad key) reaches the pill as the text path's does.
+        if (!response.IsSuccessStatusCode) throw ProviderApiException.FromResponse(response.StatusCode, json);
         var item = doc?.RootElement.GetProperty("data")[0] ?? throw new InvalidDataException("Image response is not JSON");
         var bytes = item.TryGetProperty("b64_json", out var b64) && b64.GetString() is { } s
             ? Convert.FromBase64String(s)

@@ -42,6 +42,8 @@ internal sealed class SettingsService : ISettingsAccess
 
     public void SetBool(string key, bool value) => Set(key, JsonValue.Create(value));
 
+    public void SetInt(string key, int value) => Set(key, JsonValue.Create(value));
+
     public bool Remove(string key)
     {
         lock (_gate)

@@ -1,5 +1,6 @@
 using System.IO;
 using System.Net.Http;
+using EvlaVo.Services.Transcription;
 using Serilog;
 
 namespace EvlaVo.Services.AIEnhancement.LocalEngine;
@@ -88,17 +89,24 @@ internal sealed class LocalModelStore(IHttpClientFactory http, string directory,
             using var client = http.CreateClient("models");
             using var response = await client.GetAsync(entry.SourcePath, HttpCompletionOption.ResponseHeadersRead, attempt.Token).ConfigureAwait(false);
             response.EnsureSuccessStatusCode();
+            var total = response.Content.Headers.ContentLength;
+            // Shown on the downloads card like a speech model's download; its Cancel stops this attempt.
+            using var row = BackgroundDownloads.Instance.Begin(entry.Id, entry.DisplayName, total, attempt.Cancel, false);
             await using (var source = await response.Content.ReadAsStreamAsync(attempt.Token).ConfigureAwait(false))
             await using (var file = File.Create(part))
             {
                 var buffer = new byte[81920];
+                long done = 0;
                 int read;
                 while ((read = await source.ReadAsync(buffer, attempt.Token).ConfigureAwait(false)) > 0)
                 {
                     await file.WriteAsync(buffer.AsMemory(0, read), attempt.Token).ConfigureAwait(false);
+                    done += read;
+                    if (total > 0) row.Report(Math.Min(0.999, (double)done / total.Value));
                 }
             }
             File.Move(part, target, overwrite: true);
+            row.Report(1);
             Log.Information("Built-in model {LocalModelId} installed", entry.Id);
             return LocalModelDownloadOutcome.Installed;
         }

@@ -38,7 +38,7 @@ internal sealed class AIProviderRegistry
     {
         if (endpoint.Provider == AIProvider.OnThisPc)
             return query == ModelCatalogQuery.Image ? []
-                : LocalModelCatalog.Models.Where(m => LocalModelRecommendation.IsListed(m, _onThisPc.Store.IsInstalled(m.Id))).Select(m => m.Id).ToList();
+                : LocalModelCatalog.Models.Where(m => _onThisPc.Store.IsInstalled(m.Id)).Select(m => m.Id).ToList();
         var ollama = endpoint.Provider == AIProvider.LocalServer && endpoint.Api == LocalServerApi.Ollama;
         using var request = Request(HttpMethod.Get, endpoint, ollama ? "api/tags" : endpoint.Provider == AIProvider.LocalServer ? "v1/models" : "models");
         using var response = await http.SendAsync(request, ct).ConfigureAwait(false);
