@@ -94,13 +94,15 @@ public sealed class MainWindow : Window
         };
     }
 
-    // The model and language that takes and file transcription read, from the list the retry picker
-    // offers; the pills that say to pick another model lead here.
+    // The model and language that takes and file transcription read: the retry picker's list and the
+    // local models still to download; the pills that say to pick another model lead here.
     private UIElement BuildTranscription()
     {
         var selected = Models.ParakeetCatalog.CanonicalName(_settings.GetString("selectedModelName", "ggml-small-q8_0"));
         var model = new ComboBox { Header = "Model" };
-        foreach (var m in App.Services.GetRequiredService<MainViewModel>().RunnableModelsWith(selected))
+        var runnable = App.Services.GetRequiredService<MainViewModel>().RunnableModelsWith(selected);
+        // A local model not on disk yet is offered too: the next take downloads the saved model.
+        foreach (var m in Models.PredefinedModels.Models.Where(m => m.IsLocal || runnable.Any(r => r.Name == m.Name)))
         {
             var item = new ComboBoxItem { Content = m.DisplayName, Tag = m.Name };
             model.Items.Add(item);

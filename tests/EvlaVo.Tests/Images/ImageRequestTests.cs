@@ -46,7 +46,7 @@ public class ImageRequestTests
             .AddSingleton<UsageDays>().AddSingleton<TranscriptionHistoryWriter>().AddSingleton<CustomVocabularyService>()
             .AddSingleton<WordReplacementService>().AddSingleton<TranscriptionOutputFilter>().AddSingleton<FillerWordManager>()
             .AddSingleton<TranscriptionTextFormatter>().AddSingleton<TextPipelineRunner>()
-            .AddSingleton<RedoCoordinator>().AddSingleton<RetainedWavLedger>()
+            .AddSingleton<RedoCoordinator>().AddSingleton<RetainedWavLedger>().AddSingleton<VoiceActivityDetectionService>()
             .AddSingleton(sp => new LastRecordingSlot(sp.GetRequiredService<RetainedWavLedger>(), (_, _) => { }))
             .AddSingleton<ApiKeyManager>().AddSingleton(new LocalModelPreparer([new Engine()])).AddSingleton<TranscriptionServiceRegistry>()
             .AddSingleton<ImageGenerationJobService>()
