@@ -118,6 +118,7 @@ public partial class App : Application, IAppLifetime
 
         if (!acceptance.RequiresPromptAtStartup())
         {
+            StartGatedRuntime();
             return true;
         }
 
@@ -135,7 +136,7 @@ public partial class App : Application, IAppLifetime
 
         // One dialog at a time: a picker or a second gate call waits, and terms accepted meanwhile are not asked again.
         using var dialogLease = await EvlaVo.Helpers.DialogLease.MainWindow.AcquireAsync(System.Threading.CancellationToken.None);
-        if (!acceptance.RequiresPromptAtStartup()) return true;
+        if (!acceptance.RequiresPromptAtStartup()) { StartGatedRuntime(); return true; }
 
         try
         {
@@ -149,6 +150,7 @@ public partial class App : Application, IAppLifetime
             // dismissed dialog, exits.
             if (result == ContentDialogResult.Primary)
             {
+                StartGatedRuntime();
                 return true;
             }
 

@@ -93,13 +93,6 @@ public partial class App
             SystemEvents.SessionSwitch += OnSessionSwitch;
         });
 
-        _updateRuntime = Services.GetRequiredService<UpdateRuntimeCoordinator>();
-        _updateRuntime.Start();
-        // The tryout begins on the first run; the tattoo keeps later launches from restarting it.
-        Services.GetRequiredService<LicenseService>().StartTryout();
-        _licenseRevalidation = Services.GetRequiredService<LicenseRevalidationScheduler>();
-        _licenseRevalidation.Start();
-
         // The seed and the metrics row come before the first cleanup pass, which stamps into that row.
         var factory = _dbFactoryForSeed;
         var created = _databaseCreatedThisLaunch;
@@ -109,6 +102,19 @@ public partial class App
 
         if (!await EnsureLegalAcceptedAtStartupAsync()) return;
         await ShowWhatsNewIfNeededAsync();
+    }
+
+    // The update runtime reports the install to the licence server, and the tryout and the licence
+    // checks stand behind the terms: they start once, when the legal gate has passed.
+    private void StartGatedRuntime()
+    {
+        if (Interlocked.Exchange(ref _gatedRuntimeStarted, 1) != 0) return;
+        _updateRuntime = Services.GetRequiredService<UpdateRuntimeCoordinator>();
+        _updateRuntime.Start();
+        // The tryout begins on the first run; the tattoo keeps later launches from restarting it.
+        Services.GetRequiredService<LicenseService>().StartTryout();
+        _licenseRevalidation = Services.GetRequiredService<LicenseRevalidationScheduler>();
+        _licenseRevalidation.Start();
     }
 
     // The downloads card's Download on a stopped row: the model comes down again in the background.
