@@ -12,9 +12,19 @@ Console.WriteLine($"Licence server stand-in on http://127.0.0.1:{port}/ - refusi
 while (true)
 {
     var ctx = await listener.GetContextAsync();
-    var body = Encoding.UTF8.GetBytes("{\"valid\":false,\"message\":\"This licence server stand-in accepts no key.\"}");
-    ctx.Response.StatusCode = 403;
-    ctx.Response.ContentType = "application/json";
-    await ctx.Response.OutputStream.WriteAsync(body);
-    ctx.Response.Close();
+    try
+    {
+        var body = Encoding.UTF8.GetBytes("{\"valid\":false,\"message\":\"This licence server stand-in accepts no key.\"}");
+        ctx.Response.StatusCode = 403;
+        ctx.Response.ContentType = "application/json";
+        await ctx.Response.OutputStream.WriteAsync(body);
+        ctx.Response.Close();
+    }
+    // A request HttpListener answered itself (a POST without a body gets its own 411) or a client that
+    // went away ends only that request; the server goes on refusing the rest.
+    catch (Exception ex)
+    {
+        Console.WriteLine($"Request not answered: {ex.GetType().Name}: {ex.Message}");
+        ctx.Response.Abort();
+    }
 }
