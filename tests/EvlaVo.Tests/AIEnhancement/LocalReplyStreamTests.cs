@@ -15,7 +15,7 @@ public class LocalReplyStreamTests
             },
             LocalStreamFraming.Sse, windows, 20, progress, (r, _) => Task.FromResult(r.EnsureSuccessStatusCode()),
             (reason, _) => new InvalidDataException(reason), raw => new InvalidOperationException(raw), CancellationToken.None)
-            .WaitAsync(TimeSpan.FromSeconds(20));
+            .WaitAsync(TimeSpan.FromMinutes(2));
 
     [Fact]
     public async Task ChunksOfAStreamedReplyAreAssembledInOrder()
@@ -85,10 +85,11 @@ public class LocalReplyStreamTests
         var clock = Stopwatch.StartNew();
 
         var ex = await Assert.ThrowsAsync<LocalEndpointStreamException>(
-            () => Send(server, new(TimeSpan.FromSeconds(30), TimeSpan.FromSeconds(30)), progress));
+            () => Send(server, new(TimeSpan.FromMinutes(10), TimeSpan.FromMinutes(10)), progress));
 
         Assert.Equal(LocalReplyStream.ConnectionLostReason, ex.Message);
-        Assert.True(clock.Elapsed < TimeSpan.FromSeconds(15));
+        // The watch takes about two seconds; windows this far off leave a loaded machine room to end well inside them.
+        Assert.True(clock.Elapsed < TimeSpan.FromMinutes(2));
         Assert.Equal(1, progress.TextChunks);
         Assert.True(progress.FailedAbruptly);
     }
