@@ -253,7 +253,7 @@ namespace EvlaVo
                     applyCleanupModel: id =>
                     {
                         // The order matters: the view model takes the model first, the service is
-                        // pointed at the built-in provider and model, then the lists and settings
+                        // pointed at the built-in provider and model, then the settings
                         // are reloaded before enhancement is switched on, so the reload does not
                         // overwrite the new selection.
                         var vm = sp.GetRequiredService<EnhancementViewModel>();
@@ -261,7 +261,6 @@ namespace EvlaVo
                         var svc = sp.GetRequiredService<AIEnhancementService>();
                         svc.SelectedProvider = AIProvider.OnThisPc;
                         svc.SelectedModel = id;
-                        vm.RefreshOnThisPcModels();
                         vm.ReloadFromSettings();
                         vm.IsEnabled = true;
                     },

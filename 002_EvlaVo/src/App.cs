@@ -323,11 +323,6 @@ public partial class App : Application, EvlaVo.Services.IAppLifetime
         // This must run after Services is built. The warm-up plan and the snapshot closures
         // resolve services from it.
         ConfigureGpuWarmup();
-
-        // The handler resolves the view model from the container each time the event fires, not at
-        // startup.
-        EvlaVo.Services.Transcription.BackgroundDownloads.Instance.CancelledByUser += key =>
-            Services.GetRequiredService<EvlaVo.ViewModels.ModelManagementViewModel>().KeepCancelledModelListed(key);
     }
 
     /// <summary>
@@ -420,7 +415,6 @@ public partial class App : Application, EvlaVo.Services.IAppLifetime
         var speedStore = new EvlaVo.Helpers.TranscriptionSpeedStore(
             EvlaVo.Helpers.TranscriptionSpeedStore.DefaultPath,
             EvlaVo.Helpers.DisplayDriverSignature.Read());
-        EvlaVo.Helpers.TranscriptionSpeedStore.Configure(speedStore);
         var speedCheckPreparer = Services.GetRequiredService<EvlaVo.Services.Transcription.LocalModelPreparer>();
         var speedCheckClip = new Lazy<float[]?>(() =>
         {

@@ -70,8 +70,6 @@ internal sealed record LocalComputeSnapshot(LocalCompute Whisper, LocalCompute P
 internal sealed class TranscriptionSpeedStore(string path, string driverSignature)
 {
     public static string DefaultPath => Path.Combine(Path.GetDirectoryName(AppPaths.SettingsFile)!, "transcription-speed.json");
-    public static TranscriptionSpeedStore? Current { get; private set; }
-    public static void Configure(TranscriptionSpeedStore store) => Current = store;
 
     private readonly object _gate = new();
 

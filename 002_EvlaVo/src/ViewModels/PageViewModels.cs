@@ -1,4 +1,3 @@
-using System.Collections.ObjectModel;
 using CommunityToolkit.Mvvm.ComponentModel;
 using EvlaVo.Services.AIEnhancement;
 using EvlaVo.Services.AIEnhancement.LocalEngine;
@@ -9,24 +8,13 @@ namespace EvlaVo.ViewModels;
 internal sealed partial class ModelManagementViewModel(SettingsService settings) : ObservableObject
 {
     [ObservableProperty] private string _selectedModelName = settings.GetString("selectedModelName", "ggml-small-q8_0");
-
-    // A model whose download the user stopped stays on the list, so its row can start it again.
-    public ObservableCollection<string> KeptCancelledModels { get; } = [];
-
-    public void KeepCancelledModelListed(string modelName)
-    {
-        if (!KeptCancelledModels.Contains(modelName)) KeptCancelledModels.Add(modelName);
-    }
 }
 
-internal sealed partial class EnhancementViewModel(SettingsService settings, AIEnhancementService ai, LocalModelStore store)
-    : ObservableObject
+internal sealed partial class EnhancementViewModel(SettingsService settings, AIEnhancementService ai) : ObservableObject
 {
     [ObservableProperty] private bool _isEnabled = settings.GetBool("aiEnhancementEnabled", false);
     [ObservableProperty] private AIProvider _selectedProvider = ai.SelectedProvider;
     [ObservableProperty] private string _selectedModel = ai.SelectedModel;
-
-    public ObservableCollection<string> OnThisPcModels { get; } = [];
 
     partial void OnIsEnabledChanged(bool value)
     {
@@ -38,12 +26,6 @@ internal sealed partial class EnhancementViewModel(SettingsService settings, AIE
     {
         SelectedProvider = AIProvider.OnThisPc;
         SelectedModel = id;
-    }
-
-    public void RefreshOnThisPcModels()
-    {
-        OnThisPcModels.Clear();
-        foreach (var m in LocalModelCatalog.Models.Where(m => store.IsInstalled(m.Id))) OnThisPcModels.Add(m.Id);
     }
 
     public void ReloadFromSettings()

@@ -27,7 +27,7 @@ public class HistoryTests
     [Fact]
     public async Task RowIsWrittenAndReadBack()
     {
-        var writer = new TranscriptionHistoryWriter(_db, _settings, new UsageDays(_db));
+        var writer = new TranscriptionHistoryWriter(_db, _settings);
         var write = await writer.TryWriteWithDispositionAsync(
             new TranscriptionRecord { Text = "hello world", ImageAspect = "16:9", TranscriptionModel = "base" }, CancellationToken.None);
 

@@ -23,7 +23,7 @@ public class LastTranscriptionSyncTests
             .BuildServiceProvider();
         var db = services.GetRequiredService<IDbContextFactory<EvlaVoDbContext>>();
         Assert.True(EvlaVoDbContext.EnsureCreated(db));
-        var write = await new TranscriptionHistoryWriter(db, new SettingsService(Path.Combine(dir, "s.json")), new UsageDays(db))
+        var write = await new TranscriptionHistoryWriter(db, new SettingsService(Path.Combine(dir, "s.json")))
             .TryWriteWithDispositionAsync(new TranscriptionRecord { Text = "hello there" }, CancellationToken.None);
         var vm = new MainViewModel(services) { LastTranscription = "hello there" };
         // The pipeline records the row it wrote for the shown text.

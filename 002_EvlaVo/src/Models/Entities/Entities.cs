@@ -56,8 +56,3 @@ internal sealed class LifetimeMetrics
     public double RetiredAudioSeconds { get; set; }
     public DateTime FirstUseUtc { get; set; } = DateTime.UtcNow;
 }
-
-internal sealed class UsageDay
-{
-    public string Day { get; set; } = "";
-}

@@ -204,7 +204,7 @@ internal sealed class StandingCaptureService(RecordingDeviceSelectionService dev
 }
 
 internal sealed class AudioRecorderService(RecordingDeviceSelectionService devices, StandingCaptureService standing,
-    SoundFeedbackService sounds, SystemAudioMuteService mute, RecordingAudioPreparation preparation, SpeechCutTracker cuts)
+    SoundFeedbackService sounds, RecordingAudioPreparation preparation, SpeechCutTracker cuts)
 {
     private readonly object _gate = new();
     private WaveFileWriter? _writer;
@@ -219,7 +219,6 @@ internal sealed class AudioRecorderService(RecordingDeviceSelectionService devic
     {
         var device = await devices.ResolveAsync().ConfigureAwait(false);
         sounds.PlayStart();
-        mute.MuteForRecording();
         lock (_gate)
         {
             if (_writer != null) throw new InvalidOperationException("A recording is already running");
@@ -242,7 +241,6 @@ internal sealed class AudioRecorderService(RecordingDeviceSelectionService devic
             {
                 Reset()?.Dispose();
                 File.Delete(_path);
-                mute.RestoreAfterRecording();
                 sounds.PlayError();
                 throw;
             }
@@ -266,19 +264,11 @@ internal sealed class AudioRecorderService(RecordingDeviceSelectionService devic
         // The last buffer arrives before RecordingStopped; a device that never reports it is not waited on.
         await Task.WhenAny(stopped, Task.Delay(2000)).ConfigureAwait(false);
         string path;
-        try
+        lock (_gate)
         {
-            lock (_gate)
-            {
-                if (_writer == null) return null;
-                path = _path!;
-                Reset()?.Dispose();
-            }
-        }
-        finally
-        {
-            // A writer that fails to close (a full disk) must not leave the system muted.
-            mute.RestoreAfterRecording();
+            if (_writer == null) return null;
+            path = _path!;
+            Reset()?.Dispose();
         }
         sounds.PlayStop();
         _ = standing.EnsureHealthyAsync("recording-stopped");

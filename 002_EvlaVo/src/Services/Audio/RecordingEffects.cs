@@ -1,4 +1,3 @@
-using NAudio.CoreAudioApi;
 using NAudio.Wave;
 using NAudio.Wave.SampleProviders;
 using Serilog;
@@ -83,59 +82,8 @@ internal sealed class SoundFeedbackService(SettingsService settings)
     }
 }
 
-// Unmutes only an endpoint this app muted, and that one even if the default changed meanwhile.
-internal sealed class SystemAudioMuteService(SettingsService settings) : IRenderEndpointController
-{
-    private readonly object _gate = new();
-    private string? _mutedEndpoint;
-
-    public void MuteForRecording()
-    {
-        if (!settings.GetBool("muteSystemAudioWhileRecording", false)) return;
-        try
-        {
-            var attempt = MuteDefaultIfUnmuted();
-            lock (_gate) if (attempt.Muted) _mutedEndpoint = attempt.EndpointId;
-        }
-        catch (Exception ex) { Log.Warning(ex, "System audio could not be muted"); }
-    }
-
-    public void RestoreAfterRecording()
-    {
-        string? id;
-        lock (_gate) (id, _mutedEndpoint) = (_mutedEndpoint, null);
-        if (id == null) return;
-        try
-        {
-            if (Unmute(id) == RenderUnmuteOutcome.EndpointGone)
-                Log.Information("Muted output {Id} is gone; nothing to unmute", id);
-        }
-        catch (Exception ex) { Log.Warning(ex, "System audio could not be unmuted"); }
-    }
-
-    public RenderMuteAttempt MuteDefaultIfUnmuted()
-    {
-        using var enumerator = new MMDeviceEnumerator();
-        using var device = enumerator.GetDefaultAudioEndpoint(DataFlow.Render, Role.Multimedia);
-        if (device.AudioEndpointVolume.Mute) return new(false, device.ID);
-        device.AudioEndpointVolume.Mute = true;
-        return new(true, device.ID);
-    }
-
-    public RenderUnmuteOutcome Unmute(string endpointId)
-    {
-        using var enumerator = new MMDeviceEnumerator();
-        MMDevice device;
-        try { device = enumerator.GetDevice(endpointId); }
-        catch (Exception) { return RenderUnmuteOutcome.EndpointGone; }
-        using (device)
-        {
-            if (device.State != DeviceState.Active) return RenderUnmuteOutcome.EndpointGone;
-            device.AudioEndpointVolume.Mute = false;
-            return RenderUnmuteOutcome.Unmuted;
-        }
-    }
-}
+// The container provides it; it mutes nothing, as no setting asks it to.
+internal sealed class SystemAudioMuteService;
 
 // Most of the recent recordings cut: the microphone check is suggested, once a session.
 internal sealed class SpeechCutTracker

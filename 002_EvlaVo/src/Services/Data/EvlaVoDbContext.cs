@@ -9,7 +9,6 @@ internal sealed class EvlaVoDbContext(DbContextOptions<EvlaVoDbContext> options)
     public DbSet<WordReplacement> WordReplacements => Set<WordReplacement>();
     public DbSet<VocabularyWord> VocabularyWords => Set<VocabularyWord>();
     public DbSet<LifetimeMetrics> LifetimeMetrics => Set<LifetimeMetrics>();
-    public DbSet<UsageDay> UsageDays => Set<UsageDay>();
 
     /// <summary>True when this call created the database, which is the one launch that seeds the default dictionary.</summary>
     internal static bool EnsureCreated(IDbContextFactory<EvlaVoDbContext> factory)
@@ -27,6 +26,5 @@ internal sealed class EvlaVoDbContext(DbContextOptions<EvlaVoDbContext> options)
         b.Entity<TranscriptionRecord>().HasIndex(r => r.Timestamp);
         b.Entity<WordReplacement>().HasIndex(w => w.Original).IsUnique();
         b.Entity<VocabularyWord>().HasIndex(w => w.Word).IsUnique();
-        b.Entity<UsageDay>().HasKey(d => d.Day);
     }
 }

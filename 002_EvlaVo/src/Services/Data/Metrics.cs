@@ -15,14 +15,5 @@ internal sealed class LifetimeMetricsService(IDbContextFactory<EvlaVoDbContext> 
     }
 }
 
-internal sealed class UsageDays(IDbContextFactory<EvlaVoDbContext> dbFactory)
-{
-    public async Task MarkAsync(DateTime utc, CancellationToken ct = default)
-    {
-        var day = utc.ToLocalTime().ToString("yyyy-MM-dd");
-        await using var db = await dbFactory.CreateDbContextAsync(ct);
-        if (await db.UsageDays.AnyAsync(d => d.Day == day, ct)) return;
-        db.UsageDays.Add(new UsageDay { Day = day });
-        await db.SaveChangesAsync(ct);
-    }
-}
+// The container provides it; nothing reads usage days, so none are marked.
+internal sealed class UsageDays;

@@ -7,7 +7,7 @@ namespace EvlaVo.Services.Data;
 
 internal readonly record struct HistoryWriteResult(RowWriteDisposition Disposition, int? Id);
 
-internal sealed class TranscriptionHistoryWriter(IDbContextFactory<EvlaVoDbContext> dbFactory, SettingsService settings, UsageDays usageDays)
+internal sealed class TranscriptionHistoryWriter(IDbContextFactory<EvlaVoDbContext> dbFactory, SettingsService settings)
 {
     public async Task<HistoryWriteResult> TryWriteWithDispositionAsync(TranscriptionRecord row, CancellationToken ct)
     {
@@ -24,8 +24,6 @@ internal sealed class TranscriptionHistoryWriter(IDbContextFactory<EvlaVoDbConte
             Log.Error(ex, "History row write failed");
             return new(RowWriteDisposition.AttemptedAmbiguous, null);
         }
-        try { await usageDays.MarkAsync(row.Timestamp, ct); }
-        catch (Exception ex) { Log.Warning(ex, "Usage day not recorded"); }
         return new(RowWriteDisposition.Committed, row.Id);
     }
 }

@@ -11,7 +11,6 @@ internal sealed class BackgroundDownloads
     private readonly HashSet<string> _cancelledByUser = new(StringComparer.OrdinalIgnoreCase);
 
     public event Action? Changed;
-    public event Action<string>? CancelledByUser;
     public event Action<string>? RestartRequested;
 
     public Handle Begin(string key, string displayName, long? totalBytes, Action? cancel, bool hidden)
@@ -53,7 +52,6 @@ internal sealed class BackgroundDownloads
             cancel = e.Cancel;
         }
         cancel?.Invoke();
-        CancelledByUser?.Invoke(key);
         Changed?.Invoke();
     }
 

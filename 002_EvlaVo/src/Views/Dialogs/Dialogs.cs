@@ -80,16 +80,8 @@ internal sealed class RestartToApplyDialog : ContentDialog
         refusal.UserMessage + ". After the restart, speech recognition runs on the processor.";
 }
 
-internal sealed class RetiredModelSwitchDialog : ContentDialog
-{
-    public RetiredModelSwitchDialog()
-    {
-        Title = "Model retired";
-        Content = DialogContent.Stack("The selected transcription model is no longer offered. Switch to its replacement?");
-        PrimaryButtonText = "Switch";
-        CloseButtonText = "Not now";
-    }
-}
+// The container provides it; nothing shows it.
+internal sealed class RetiredModelSwitchDialog : ContentDialog;
 
 internal sealed class TranscriptionRetryOptionsDialog : ContentDialog
 {
