@@ -58,7 +58,8 @@ internal sealed class LocalServerPresence
             await socket.ConnectAsync(address.Host, address.Port, linked.Token).ConfigureAwait(false);
             return false;
         }
-        catch (SocketException ex) when (ex.SocketErrorCode == SocketError.ConnectionRefused)
+        // A port that closes while the probe connects resets it instead of refusing it: the server went away all the same.
+        catch (SocketException ex) when (ex.SocketErrorCode is SocketError.ConnectionRefused or SocketError.ConnectionReset)
         {
             return true;
         }
