@@ -149,7 +149,8 @@ public class RetryTranscriptionTests
     {
         InstallBaseModel();
         var ctx = Arm(Wav());
-        _tryout.Write(new(DateTime.UtcNow.AddDays(-FirstRunTattoo.TryoutDays - 1)));
+        var ended = DateTime.UtcNow.AddDays(-FirstRunTattoo.TryoutDays - 1);
+        _tryout.Write(new(ended, ended));
         await _vm.RetryTranscriptionAsync();
         Assert.Equal(new[] { "Tryout over — activate a license to record" }, _messages);
         Assert.Empty(_pickers);
