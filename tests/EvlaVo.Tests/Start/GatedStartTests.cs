@@ -4,6 +4,7 @@ using EvlaVo.Services.Licensing;
 using EvlaVo.Services.Maintenance;
 using EvlaVo.Services.System;
 using EvlaVo.Services.Updates;
+using EvlaVo.Tests.Licensing;
 using Microsoft.Extensions.DependencyInjection;
 using Xunit;
 
@@ -18,13 +19,6 @@ public class GatedStartTests
         public Task RunAsync(bool networkProven, CancellationToken ct) { Runs++; return Task.CompletedTask; }
     }
 
-    private sealed class Stamp : ITrialStampStore
-    {
-        internal FirstRunTattoo.Reading? Written;
-        public TrialStampReading Read() => Written is { } s ? new(TrialStampReadOutcome.Present, s) : new(TrialStampReadOutcome.Missing, null);
-        public bool Write(FirstRunTattoo.Reading reading) { Written = reading; return true; }
-    }
-
     // The update runtime reports the install to the licence server, so it and the tryout wait for the
     // accepted terms, and a second pass through the gate starts nothing again.
     [Fact]
@@ -35,7 +29,7 @@ public class GatedStartTests
         File.WriteAllText(Path.Combine(dir, "PRIVACY.md"), "Notice");
         var settings = new SettingsService(Path.Combine(dir, "s.json"));
         var legal = new LegalAcceptanceService(settings, dir);
-        var (reporter, stamp, scheduler) = (new Reporter(), new Stamp(), new UpdateScheduler(null!, settings));
+        var (reporter, stamp, scheduler) = (new Reporter(), new LicenseServiceTests.Stamp(null), new UpdateScheduler(null!, settings));
         var services = new ServiceCollection()
             .AddSingleton(settings)
             .AddSingleton(legal)
@@ -55,7 +49,7 @@ public class GatedStartTests
             // A new user at the welcome passes the startup gate unasked, and nothing starts.
             Assert.True(await app.EnsureLegalAcceptedAtStartupAsync());
             Assert.Equal(0, reporter.Runs);
-            Assert.Null(stamp.Written);
+            Assert.Equal(TrialStampReadOutcome.Missing, stamp.Read().Outcome);
 
             // The welcome's gate, the terms accepted, and a later pass.
             settings.SetBool("hasCompletedOnboarding", true);
@@ -63,7 +57,7 @@ public class GatedStartTests
             Assert.True(await app.EnsureLegalAcceptedAtStartupAsync());
             Assert.True(await app.EnsureLegalAcceptedAtStartupAsync());
             Assert.Equal(1, reporter.Runs);
-            Assert.NotNull(stamp.Written);
+            Assert.Equal(TrialStampReadOutcome.Present, stamp.Read().Outcome);
         }
         finally
         {
