@@ -34,7 +34,7 @@ internal sealed class FirstRunTattoo(ITrialStampStore store)
         if (store.Read() is not { Outcome: TrialStampReadOutcome.Present, Stamp: { } s }) return null;
         if (nowUtc > s.SeenUtc) store.Write(s with { SeenUtc = nowUtc });
         var at = nowUtc > s.SeenUtc ? nowUtc : s.SeenUtc;
-        return s.StartedUtc > at ? 0 : Math.Max(0, (int)Math.Ceiling((s.StartedUtc.AddDays(TryoutDays) - at).TotalDays));
+        return s.StartedUtc > nowUtc ? 0 : Math.Max(0, (int)Math.Ceiling((s.StartedUtc.AddDays(TryoutDays) - at).TotalDays));
     }
 }
 
