@@ -76,4 +76,19 @@ public class BuiltInModelAdoptionTests
         Assert.False(File.Exists(store.PathOf(Model) + ".part"));
         Assert.False(settings.Contains("expressBuiltInPending"));
     }
+
+    [Fact]
+    public async Task ADownloadTheHostRefusesLeavesARowToDownloadAgain()
+    {
+        using var server = new RawHttpServer(async (_, s) =>
+            await RawHttpServer.Write(s, "HTTP/1.1 404 Not Found\r\nContent-Length: 0\r\nConnection: close\r\n\r\n"));
+        var (_, store, adoption) = Setup(server);
+
+        await adoption.Start(Model).WaitAsync(TimeSpan.FromSeconds(20));
+
+        var row = Assert.Single(BackgroundDownloads.Instance.Snapshot(), r => r.Key == Model);
+        Assert.Equal((true, "Download stopped"), (row.Stopped, row.Note));
+        Assert.Null(_used);
+        Assert.False(store.IsInstalled(Model));
+    }
 }

@@ -86,12 +86,13 @@ internal sealed class LocalModelStore(IHttpClientFactory http, string directory,
         try
         {
             Directory.CreateDirectory(directory);
+            // Shown on the downloads card like a speech model's download, from before the request so a
+            // failed or slow connect can be cancelled or downloaded again; the catalog has no size.
+            using var row = BackgroundDownloads.Instance.Begin(entry.Id, entry.DisplayName, null, attempt.Cancel, false);
             using var client = http.CreateClient("models");
             using var response = await client.GetAsync(entry.SourcePath, HttpCompletionOption.ResponseHeadersRead, attempt.Token).ConfigureAwait(false);
             response.EnsureSuccessStatusCode();
             var total = response.Content.Headers.ContentLength;
-            // Shown on the downloads card like a speech model's download; its Cancel stops this attempt.
-            using var row = BackgroundDownloads.Instance.Begin(entry.Id, entry.DisplayName, total, attempt.Cancel, false);
             await using (var source = await response.Content.ReadAsStreamAsync(attempt.Token).ConfigureAwait(false))
             await using (var file = File.Create(part))
             {
