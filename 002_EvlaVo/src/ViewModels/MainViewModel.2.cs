@@ -87,7 +87,7 @@ public partial class MainViewModel : ObservableObject
 
     // Capped pill wrappers, each with its own unauthorized wording and fallback.
     internal static string ProviderPillTextForTranscription(Exception ex)
-        => Format(ProviderPillSafeText(ex, "Invalid API key — check it under AI clean-up"), "Transcription failed");
+        => Format(ProviderPillSafeText(ex, "Invalid API key — check the Models page"), "Transcription failed");
 
     internal static string ProviderPillTextForImage(Exception ex)
         => Format(ProviderPillSafeText(ex, "Invalid API key — check AI Enhancement"), "Image generation failed");
@@ -283,13 +283,13 @@ public partial class MainViewModel : ObservableObject
         InvalidApiKeyFormatException ifx => ifx.UserMessage,
         ModelLocalIOException => DiskFullPillMessage,
         LocalEngineUnavailableException l => l.Message,
-        UnknownTranscriptionModelException => "Unknown speech model — pick one under Transcription",
+        UnknownTranscriptionModelException => "Unknown speech model — pick one on Models",
         ProviderApiException { StatusCode: HttpStatusCode.Unauthorized } pae =>
             pae.IsOutOfCredits
                 ? OutOfCreditsMessage
-                : "Invalid API key — check it under AI clean-up",
+                : "Invalid API key — check the Models page",
         ProviderApiException pae when !string.IsNullOrWhiteSpace(pae.UserMessage) => ProviderPillTextForTranscription(pae),
-        HttpRequestException { StatusCode: HttpStatusCode.Unauthorized } => "Invalid API key — check it under AI clean-up",
+        HttpRequestException { StatusCode: HttpStatusCode.Unauthorized } => "Invalid API key — check the Models page",
         // 403 is a permission problem — not "invalid API key".
         HttpRequestException { StatusCode: HttpStatusCode.Forbidden } => "Access denied — check key or permissions",
         HttpRequestException { StatusCode: HttpStatusCode sc } =>

@@ -30,6 +30,8 @@ public sealed class MainWindow : Window
 {
     private readonly Grid _root = new() { Padding = new Thickness(32) };
     private readonly SettingsService _settings = App.Services.GetRequiredService<SettingsService>();
+    // Lists the Models section's speech models again; a saved key can add a provider's cloud models.
+    private Action? _refillModels;
 
     public bool IsOnboarding { get; private set; }
 
@@ -82,7 +84,7 @@ public sealed class MainWindow : Window
                 Heading("EvlaVo"),
                 new TextBlock { Text = "Press your hotkey or use Speak in the tray to dictate.", TextWrapping = TextWrapping.Wrap },
                 speak,
-                BuildTranscription(),
+                BuildModels(),
                 new AudioTranscribePage(),
                 new DownloadsCard("Downloads").Element,
                 microphone,
@@ -95,19 +97,25 @@ public sealed class MainWindow : Window
     }
 
     // The model and language that takes and file transcription read: the retry picker's list and the
-    // local models still to download; the pills that say to pick another model lead here.
-    private UIElement BuildTranscription()
+    // local models still to download, and the speech providers' keys; the pills that say to pick
+    // another model or check a key lead here.
+    private UIElement BuildModels()
     {
-        var selected = Models.ParakeetCatalog.CanonicalName(_settings.GetString("selectedModelName", "ggml-small-q8_0"));
         var model = new ComboBox { Header = "Model" };
-        var runnable = App.Services.GetRequiredService<MainViewModel>().RunnableModelsWith(selected);
-        // A local model not on disk yet is offered too: the next take downloads the saved model.
-        foreach (var m in Models.PredefinedModels.Models.Where(m => m.IsLocal || runnable.Any(r => r.Name == m.Name)))
+        _refillModels = () =>
         {
-            var item = new ComboBoxItem { Content = m.DisplayName, Tag = m.Name };
-            model.Items.Add(item);
-            if (m.Name == selected) model.SelectedItem = item;
-        }
+            var selected = Models.ParakeetCatalog.CanonicalName(_settings.GetString("selectedModelName", "ggml-small-q8_0"));
+            var runnable = App.Services.GetRequiredService<MainViewModel>().RunnableModelsWith(selected);
+            model.Items.Clear();
+            // A local model not on disk yet is offered too: the next take downloads the saved model.
+            foreach (var m in Models.PredefinedModels.Models.Where(m => m.IsLocal || runnable.Any(r => r.Name == m.Name)))
+            {
+                var item = new ComboBoxItem { Content = m.DisplayName, Tag = m.Name };
+                model.Items.Add(item);
+                if (m.Name == selected) model.SelectedItem = item;
+            }
+        };
+        _refillModels();
         model.SelectionChanged += (_, _) =>
         {
             if ((model.SelectedItem as ComboBoxItem)?.Tag is not string name) return;
@@ -117,8 +125,31 @@ public sealed class MainWindow : Window
         var language = new TextBox { Header = "Language (auto, or a code such as en)", Text = _settings.GetString("SelectedLanguage", "auto") };
         language.LostFocus += (_, _) =>
             _settings.SetString("SelectedLanguage", string.IsNullOrWhiteSpace(language.Text) ? "auto" : language.Text.Trim());
-        return Stack(Heading("Transcription"), model, language);
+        // A cloud speech model runs on its provider's key, the one AI Enhancement keeps for that provider.
+        var provider = new ComboBox { Header = "Speech provider" };
+        AppTheme.AddProviderItems(provider, Models.PredefinedModels.Models.Where(m => !m.IsLocal)
+            .Select(m => Enum.Parse<AIProvider>(m.Provider.ToString())).Distinct());
+        provider.SelectedIndex = 0;
+        var key = new PasswordBox { Header = "API key" };
+        var note = new TextBlock { TextWrapping = TextWrapping.Wrap };
+        var save = SaveKeyButton(() => AIProviderDisplay.TryParse(provider.SelectedItem as string, out var p) ? p : null, key, note);
+        return Stack(Heading("Models"), model, language, provider, key, save, note);
     }
+
+    // Saves the provider's API key, then refills the Models list, whose cloud models show only with a key.
+    private Button SaveKeyButton(Func<AIProvider?> provider, PasswordBox key, TextBlock note) =>
+        AppTheme.CreateSecondaryButton("Save key", (_, _) =>
+        {
+            if (provider() is not { } chosen) return;
+            try
+            {
+                App.Services.GetRequiredService<ApiKeyManager>().SetKey(chosen, key.Password);
+                key.Password = "";
+                note.Text = "Key saved";
+                _refillModels?.Invoke();
+            }
+            catch (InvalidApiKeyFormatException ex) { note.Text = ex.UserMessage; }
+        });
 
     // Crash-report consent and the log reset: both rebuild the log pipeline so its sinks match.
     private UIElement BuildDiagnostics()
@@ -183,14 +214,15 @@ public sealed class MainWindow : Window
             _ = App.Services.GetRequiredService<BuiltInModelAdoption>().Start(model.Id));
     }
 
-    // AI clean-up: the switch, the prompt that runs, the provider with its model (for a local server
+    // AI Enhancement: the switch, the prompt that runs, the provider with its model (for a local server
     // its address and API), and the provider's API key.
     private UIElement BuildAiCleanup()
     {
         var ai = App.Services.GetRequiredService<AIEnhancementService>();
         var vm = App.Services.GetRequiredService<EnhancementViewModel>();
+        var following = false;
         var enabled = new ToggleSwitch { Header = "AI clean-up", IsOn = vm.IsEnabled };
-        enabled.Toggled += (_, _) => vm.IsEnabled = enabled.IsOn;
+        enabled.Toggled += (_, _) => { if (!following) vm.IsEnabled = enabled.IsOn; };
         // The active prompt decides what a take becomes: cleaned-up text, or with the image prompt an image.
         var prompts = ai.GetPrompts();
         var prompt = new ComboBox { Header = "Prompt" };
@@ -214,7 +246,7 @@ public sealed class MainWindow : Window
         ShowServer();
         provider.SelectionChanged += (_, _) =>
         {
-            if (!AIProviderDisplay.TryParse(provider.SelectedItem as string, out var chosen)) return;
+            if (following || !AIProviderDisplay.TryParse(provider.SelectedItem as string, out var chosen)) return;
             ai.SelectedProvider = chosen;
             model.Text = ai.SelectedModel;
             vm.ReloadFromSettings();
@@ -231,17 +263,19 @@ public sealed class MainWindow : Window
             _settings.SetString(AppDefaults.BaseUrlKey(AIProvider.LocalServer), server.Text = url);
         };
         api.SelectionChanged += (_, _) => _settings.SetString("localServerApi", ((LocalServerApi)api.SelectedIndex).ToString());
-        var save = AppTheme.CreateSecondaryButton("Save key", (_, _) =>
+        var save = SaveKeyButton(() => ai.SelectedProvider, key, note);
+        // The built-in model's adoption switches the view model from elsewhere, off the UI thread, so the
+        // section follows it; what it sets here is not written back.
+        vm.PropertyChanged += (_, _) => DispatcherQueue.TryEnqueue(() =>
         {
-            try
-            {
-                App.Services.GetRequiredService<ApiKeyManager>().SetKey(ai.SelectedProvider, key.Password);
-                key.Password = "";
-                note.Text = "Key saved";
-            }
-            catch (InvalidApiKeyFormatException ex) { note.Text = ex.UserMessage; }
+            following = true;
+            enabled.IsOn = vm.IsEnabled;
+            provider.SelectedItem = AIProviderDisplay.Label(vm.SelectedProvider);
+            model.Text = vm.SelectedModel;
+            ShowServer();
+            following = false;
         });
-        return Stack(Heading("AI clean-up"), enabled, prompt, provider, model, server, api, key, save, note);
+        return Stack(Heading("AI Enhancement"), enabled, prompt, provider, model, server, api, key, save, note);
     }
 
     // The dictionary's word replacements, one heard -> replacement row each.

@@ -125,7 +125,7 @@ public class RetryTranscriptionTests
         var rearmed = _redo.LastRetryContext!;
         Assert.Equal(("ggml-base", "de", RecordingState.Idle, ArmedAffordance.Retry),
             (rearmed.UserModelPick, rearmed.UserLanguagePick, _vm.RecordingState, _vm.ArmedAffordance));
-        Assert.Equal("Unknown speech model — pick one under Transcription", _messages[^1]);
+        Assert.Equal("Unknown speech model — pick one on Models", _messages[^1]);
     }
 
     [Fact]
@@ -141,7 +141,7 @@ public class RetryTranscriptionTests
 
         // The armed retry skips the gate, so the take reaches the engine.
         await _vm.RetryTranscriptionAsync();
-        Assert.Equal("Unknown speech model — pick one under Transcription", _messages[^1]);
+        Assert.Equal("Unknown speech model — pick one on Models", _messages[^1]);
     }
 
     [Fact]

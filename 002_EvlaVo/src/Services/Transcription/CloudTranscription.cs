@@ -70,7 +70,7 @@ internal sealed class TranscriptionServiceRegistry(LocalModelPreparer local, Api
             return prepared.Outcome switch
             {
                 PrepareOutcome.Loaded => await local.TryResolve(model.Name)!.Service.TranscribeAsync(audioFilePath, language, hints, ct).ConfigureAwait(false),
-                PrepareOutcome.NotDownloaded => throw new InvalidOperationException($"{model.DisplayName} isn't downloaded — pick another under Transcription"),
+                PrepareOutcome.NotDownloaded => throw new InvalidOperationException($"{model.DisplayName} isn't downloaded — pick another on the Models page"),
                 PrepareOutcome.Unavailable => throw new LocalEngineUnavailableException(prepared.Report),
                 _ => throw new UnknownTranscriptionModelException(model.Name),
             };

@@ -7,7 +7,7 @@ public sealed record LocalEngineReport(ParakeetUnavailableCause Cause, string Me
         ParakeetUnavailableCause.CpuUnsupported => "This processor can't run the Parakeet engine — pick a Whisper model",
         ParakeetUnavailableCause.EngineFileMissing or ParakeetUnavailableCause.EngineFileDamaged or ParakeetUnavailableCause.EngineFileBlocked
             => "The Parakeet engine file is missing or damaged — reinstall EvlaVo",
-        ParakeetUnavailableCause.ModelMissing => "The Parakeet model isn't downloaded — pick another under Transcription",
+        ParakeetUnavailableCause.ModelMissing => "The Parakeet model isn't downloaded — pick another on the Models page",
         ParakeetUnavailableCause.StartingUp or ParakeetUnavailableCause.VerificationPending => "The Parakeet engine is still starting — try again shortly",
         _ => "The Parakeet engine couldn't start — pick another model or restart EvlaVo",
     });
