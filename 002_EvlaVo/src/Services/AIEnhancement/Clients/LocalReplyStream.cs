@@ -80,7 +80,18 @@ internal static class LocalReplyStream
                 // A whole reply counts as one text chunk. This records FirstTextMs and replaces
                 // the first-text deadline with the stall window while the body is parsed.
                 clock.OnProgress();
-                var whole = JsonDocument.Parse(body).RootElement;
+                JsonDocument document;
+                try
+                {
+                    document = JsonDocument.Parse(body);
+                }
+                catch (JsonException)
+                {
+                    throw malformed("reply is not JSON", body);
+                }
+
+                using var parsed = document;
+                var whole = document.RootElement;
                 if (whole.ValueKind is not JsonValueKind.Object)
                     throw malformed("reply is not a JSON object", body);
                 if (!whole.TryGetProperty("choices", out var testedChoices)
