@@ -282,6 +282,7 @@ namespace WinUIEx.WinUIEx_XamlTypeInfo
             case 6:
                 {// WinUIEx.TitleBarTemplateSettings
                     userType = new global::WinUIEx.WinUIEx_XamlTypeInfo.XamlUserType(this, typeName, type, GetXamlTypeByName("Microsoft.UI.Xaml.DependencyObject"));
+                    userType.Activator = Activate_6_TitleBarTemplateSettings;
                     userType.StaticInitializer = StaticInitializer_6_TitleBarTemplateSettings;
                     userType.SetIsReturnTypeStub();
                     userType.SetIsLocalType();
