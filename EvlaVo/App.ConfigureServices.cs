@@ -250,7 +250,7 @@ namespace EvlaVo
                 return new BuiltInModelAdoption(
                     sp.GetRequiredService<SettingsService>(),
                     sp.GetRequiredService<LocalModelStore>(),
-                    applyCleanupModel: id =>
+                    useModel: id =>
                     {
                         // The order matters: the view model takes the model first, the service is
                         // pointed at the built-in provider and model, then the settings
@@ -264,24 +264,24 @@ namespace EvlaVo
                         vm.ReloadFromSettings();
                         vm.IsEnabled = true;
                     },
-                    onMustWorkModelActive: onThisPc.StartFirstUseCheck,
+                    startFirstUseCheck: onThisPc.StartFirstUseCheck,
                     () =>
                     {
                         sp.GetRequiredService<EnhancementViewModel>().ReloadFromSettings();
                         sp.GetRequiredService<AIEnhancementService>().SyncOnThisPcResidency();
                     },
-                    activeMustWorkLane: () => sp.GetRequiredService<AIEnhancementService>()
+                    activeTextProvider: () => sp.GetRequiredService<AIEnhancementService>()
                         .ActiveTextProvider(),
-                    activeMustWorkModel: () => sp.GetRequiredService<AIEnhancementService>()
+                    activeBuiltInModel: () => sp.GetRequiredService<AIEnhancementService>()
                         .ActiveBuiltInModel(),
-                    activePromptIsImageGeneration: () => sp.GetRequiredService<AIEnhancementService>()
+                    activePromptIsImage: () => sp.GetRequiredService<AIEnhancementService>()
                         .GetActivePrompt()?.IsImageGeneration == true,
-                    activePromptRoutingForSwitch: () => PromptThatWillRun.Route(
+                    promptThatWillRun: () => PromptThatWillRun.Route(
                         sp.GetRequiredService<AIEnhancementService>(),
                         sp.GetRequiredService<SettingsService>(),
                         sp.GetRequiredService<EnhancementViewModel>().IsEnabled),
-                    isOnboardingActive: () => MainWindowInstance?.IsOnboarding == true,
-                    onMustWorkSwitchSettled: () =>
+                    setupOpen: () => MainWindowInstance?.IsOnboarding == true,
+                    syncResidency: () =>
                         sp.GetRequiredService<AIEnhancementService>().SyncOnThisPcResidency(),
                     onThisPc.WhenFirstUseWorkSettledAsync);
             });

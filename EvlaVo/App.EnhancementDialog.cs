@@ -31,7 +31,7 @@ public partial class App
         MainViewModel.RedoContext capturedContext,
         CancellationToken ct)
     {
-        var state = new RedoDialogState();
+        var state = new EnhancementDialogState();
         state.isImageGeneration = isImageGeneration;
         state.capturedContext = capturedContext;
         state.app = this;

@@ -20,7 +20,7 @@ namespace EvlaVo;
 
 public partial class App : Application, IAppLifetime, IXamlMetadataProvider
 {
-    private sealed partial class RedoDialogState
+    private sealed partial class EnhancementDialogState
     {
         private const long ReferenceTotalLimitMb = 150;
 
@@ -434,7 +434,7 @@ public partial class App : Application, IAppLifetime, IXamlMetadataProvider
     private sealed class ThinkingPickHandler
     {
         public ComboBox thinkingComboRef = null!;
-        public RedoDialogState dialogState = null!;
+        public EnhancementDialogState dialogState = null!;
 
         internal void OnSelectionChanged(object sender, SelectionChangedEventArgs e)
         {
@@ -450,7 +450,7 @@ public partial class App : Application, IAppLifetime, IXamlMetadataProvider
         public TextBlock advisoryBlock = null!;
         public int stripRenderGeneration;
         public FlowPanel referenceStrip = null!;
-        public RedoDialogState dialogState = null!;
+        public EnhancementDialogState dialogState = null!;
 
         internal void ShowReferenceNote(string? note)
         {

@@ -56,9 +56,9 @@ public partial class App : Application, IAppLifetime
                     firstError ??= error;
             }
 
-            // If at least one file is accepted, the tray is shown with the first rejection, if
+            // If at least one file is accepted, the strip is shown with the first rejection, if
             // any, as a note; if all are rejected, only the first error is reported.
-            if (acceptedAny) RenderReferenceTray(firstError);
+            if (acceptedAny) RenderReferenceStrip(firstError);
             else RejectReferenceAttach(firstError);
         }
         catch (Exception ex)
@@ -71,7 +71,7 @@ public partial class App : Application, IAppLifetime
     private void OnRemoveReference(ReferenceImageSelection selection)
     {
         pendingReferences.Remove(selection);
-        RenderReferenceTray(null);
+        RenderReferenceStrip(null);
     }
 
     /// <summary>

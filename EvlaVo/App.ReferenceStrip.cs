@@ -21,7 +21,7 @@ public partial class App
         return accepted;
     }
 
-    private void RenderReferenceTray(string? note) => _referenceStrip!.RenderReferenceStrip(note);
+    private void RenderReferenceStrip(string? note) => _referenceStrip!.RenderReferenceStrip(note);
 
     private void RejectReferenceAttach(string? error) => _referenceStrip!.ShowReferenceNote(error);
 

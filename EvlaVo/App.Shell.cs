@@ -201,7 +201,7 @@ public partial class App
         _miniRecorderViewModel = null;
     }
 
-    private sealed partial class RedoDialogState
+    private sealed partial class EnhancementDialogState
     {
         public App app = null!;
         public AIEnhancementService enhancement = null!;

@@ -53,10 +53,10 @@ public partial class App : Application, IAppLifetime
             var content = _mainWindow?.Content as FrameworkElement;
             if (content is null || content.XamlRoot is null) return;
 
-            using var _whatsNewLease = EvlaVo.Helpers.DialogLease.MainWindow.TryAcquire("Post-update What's new");
+            using var whatsNewLease = EvlaVo.Helpers.DialogLease.MainWindow.TryAcquire("Post-update What's new");
             // Another dialog holds the main window's lease; skip rather than stack a second
             // dialog, leaving the version unrecorded for next time.
-            if (_whatsNewLease is null) return;
+            if (whatsNewLease is null) return;
 
             var subline = $"EvlaVo was updated to v{current}.";
             var dialog = new Views.Dialogs.WhatsNewDialog(entries, subline)

@@ -193,8 +193,8 @@ internal sealed class MicrophoneCheckPanel : StackPanel
                 "https://microphone-guide.example/microphone-check?src=app-mic"));
         // For a clean or merely quiet result "Test again" is demoted to a secondary button; other
         // outcomes keep it as the accent action.
-        bool downloadNeeded = kind is MicrophoneCheckKind.NoCutsFound or MicrophoneCheckKind.Quiet;
-        var again = downloadNeeded ? AppTheme.CreateSecondaryButton("Test again", (_, _) => StartTest())
+        bool testAgainIsSecondary = kind is MicrophoneCheckKind.NoCutsFound or MicrophoneCheckKind.Quiet;
+        var again = testAgainIsSecondary ? AppTheme.CreateSecondaryButton("Test again", (_, _) => StartTest())
                                    : AppTheme.CreateAccentButton("Test again", (_, _) => StartTest());
         content.Children.Add(Centered(again));
         // Cleared before ResultShown so listeners see recording as already stopped.

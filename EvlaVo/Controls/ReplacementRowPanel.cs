@@ -50,11 +50,11 @@ public sealed class ReplacementRowPanel : Panel
             if (replacementWidth < replacementNeeds)
                 replacement.Measure(new Size(replacementWidth, availableSize.Height));
         }
-        double width2 = heard.DesiredSize.Width + dividerWidth + replacement.DesiredSize.Width;
-        double height2 = Math.Max(heard.DesiredSize.Height, Math.Max(
+        double rowWidth = heard.DesiredSize.Width + dividerWidth + replacement.DesiredSize.Width;
+        double rowHeight = Math.Max(heard.DesiredSize.Height, Math.Max(
             divider.DesiredSize.Height, replacement.DesiredSize.Height));
         // Width is capped at the available space because the total can exceed it.
-        return new Size(Bound(width2, availableSize.Width), height2);
+        return new Size(Bound(rowWidth, availableSize.Width), rowHeight);
     }
 
     protected override Size ArrangeOverride(Size finalSize)

@@ -156,18 +156,18 @@ public partial class MainViewModel
         }
         if (App.IsExclusiveMaintenanceActive())
         {
-            EmitMiniRecorderError("Update in progress — please wait", MiniRecorderTone.Warning);
+            EmitMiniRecorderMessage("Update in progress — please wait", MiniRecorderTone.Warning);
             return;
         }
         if (_pickerWait.BlocksRecording)
         {
-            EmitMiniRecorderError("Finish the open dialog first", MiniRecorderTone.Warning);
+            EmitMiniRecorderMessage("Finish the open dialog first", MiniRecorderTone.Warning);
             return;
         }
         // Nothing is recorded before the welcome and the legal terms are through.
         if (!_settings.GetBool("hasCompletedOnboarding", false) || Get<LegalAcceptanceService>().RequiresPromptAtStartup())
         {
-            EmitMiniRecorderError("Finish setting up EvlaVo first", MiniRecorderTone.Warning);
+            EmitMiniRecorderMessage("Finish setting up EvlaVo first", MiniRecorderTone.Warning);
             return;
         }
         if (!IsLicenseAllowingRecording(out var message, out _))
@@ -205,7 +205,7 @@ public partial class MainViewModel
             Logger.Write(StartFailureLogLevel(ex, cts.IsCancellationRequested), ex, "Recording could not start");
             var cancelled = cts.IsCancellationRequested;
             FinishPipeline(cts);
-            if (!cancelled) EmitMiniRecorderError(DescribePreflightFailure(ex), MiniRecorderTone.Error);
+            if (!cancelled) EmitMiniRecorderMessage(DescribePreflightFailure(ex), MiniRecorderTone.Error);
             return;
         }
         if (_stopWhenStarted && RecordingState == RecordingState.Recording)
@@ -250,13 +250,13 @@ public partial class MainViewModel
             // A take that cannot be saved (a full disk, a locked file) must not leave the pipeline busy.
             Logger.Error(ex, "Recording could not be stopped");
             FinishPipeline(cts);
-            EmitMiniRecorderError("Recording could not be saved", MiniRecorderTone.Error);
+            EmitMiniRecorderMessage("Recording could not be saved", MiniRecorderTone.Error);
             return;
         }
         if (wav is null)
         {
             FinishPipeline(cts);
-            EmitMiniRecorderError("Nothing was recorded", MiniRecorderTone.Warning);
+            EmitMiniRecorderMessage("Nothing was recorded", MiniRecorderTone.Warning);
             return;
         }
         var target = retry?.TargetWindow ?? _recordingTarget;
@@ -277,7 +277,7 @@ public partial class MainViewModel
             Logger.Information("No speech heard in the recording — not sent to the engine");
             ArmRetry(BuildRetryContext(wav, model, language, "", prompt, target, pushToTalk, retry, armFromNoSpeechBlock: true));
             FinishPipeline(cts);
-            EmitMiniRecorderError("No speech detected", MiniRecorderTone.Warning);
+            EmitMiniRecorderMessage("No speech detected", MiniRecorderTone.Warning);
             return;
         }
         var effective = EffectiveTranscriptionLanguage.ForModelName(model, language).Language;
@@ -305,7 +305,7 @@ public partial class MainViewModel
             Logger.Error(ex, "Transcription failed");
             ArmRetry(BuildRetryContext(wav, model, language, "", prompt, target, pushToTalk, retry));
             FinishPipeline(cts);
-            EmitMiniRecorderError(DescribePreflightFailure(ex), MiniRecorderTone.Error);
+            EmitMiniRecorderMessage(DescribePreflightFailure(ex), MiniRecorderTone.Error);
             if (ex is GpuSelfTestRefusedException refusal) GpuSelfTestRefused?.Invoke(refusal);
             return;
         }
@@ -314,7 +314,7 @@ public partial class MainViewModel
             Logger.Information("No speech in the recording");
             ArmRetry(BuildRetryContext(wav, model, language, "", prompt, target, pushToTalk, retry, armFromNoSpeechBlock: true));
             FinishPipeline(cts);
-            EmitMiniRecorderError("No speech detected", MiniRecorderTone.Warning);
+            EmitMiniRecorderMessage("No speech detected", MiniRecorderTone.Warning);
             return;
         }
         // History and the redo keep the language the engine ran with, not the one asked for.
@@ -391,17 +391,17 @@ public partial class MainViewModel
         if (warmingUp is not null && FirstUseFollowUpPolicy.ShouldTrack(true, outcome == PasteAttemptOutcome.Pasted, false))
         {
             TrackFirstUseFollowUp(new(raw, prompt!, vocabulary, warmingUp.ModelId, write.Id, warmingUp.Settled));
-            EmitMiniRecorderError(FirstUseFollowUpPolicy.WaitingMessage, MiniRecorderTone.Warning);
+            EmitMiniRecorderMessage(FirstUseFollowUpPolicy.WaitingMessage, MiniRecorderTone.Warning);
         }
         else if (failure is not null || outcome is PasteAttemptOutcome.ClipboardSetFailed)
         {
             var (status, tone) = EnhancementFallbackPresentation(outcome, failure, failureTone);
-            EmitMiniRecorderError(status, tone);
+            EmitMiniRecorderMessage(status, tone);
         }
         else if (outcome != PasteAttemptOutcome.Pasted)
-            EmitMiniRecorderError("Copied — press Ctrl+V to paste", MiniRecorderTone.Warning);
+            EmitMiniRecorderMessage("Copied — press Ctrl+V to paste", MiniRecorderTone.Warning);
         else if (Interlocked.Exchange(ref _suggestMicrophoneCheck, 0) == 1)
-            EmitMiniRecorderError("Speech keeps cutting out — try the microphone check", MiniRecorderTone.Warning);
+            EmitMiniRecorderMessage("Speech keeps cutting out — try the microphone check", MiniRecorderTone.Warning);
         else
             IsMiniRecorderVisible = ArmedAffordance != ArmedAffordance.None;
     }
@@ -441,7 +441,7 @@ public partial class MainViewModel
         var epochAtClick = _recordingEpoch;
         var copied = Get<FirstUseEnhancementFollowUp>().TryCopy(_followUpGeneration, setClipboard);
         if (!FirstUseFollowUpPolicy.ShowsCopyResult(RecordingState == RecordingState.Idle, epochAtClick, _recordingEpoch)) return;
-        EmitMiniRecorderError(copied switch
+        EmitMiniRecorderMessage(copied switch
         {
             FirstUseCopyResult.Copied => "AI version copied",
             FirstUseCopyResult.ClipboardFailed => "Couldn't copy the text to the clipboard",
@@ -535,7 +535,7 @@ public partial class MainViewModel
             }, CancellationToken.None);
             _lastTranscriptionHistoryId = write.Id ?? _lastTranscriptionHistoryId;
             FinishPipeline(cts);
-            EmitMiniRecorderError(outcome == PasteAttemptOutcome.Pasted ? "Re-enhanced" : "Copied — press Ctrl+V to paste",
+            EmitMiniRecorderMessage(outcome == PasteAttemptOutcome.Pasted ? "Re-enhanced" : "Copied — press Ctrl+V to paste",
                 outcome == PasteAttemptOutcome.Pasted ? MiniRecorderTone.Success : MiniRecorderTone.Warning);
         }
         catch (OperationCanceledException) when (cts.IsCancellationRequested)
@@ -546,7 +546,7 @@ public partial class MainViewModel
         {
             Logger.Warning(ex, "Redo enhancement failed");
             FinishPipeline(cts);
-            EmitMiniRecorderError(ProviderPillTextForRedo(ex), MiniRecorderTone.Error);
+            EmitMiniRecorderMessage(ProviderPillTextForRedo(ex), MiniRecorderTone.Error);
         }
         finally
         {
@@ -639,7 +639,7 @@ public partial class MainViewModel
         _redoCoordinator.LastContext = done.Redo;
         _referencePersistence.SetArmedLiveReferences(PathsOf(done.Redo.References));
         ArmedAffordance = ArmedAffordance.Redo;
-        EmitMiniRecorderError(done.Status, done.Tone);
+        EmitMiniRecorderMessage(done.Status, done.Tone);
     }
 
     private Task OnUi(Func<Task> work)
@@ -684,7 +684,7 @@ public partial class MainViewModel
     }
 
     private void RequestImageJobRefusalNotice() =>
-        EmitMiniRecorderError("An image is already being generated", MiniRecorderTone.Warning);
+        EmitMiniRecorderMessage("An image is already being generated", MiniRecorderTone.Warning);
 
     private static IEnumerable<string>? PathsOf(IReadOnlyList<ReferenceImageSelection>? references) =>
         references?.Select(r => r.Path);
@@ -710,7 +710,7 @@ public partial class MainViewModel
         MiniRecorderMessage?.Invoke(message, MiniRecorderTone.Warning, PillMessageAction.OpenLicensePage);
     }
 
-    internal void EmitMiniRecorderError(string message, MiniRecorderTone tone)
+    internal void EmitMiniRecorderMessage(string message, MiniRecorderTone tone)
     {
         IsMiniRecorderVisible = true;
         MiniRecorderMessage?.Invoke(message, tone, PillMessageAction.None);

@@ -21,7 +21,7 @@ public partial class MainViewModel : ObservableObject
     // =================================================================
 
     /// <summary>Length cap for the mini-recorder pill status text.</summary>
-    private static string TruncateForMiniRecorder(string message, string fallback, int maxLength = 55)
+    private static string TruncateForMiniRecorder(string message, string fallback, int maxLength = DefaultPillMaxCodeUnits)
     {
         // A blank / whitespace-only reason must not become the visible pill text.
         if (string.IsNullOrWhiteSpace(message)) return fallback;
@@ -87,24 +87,24 @@ public partial class MainViewModel : ObservableObject
 
     // Capped pill wrappers, each with its own unauthorized wording and fallback.
     internal static string ProviderPillTextForTranscription(Exception ex)
-        => Format(ProviderPillSafeText(ex, "Invalid API key — check the Models page"), "Transcription failed");
+        => TruncatePillText(ProviderPillSafeText(ex, "Invalid API key — check the Models page"), "Transcription failed");
 
     internal static string ProviderPillTextForImage(Exception ex)
-        => Format(ProviderPillSafeText(ex, "Invalid API key — check AI Enhancement"), "Image generation failed");
+        => TruncatePillText(ProviderPillSafeText(ex, "Invalid API key — check AI Enhancement"), "Image generation failed");
 
     /// <summary>
     /// Redo shares the image wording because the redo path regenerates through AI Enhancement.
     /// </summary>
-    internal static string ProviderPillTextForRedo(Exception ex) => Format(
+    internal static string ProviderPillTextForRedo(Exception ex) => TruncatePillText(
             ProviderPillSafeText(ex, "Invalid API key — check AI Enhancement"),
             "Redo failed");
 
     /// <summary>
-    /// A blank selected text turns into the caller's fallback, and anything longer than the
-    /// selected cap is truncated.
+    /// A blank pill text turns into the caller's fallback, and anything longer than its
+    /// cap is truncated.
     /// </summary>
-    private static string Format(ProviderPillText sel, string fallback)
-        => TruncateForMiniRecorder(sel.Text, fallback, sel.MaxCodeUnits);
+    private static string TruncatePillText(ProviderPillText pillText, string fallback)
+        => TruncateForMiniRecorder(pillText.Text, fallback, pillText.MaxCodeUnits);
 
     // Batch-failure status: "N of M generated — <reason>" for batches of more
     // than one image, the plain image reason otherwise.

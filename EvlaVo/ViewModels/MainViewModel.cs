@@ -184,7 +184,7 @@ public partial class MainViewModel : ObservableObject
         {
             Logger.Information("Retry blocked: an update is being applied.");
             ReleaseCapturedFocusedElement(CapturedFocusOwner.Retry);
-            EmitMiniRecorderError("Update in progress — please wait", MiniRecorderTone.Warning);
+            EmitMiniRecorderMessage("Update in progress — please wait", MiniRecorderTone.Warning);
             return;
         }
         if (RecordingState != RecordingState.Idle)
@@ -210,7 +210,7 @@ public partial class MainViewModel : ObservableObject
             Logger.Warning("Retry requested but the retained recording is gone");
             ReleaseCapturedFocusedElement(CapturedFocusOwner.Retry);
             ClearRetryState();
-            EmitMiniRecorderError("Recording no longer available", MiniRecorderTone.Error);
+            EmitMiniRecorderMessage("Recording no longer available", MiniRecorderTone.Error);
             return;
         }
 
@@ -228,7 +228,7 @@ public partial class MainViewModel : ObservableObject
         {
             Logger.Error(ex, "Could not determine which transcription models can run — retry stays armed");
             ReleaseCapturedFocusedElement(CapturedFocusOwner.Retry);
-            EmitMiniRecorderError("Couldn't list transcription models", MiniRecorderTone.Warning);
+            EmitMiniRecorderMessage("Couldn't list transcription models", MiniRecorderTone.Warning);
             return;
         }
         // An empty list means nothing is downloaded and healthy and no cloud provider has a key.
@@ -237,7 +237,7 @@ public partial class MainViewModel : ObservableObject
         {
             Logger.Warning("Retry blocked — no transcription model can run (nothing runnable, no API key)");
             ReleaseCapturedFocusedElement(CapturedFocusOwner.Retry);
-            EmitMiniRecorderError("No transcription model available", MiniRecorderTone.Warning);
+            EmitMiniRecorderMessage("No transcription model available", MiniRecorderTone.Warning);
             return;
         }
 
@@ -318,7 +318,7 @@ public partial class MainViewModel : ObservableObject
         {
             Logger.Information("Retry blocked after the picker: an update is being applied.");
             ReleaseCapturedFocusedElement(CapturedFocusOwner.Redo);
-            EmitMiniRecorderError("Update in progress — please wait", MiniRecorderTone.Warning);
+            EmitMiniRecorderMessage("Update in progress — please wait", MiniRecorderTone.Warning);
             return;
         }
         // While the dialog was open, a recording could have started, an update could have begun,
@@ -334,7 +334,7 @@ public partial class MainViewModel : ObservableObject
             Logger.Warning("The retained recording went away while the retry picker was open");
             ReleaseCapturedFocusedElement(CapturedFocusOwner.Redo);
             ClearRetryState();
-            EmitMiniRecorderError("Recording no longer available", MiniRecorderTone.Error);
+            EmitMiniRecorderMessage("Recording no longer available", MiniRecorderTone.Error);
             return;
         }
 
@@ -410,7 +410,7 @@ public partial class MainViewModel : ObservableObject
         if (held == null) return;
         if (App.IsExclusiveMaintenanceActive())
         {
-            EmitMiniRecorderError("Update in progress — please wait", MiniRecorderTone.Warning);
+            EmitMiniRecorderMessage("Update in progress — please wait", MiniRecorderTone.Warning);
             return;
         }
         if (RecordingState != RecordingState.Idle)

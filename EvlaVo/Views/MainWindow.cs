@@ -90,7 +90,7 @@ public sealed class MainWindow : Window
                 microphone,
                 BuildLicence(),
                 BuildBuiltInModel(),
-                BuildAiCleanup(),
+                BuildAiEnhancement(),
                 BuildReplacements(),
                 BuildDiagnostics()),
         };
@@ -216,13 +216,13 @@ public sealed class MainWindow : Window
 
     // AI Enhancement: the switch, the prompt that runs, the provider with its model (for a local server
     // its address and API), and the provider's API key.
-    private UIElement BuildAiCleanup()
+    private UIElement BuildAiEnhancement()
     {
         var ai = App.Services.GetRequiredService<AIEnhancementService>();
         var vm = App.Services.GetRequiredService<EnhancementViewModel>();
-        var following = false;
+        var syncingFromViewModel = false;
         var enabled = new ToggleSwitch { Header = "AI clean-up", IsOn = vm.IsEnabled };
-        enabled.Toggled += (_, _) => { if (!following) vm.IsEnabled = enabled.IsOn; };
+        enabled.Toggled += (_, _) => { if (!syncingFromViewModel) vm.IsEnabled = enabled.IsOn; };
         // The active prompt decides what a take becomes: cleaned-up text, or with the image prompt an image.
         var prompts = ai.GetPrompts();
         var prompt = new ComboBox { Header = "Prompt" };
@@ -246,7 +246,7 @@ public sealed class MainWindow : Window
         ShowServer();
         provider.SelectionChanged += (_, _) =>
         {
-            if (following || !AIProviderDisplay.TryParse(provider.SelectedItem as string, out var chosen)) return;
+            if (syncingFromViewModel || !AIProviderDisplay.TryParse(provider.SelectedItem as string, out var chosen)) return;
             ai.SelectedProvider = chosen;
             model.Text = ai.SelectedModel;
             vm.ReloadFromSettings();
@@ -268,12 +268,12 @@ public sealed class MainWindow : Window
         // section follows it; what it sets here is not written back.
         vm.PropertyChanged += (_, _) => DispatcherQueue.TryEnqueue(() =>
         {
-            following = true;
+            syncingFromViewModel = true;
             enabled.IsOn = vm.IsEnabled;
             provider.SelectedItem = AIProviderDisplay.Label(vm.SelectedProvider);
             model.Text = vm.SelectedModel;
             ShowServer();
-            following = false;
+            syncingFromViewModel = false;
         });
         return Stack(Heading("AI Enhancement"), enabled, prompt, provider, model, server, api, key, save, note);
     }

@@ -15,12 +15,12 @@ internal sealed class ModelDownloadManager(IHttpClientFactory httpFactory, strin
     public string ModelsDir { get; } = modelsDir;
     public bool IsDownloading => Volatile.Read(ref _active) > 0;
 
-    private string Home(TranscriptionModelInfo m) => Path.Combine(ModelsDir, m.Location == ModelLocationKind.Bundle ? m.Name : m.FileName);
+    private string InstallPath(TranscriptionModelInfo m) => Path.Combine(ModelsDir, m.Location == ModelLocationKind.Bundle ? m.Name : m.FileName);
 
-    private string FileOf(TranscriptionModelInfo m) => m.Location == ModelLocationKind.Bundle ? Path.Combine(Home(m), m.FileName) : Home(m);
+    private string FileOf(TranscriptionModelInfo m) => m.Location == ModelLocationKind.Bundle ? Path.Combine(InstallPath(m), m.FileName) : InstallPath(m);
 
     public ModelLocation? TryGetInstalledLocation(TranscriptionModelInfo model) =>
-        model.IsLocal && File.Exists(FileOf(model)) ? new(Home(model), model.Location) : null;
+        model.IsLocal && File.Exists(FileOf(model)) ? new(InstallPath(model), model.Location) : null;
 
     public IReadOnlyList<TranscriptionModelInfo> GetDownloadedModels() =>
         PredefinedModels.Models.Select(m => TryGetInstalledLocation(m) is { } loc ? m with { DownloadedPath = loc.Path } : null)

@@ -27,7 +27,7 @@ public class BuiltInModelAdoptionTests
         services.AddHttpClient("models", c => c.BaseAddress = server.Url);
         var store = new LocalModelStore(services.BuildServiceProvider().GetRequiredService<IHttpClientFactory>(), Path.Combine(dir, "llm"), () => false);
         var settings = new SettingsService(Path.Combine(dir, "settings.json"));
-        return (settings, store, new BuiltInModelAdoption(settings, store, applyCleanupModel: id => _used = id, onMustWorkModelActive: _checks.Add));
+        return (settings, store, new BuiltInModelAdoption(settings, store, useModel: id => _used = id, startFirstUseCheck: _checks.Add));
     }
 
     [Fact]

@@ -30,7 +30,7 @@ internal static class LocalReplyStream
         var clock = new Clock(stallCts, windows, progress);
         clock.Start(promptChars);
         // A silent endpoint is allowed to leave its first TTFT window unarmed; the overall caller cancellation stays bounded.
-        Task? gone = null;
+        Task? presenceWatch = null;
         LocalServerPresence? presence = null;
         Uri? address = null;
         if (framing == LocalStreamFraming.Sse && request.RequestUri is { } sent
@@ -39,7 +39,7 @@ internal static class LocalReplyStream
             presence = watch;
             address = sent;
             // Only while the answer is still forming: once text comes, the reasoning budget governs it.
-            gone = Task.Run(() => WatchPresenceAsync(watch, sent, progress, stallCts, stallCts.Token), ct);
+            presenceWatch = Task.Run(() => WatchPresenceAsync(watch, sent, progress, stallCts, stallCts.Token), ct);
         }
 
         try
@@ -94,24 +94,24 @@ internal static class LocalReplyStream
                 var whole = document.RootElement;
                 if (whole.ValueKind is not JsonValueKind.Object)
                     throw malformed("reply is not a JSON object", body);
-                if (!whole.TryGetProperty("choices", out var testedChoices)
-                    || testedChoices.ValueKind != JsonValueKind.Array || testedChoices.GetArrayLength() == 0)
+                if (!whole.TryGetProperty("choices", out var choices)
+                    || choices.ValueKind != JsonValueKind.Array || choices.GetArrayLength() == 0)
                     throw malformed("reply has no choice to read", whole.GetRawText());
                 // The error field is only checked once choices passed validation, so a body with
                 // an error but no choices is reported as malformed.
-                if (whole.TryGetProperty("error", out var testedError))
-                    throw streamError(testedError.GetRawText());
-                var testedChoice = testedChoices[0];
-                if (testedChoice.ValueKind is not JsonValueKind.Object)
+                if (whole.TryGetProperty("error", out var error))
+                    throw streamError(error.GetRawText());
+                var choice = choices[0];
+                if (choice.ValueKind is not JsonValueKind.Object)
                     throw malformed("choice is not an object", whole.GetRawText());
-                var testedFinish = testedChoice.TryGetProperty("finish_reason", out var testedReason)
-                    && testedReason.ValueKind == JsonValueKind.String ? testedReason.GetString() : null;
-                var testedMessage = testedChoice.TryGetProperty("message", out var testedMsg)
-                    && testedMsg.ValueKind == JsonValueKind.Object
-                    && testedMsg.TryGetProperty("content", out var mc)
-                    && mc.ValueKind == JsonValueKind.String ? mc.GetString() : null;
+                var finish = choice.TryGetProperty("finish_reason", out var reason)
+                    && reason.ValueKind == JsonValueKind.String ? reason.GetString() : null;
+                var text = choice.TryGetProperty("message", out var message)
+                    && message.ValueKind == JsonValueKind.Object
+                    && message.TryGetProperty("content", out var content)
+                    && content.ValueKind == JsonValueKind.String ? content.GetString() : null;
                 return new LocalReplyResult(
-                    new LocalStreamedReply(testedMessage ?? "", testedFinish, testedMessage is not null, false, null, 0),
+                    new LocalStreamedReply(text ?? "", finish, text is not null, false, null, 0),
                     body);
             }
 
@@ -156,11 +156,11 @@ internal static class LocalReplyStream
         }
         finally
         {
-            if (gone is not null)
+            if (presenceWatch is not null)
             {
-                // presence and address are always assigned together with gone, so both are set
-                // whenever gone is.
-                await presence!.FinishWatchAsync(address!, gone).ConfigureAwait(false);
+                // presence and address are always assigned together with presenceWatch, so both are set
+                // whenever presenceWatch is.
+                await presence!.FinishWatchAsync(address!, presenceWatch).ConfigureAwait(false);
             }
         }
     }

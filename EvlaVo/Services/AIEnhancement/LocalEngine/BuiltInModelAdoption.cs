@@ -38,20 +38,20 @@ internal sealed class BuiltInModelAdoption
     private static ILogger Logger => Log.ForContext<BuiltInModelAdoption>();
 
     internal BuiltInModelAdoption(SettingsService settings,
-        LocalModelStore store, Action<string> applyCleanupModel,
-        Action<string> onMustWorkModelActive,
+        LocalModelStore store, Action<string> useModel,
+        Action<string> startFirstUseCheck,
         Action? aiSwitchRemoved = null,
-        Func<AIProvider>? activeMustWorkLane = null,
-        Func<string>? activeMustWorkModel = null,
-        Func<bool>? activePromptIsImageGeneration = null,
-        Func<PromptRoute>? activePromptRoutingForSwitch = null,
-        Func<bool>? isOnboardingActive = null,
-        Action? onMustWorkSwitchSettled = null,
+        Func<AIProvider>? activeTextProvider = null,
+        Func<string>? activeBuiltInModel = null,
+        Func<bool>? activePromptIsImage = null,
+        Func<PromptRoute>? promptThatWillRun = null,
+        Func<bool>? setupOpen = null,
+        Action? syncResidency = null,
         Func<string, Task>? whenCheckSettled = null)
         : this(settings, store.StartDownload, store.IsInstalled,
-            applyCleanupModel, onMustWorkModelActive, aiSwitchRemoved,
-            activeMustWorkLane, activeMustWorkModel, activePromptIsImageGeneration,
-            activePromptRoutingForSwitch, isOnboardingActive, onMustWorkSwitchSettled, whenCheckSettled)
+            useModel, startFirstUseCheck, aiSwitchRemoved,
+            activeTextProvider, activeBuiltInModel, activePromptIsImage,
+            promptThatWillRun, setupOpen, syncResidency, whenCheckSettled)
     {
         // A cancelled download must not leave the AI switch on with nothing
         // to serve it.
@@ -354,18 +354,18 @@ internal sealed class BuiltInModelAdoption
         }
         // When the switch is off or the active prompt is an image prompt, there is nothing for a
         // text model to serve, so the method returns early.
-        bool promptWillRun = !_settings.GetBool("aiEnhancementEnabled", false)
+        bool nothingToServe = !_settings.GetBool("aiEnhancementEnabled", false)
             || (_activePromptIsImage?.Invoke() ?? false);
-        if (promptWillRun)
+        if (nothingToServe)
         {
             return;
         }
         // The live picker, when supplied, wins over the saved provider, so the check follows what
         // the user is editing right now.
-        bool editing = _activeTextProvider is not null
+        bool onThisPcChosen = _activeTextProvider is not null
             ? _activeTextProvider() == AIProvider.OnThisPc
             : string.Equals(_settings.GetString("aiProvider", ""), AIProvider.OnThisPc.ToString(), StringComparison.Ordinal);
-        if (!editing)
+        if (!onThisPcChosen)
         {
             return;
         }
