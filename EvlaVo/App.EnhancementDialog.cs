@@ -3,6 +3,7 @@ using System.IO;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
+using Microsoft.Extensions.DependencyInjection;
 using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Controls;
 using Serilog;
@@ -35,7 +36,7 @@ public partial class App
         state.isImageGeneration = isImageGeneration;
         state.capturedContext = capturedContext;
         state.app = this;
-        state.enhancement = Microsoft.Extensions.DependencyInjection.ServiceProviderServiceExtensions.GetRequiredService<AIEnhancementService>(App.Services);
+        state.enhancement = Services.GetRequiredService<AIEnhancementService>();
         state.providerCombo = new ComboBox { HorizontalAlignment = Microsoft.UI.Xaml.HorizontalAlignment.Stretch };
         // A provider remembered from the earlier run wins over the service's current selection, so
         // a retry reopens on the provider the user last used.
@@ -103,29 +104,29 @@ public partial class App
         {
             var thinkingHandler = new ThinkingPickHandler();
             thinkingHandler.dialogState = state;
-            thinkingHandler.dialogState.aspectCombo = new ComboBox { HorizontalAlignment = Microsoft.UI.Xaml.HorizontalAlignment.Stretch };
-            thinkingHandler.dialogState.sizeCombo = new ComboBox { HorizontalAlignment = Microsoft.UI.Xaml.HorizontalAlignment.Stretch };
-            thinkingHandler.dialogState.qualityCombo = new ComboBox { HorizontalAlignment = Microsoft.UI.Xaml.HorizontalAlignment.Stretch };
+            state.aspectCombo = new ComboBox { HorizontalAlignment = Microsoft.UI.Xaml.HorizontalAlignment.Stretch };
+            state.sizeCombo = new ComboBox { HorizontalAlignment = Microsoft.UI.Xaml.HorizontalAlignment.Stretch };
+            state.qualityCombo = new ComboBox { HorizontalAlignment = Microsoft.UI.Xaml.HorizontalAlignment.Stretch };
             // Thinking starts collapsed and is only shown once the image-option regate finds the
             // selected model supports it.
-            thinkingHandler.dialogState.thinkingCombo = new ComboBox
+            state.thinkingCombo = new ComboBox
             {
                 HorizontalAlignment = Microsoft.UI.Xaml.HorizontalAlignment.Stretch,
                 Visibility = Visibility.Collapsed
             };
-            thinkingHandler.thinkingComboRef = thinkingHandler.dialogState.thinkingCombo;
-            thinkingHandler.dialogState.thinkingCombo.SelectionChanged += thinkingHandler.OnSelectionChanged;
-            thinkingHandler.dialogState.versionsCombo = new ComboBox { HorizontalAlignment = Microsoft.UI.Xaml.HorizontalAlignment.Stretch };
-            AppTheme.UsePlainListPanel(thinkingHandler.dialogState.versionsCombo);
-            thinkingHandler.dialogState.qualityCombo.SelectionChanged += thinkingHandler.dialogState.OnQualitySelectionChanged;
-            ComboSelectionBoxGuard.Attach(thinkingHandler.dialogState.aspectCombo, "aspect", null);
-            ComboSelectionBoxGuard.Attach(thinkingHandler.dialogState.sizeCombo, "size", null);
+            thinkingHandler.thinkingComboRef = state.thinkingCombo;
+            state.thinkingCombo.SelectionChanged += thinkingHandler.OnSelectionChanged;
+            state.versionsCombo = new ComboBox { HorizontalAlignment = Microsoft.UI.Xaml.HorizontalAlignment.Stretch };
+            AppTheme.UsePlainListPanel(state.versionsCombo);
+            state.qualityCombo.SelectionChanged += state.OnQualitySelectionChanged;
+            ComboSelectionBoxGuard.Attach(state.aspectCombo, "aspect", null);
+            ComboSelectionBoxGuard.Attach(state.sizeCombo, "size", null);
             // Quality and thinking get a suppression hook, so guard-driven changes to the
             // selection box are not recorded as user choices. Aspect, size and versions keep no
             // ask state, so they need none.
-            ComboSelectionBoxGuard.Attach(thinkingHandler.dialogState.qualityCombo, "quality", new Func<IDisposable>(thinkingHandler.dialogState.BeginQualityPopulate));
-            ComboSelectionBoxGuard.Attach(thinkingHandler.dialogState.thinkingCombo, "thinking", new Func<IDisposable>(thinkingHandler.dialogState.BeginThinkingPopulate));
-            ComboSelectionBoxGuard.Attach(thinkingHandler.dialogState.versionsCombo, "versions", null);
+            ComboSelectionBoxGuard.Attach(state.qualityCombo, "quality", state.BeginQualityPopulate);
+            ComboSelectionBoxGuard.Attach(state.thinkingCombo, "thinking", state.BeginThinkingPopulate);
+            ComboSelectionBoxGuard.Attach(state.versionsCombo, "versions", null);
         }
         var panel = new StackPanel { Spacing = 12 };
         panel.Children.Add(inputLabel);
@@ -163,11 +164,11 @@ public partial class App
         if (state.isImageGeneration && state.versionsCombo != null)
         {
             // Offers one to four versions. The Tag holds the int that is read back on confirm.
-            for (var n = 1; n <= 4; n++)
+            for (var n = 1; n <= ImageBatchPolicy.MaxCount; n++)
             {
                 state.versionsCombo.Items.Add(new ComboBoxItem { Content = n.ToString(), Tag = n });
             }
-            var historyEnabled = Microsoft.Extensions.DependencyInjection.ServiceProviderServiceExtensions.GetRequiredService<SettingsService>(App.Services).GetBool("isHistoryEnabled", true);
+            var historyEnabled = Services.GetRequiredService<SettingsService>().GetBool("isHistoryEnabled", true);
             // Without history, only one version is possible, so the seed is forced to 1 and the
             // combo is disabled; SelectedIndex is count minus one, e.g. a seed of 3 selects index
             // 2.
@@ -239,7 +240,7 @@ public partial class App
             buttonRow.Children.Add(browseButton);
             // The advisory refresh is published on the shared state, so reference changes made
             // elsewhere can update the warning below the scroller.
-            references.dialogState.refreshReferenceAdvisory = references.RefreshReferenceAdvisory;
+            state.refreshReferenceAdvisory = references.RefreshReferenceAdvisory;
             references.stripRenderGeneration = 0;
             useLastButton.Click += references.OnUseLastImageClick;
             browseButton.Click += references.OnBrowseClick;
@@ -248,7 +249,7 @@ public partial class App
             panel.Children.Add(buttonRow);
             panel.Children.Add(references.referenceNote);
             var anyMissing = false;
-            var previousReferences = references.dialogState.capturedContext.References;
+            var previousReferences = state.capturedContext.References;
             // Previously used references are checked again by origin: app images and app
             // references must still be valid paths inside their own folders, while user-picked
             // files only need to exist. Any reference that fails, or that TryAddReference rejects,
@@ -274,7 +275,7 @@ public partial class App
                             usable = false;
                             break;
                     }
-                    if (!usable || !references.dialogState.TryAddReference(reference.Path, reference.Origin, out reason, true)) anyMissing = true;
+                    if (!usable || !state.TryAddReference(reference.Path, reference.Origin, out reason, true)) anyMissing = true;
                 }
             }
             references.RenderReferenceStrip(anyMissing ? "Some previous reference images are no longer available." : null);

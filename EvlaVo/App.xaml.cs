@@ -409,7 +409,7 @@ public partial class App : Application, IAppLifetime
     private async Task RunTranscriptionCleanupAsync(string source)
     {
         // Exclusive-maintenance gate: skipping a pass is safe — the next hourly tick handles the rows.
-        var gate = Services.GetService(typeof(IMaintenanceGate)) as IMaintenanceGate;
+        var gate = Services.GetService<IMaintenanceGate>();
         IDisposable? lease = null;
         // Without a gate, cleanup runs without a lease; lease stays null and the finally disposes
         // nothing.
@@ -533,7 +533,7 @@ public partial class App : Application, IAppLifetime
                         {
                             try
                             {
-                                switch ((int)cmd)
+                                switch (cmd)
                                 {
                                     case 1:
                                         RestoreMainWindow();
@@ -657,8 +657,7 @@ public partial class App : Application, IAppLifetime
     {
         try
         {
-            if (Services?.GetService(typeof(IDbContextFactory<EvlaVoDbContext>))
-                is IDbContextFactory<EvlaVoDbContext> factory)
+            if (Services?.GetService<IDbContextFactory<EvlaVoDbContext>>() is { } factory)
             {
                 using var ctx = factory.CreateDbContext();
                 // PASSIVE copies WAL pages into the database without waiting on other connections,
@@ -673,7 +672,7 @@ public partial class App : Application, IAppLifetime
 
         try
         {
-            (Services?.GetService(typeof(RetainedWavLedger)) as RetainedWavLedger)?
+            Services?.GetService<RetainedWavLedger>()?
                 .DrainBestEffort(
                     ReadKeepRecordingsForDebugSafe(),
                     AppPaths.RecordingsDebugDir,
@@ -694,7 +693,7 @@ public partial class App : Application, IAppLifetime
         try
         {
             // Any error reading the setting gives false, so a shutdown path never throws here.
-            return (Services?.GetService(typeof(SettingsService)) as SettingsService)
+            return Services?.GetService<SettingsService>()
                 ?.GetBool("keepRecordingsForDebug", false) ?? false;
         }
         catch { return false; }
@@ -706,7 +705,7 @@ public partial class App : Application, IAppLifetime
     /// (<see cref="IMaintenanceGate.IsErasing"/>).
     /// </summary>
     internal static bool IsExclusiveMaintenanceActive() =>
-        Services?.GetService(typeof(IMaintenanceGate)) is IMaintenanceGate gate
+        Services?.GetService<IMaintenanceGate>() is { } gate
         && (gate.IsApplyingUpdate || gate.IsErasing);
 
     private void Cleanup()
@@ -747,7 +746,7 @@ public partial class App : Application, IAppLifetime
 
         try
         {
-            (Services?.GetService(typeof(RetainedWavLedger)) as RetainedWavLedger)?
+            Services?.GetService<RetainedWavLedger>()?
                 .DrainBestEffort(
                     ReadKeepRecordingsForDebugSafe(),
                     AppPaths.RecordingsDebugDir,

@@ -101,7 +101,7 @@ internal sealed class MicrophoneCheckPanel : StackPanel
         if (_closed) return;
         var content = NewContent("recording", false);
         AddPassage(content);
-        _progress = new ProgressBar { Minimum = 0, Maximum = 12, Value = 0, Margin = new(0, 8, 0, 0) };
+        _progress = new ProgressBar { Minimum = 0, Maximum = MicrophoneCheckRecorder.TargetSpeechSeconds, Value = 0, Margin = new(0, 8, 0, 0) };
         AutomationProperties.SetName(_progress, "Speech heard");
         _listening = Small(MicrophoneCheckText.Listening(0));
         _listening.HorizontalAlignment = HorizontalAlignment.Center;
@@ -131,7 +131,7 @@ internal sealed class MicrophoneCheckPanel : StackPanel
             if (_closed || _progress is null || _listening is null) return;
             // Clamped to the bar's maximum of 12 so longer speech leaves the bar full rather than
             // over range.
-            _progress.Value = Math.Min(seconds, 12);
+            _progress.Value = Math.Min(seconds, MicrophoneCheckRecorder.TargetSpeechSeconds);
             _listening.Text = MicrophoneCheckText.Listening(seconds);
         });
     }

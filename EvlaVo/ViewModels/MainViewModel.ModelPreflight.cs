@@ -82,13 +82,13 @@ public partial class MainViewModel : ObservableObject
 
         // Reached only when prepare reports neither loaded, unknown nor unavailable, taken here as
         // a missing file. First throws if the name is not in the predefined list.
-        TranscriptionModelInfo model = PredefinedModels.Models.First((TranscriptionModelInfo m) => string.Equals(m.Name, selectedName, StringComparison.OrdinalIgnoreCase));
+        TranscriptionModelInfo model = PredefinedModels.Models.First(m => string.Equals(m.Name, selectedName, StringComparison.OrdinalIgnoreCase));
         IsDownloadingModel = true;
         DownloadModelName = model.DisplayName;
-        SetPreflightStatus(string.Concat("Downloading ", model.DisplayName, "..."));
+        SetPreflightStatus($"Downloading {model.DisplayName}...");
         string displayName = model.DisplayName;
         // Example: a fraction of 0.427 shows as 42%, since the cast truncates.
-        var progress = new SynchronousProgress<double>((double fraction) => SetPreflightStatus($"Downloading {displayName} \u2014 {(int)(fraction * 100.0)}%"));
+        var progress = new SynchronousProgress<double>(fraction => SetPreflightStatus($"Downloading {displayName} \u2014 {(int)(fraction * 100.0)}%"));
         BackgroundDownloads downloads = BackgroundDownloads.Instance;
         // A download the user already cancelled is not restarted on the next preflight; it fails
         // straight away with the same message.

@@ -244,8 +244,7 @@ internal static class LocalReplyStream
         // reading has already ended.
         if (line.Length > 0)
         {
-            var lastLine = TakeLine(line);
-            onLine(lastLine);
+            onLine(TakeLine(line));
         }
     }
 
