@@ -51,7 +51,7 @@ namespace EvlaVo
             if (warmupMarker.TryAdoptDriverChange())
             {
                 Log.ForContext<App>().Information(
-                    "Display driver changed since the GPU self-test last ran (now {DriverSignature}) - the stored self-test results no longer apply; each engine re-tests when GPU acceleration lets it (TRN-63)",
+                    "Display driver changed since the GPU self-test last ran (now {DriverSignature}) - the stored self-test results no longer apply; each engine re-tests when GPU acceleration lets it",
                     GpuWarmupMarker.CurrentDriverSignature());
             }
 
@@ -70,7 +70,7 @@ namespace EvlaVo
             if (gpuAccelerationEnabled && whisperVerdict.PinsCpu)
             {
                 Log.ForContext<App>().Information(
-                    "Whisper GPU self-test {Outcome} for this app version on {GpuName} - pinning CPU-only load order until the next update, a display-driver change, or a toggle re-arm (TRN-50/63/64)",
+                    "Whisper GPU self-test {Outcome} for this app version on {GpuName} - pinning CPU-only load order until the next update, a display-driver change, or a toggle re-arm",
                     whisperVerdict.Outcome,
                     whisperVerdict.GpuName ?? "graphics card");
             }
@@ -100,7 +100,7 @@ namespace EvlaVo
             if (gpuAccelerationEnabled && parakeetVerdict.PinsCpu)
             {
                 Log.ForContext<App>().Information(
-                    "Parakeet GPU self-test {Outcome} for this app version on {GpuName} - the parakeet-server child starts on CPU until the next update, a display-driver change, or a toggle re-arm (TRN-50/63/64)",
+                    "Parakeet GPU self-test {Outcome} for this app version on {GpuName} - the parakeet-server child starts on CPU until the next update, a display-driver change, or a toggle re-arm",
                     parakeetVerdict.Outcome,
                     parakeetVerdict.GpuName ?? "graphics card");
             }
@@ -237,7 +237,7 @@ namespace EvlaVo
                     sp.GetRequiredService<LocalModelStore>(),
                     sp.GetRequiredService<IHttpClientFactory>(),
                     launchMode: gpuAccelerationEnabled ? LlamaLaunchMode.Default : LlamaLaunchMode.CpuOnly,
-                    // Read per request (TRN-64): this engine is a singleton, so a reasoning
+                    // Read per request: this engine is a singleton, so a reasoning
                     // toggle captured once at construction would be dead for the whole session.
                     isReasoningEnabled: () => sp.GetRequiredService<SettingsService>()
                         .GetBool("builtInThinkingEnabled", false)));

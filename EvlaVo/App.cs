@@ -246,11 +246,10 @@ public partial class App : Application, EvlaVo.Services.IAppLifetime
         InitializeComponent();
 
         // Crash-report consent feeds the single central Sentry init.
-        var crashOptInReliability = EvlaVo.Helpers.CrashOptInReader.Read(DefaultSettingsPath);
+        var crashOptIn = EvlaVo.Helpers.CrashOptInReader.Read(DefaultSettingsPath);
         // Sentry is initialized before the logger is built. BuildLoggerConfiguration reads
         // SentryInitializer.IsInitialized to decide whether to attach the Sentry sink.
-        EvlaVo.Services.System.SentryInitializer.TryInit(
-            crashOptInReliability);
+        EvlaVo.Services.System.SentryInitializer.TryInit(crashOptIn);
 
         EvlaVo.Helpers.AppPaths.EnsureLogs();
         EvlaVo.Helpers.AppPaths.EnsureRecordings();
@@ -265,7 +264,7 @@ public partial class App : Application, EvlaVo.Services.IAppLifetime
         // Uninstaller quit signal
         _uninstallQuitSignal = EvlaVo.Services.System.UninstallQuitSignal.Listen(() =>
         {
-            Serilog.Log.Information("INS-4: graceful quit requested by the uninstaller");
+            Serilog.Log.Information("Graceful quit requested by the uninstaller");
             RequestQuit(EvlaVo.Services.GracefulQuitReason.Uninstall);
         });
 
@@ -343,7 +342,7 @@ public partial class App : Application, EvlaVo.Services.IAppLifetime
         var selfTestClip = new Lazy<EvlaVo.Helpers.GpuSelfTestClip?>(() =>
         {
             var clip = EvlaVo.Helpers.GpuSelfTestClip.TryLoadBundled(out var reason);
-            if (clip is null) Serilog.Log.ForContext<App>().Information("GPU self-test: {Reason} - the warm-up decodes silence only (TRN-50)", reason);
+            if (clip is null) Serilog.Log.ForContext<App>().Information("GPU self-test: {Reason} - the warm-up decodes silence only", reason);
             return clip;
         });
 
@@ -374,7 +373,7 @@ public partial class App : Application, EvlaVo.Services.IAppLifetime
                         if (dir is null || !System.IO.Directory.Exists(dir)) return null;
                         // When the directory holds several gguf files, the first one enumerated is
                         // used, and enumeration order is not guaranteed.
-                        return System.Linq.Enumerable.FirstOrDefault(System.IO.Directory.EnumerateFiles(dir, "*.gguf"));
+                        return System.IO.Directory.EnumerateFiles(dir, "*.gguf").FirstOrDefault();
                     }
                     catch { return null; }
                 },
