@@ -327,7 +327,7 @@ public partial class App
         state.updateConfirmEnabled = state.UpdateConfirmEnabled;
         state.inputBox.TextChanged += state.OnInputTextChanged;
         // Confirm stays disabled until the model load and the input text allow it through
-        // UpdateConfirmButton.
+        // UpdateConfirmEnabled.
         state.dialog.IsPrimaryButtonEnabled = false;
         var initialLoad = state.RefreshModelsAsync();
         // The load runs without being awaited while the dialog opens; only faults are logged, so a

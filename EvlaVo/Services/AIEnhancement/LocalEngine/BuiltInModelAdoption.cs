@@ -8,13 +8,13 @@ using EvlaVo.Services.System;
 
 namespace EvlaVo.Services.AIEnhancement.LocalEngine;
 
-//<summary>
-// Express setup offers the built-in model.  Picking it records the pick as
-// pending, downloads the model and puts it in use once installed.  A pick
-// whose download had not finished is resumed once at the next start.  When
-// the download fails or is cancelled, the AI switch is removed if no
-// installed built-in model can serve it.
-//</summary>
+/// <summary>
+/// Express setup offers the built-in model.  Picking it records the pick as
+/// pending, downloads the model and puts it in use once installed.  A pick
+/// whose download had not finished is resumed once at the next start.  When
+/// the download fails or is cancelled, the AI switch is removed if no
+/// installed built-in model can serve it.
+/// </summary>
 internal sealed class BuiltInModelAdoption
 {
     private readonly SettingsService _settings;

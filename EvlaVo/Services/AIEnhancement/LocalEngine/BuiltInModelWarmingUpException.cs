@@ -3,10 +3,10 @@ using System.Threading.Tasks;
 
 namespace EvlaVo.Services.AIEnhancement.LocalEngine;
 
-//<summary>
-// Thrown while the built-in model is still warming up for a first-time
-// pick.  Settled is the first-use check's own settle task.
-//</summary>
+/// <summary>
+/// Thrown while the built-in model is still warming up for a first-time
+/// pick.  Settled is the first-use check's own settle task.
+/// </summary>
 internal sealed class BuiltInModelWarmingUpException(
     string modelId, Task<FirstUseCheckOutcome> settled) : InvalidOperationException("AI enhancement warming up")
 {
