@@ -24,14 +24,14 @@ public class SpeechSpeedCheckTests
         Assert.Equal(GpuSelfTestOutcome.Pass, clip!.Judge(File.ReadAllText(GpuSelfTestClip.DefaultWordsPath)));
         Assert.Equal(GpuSelfTestOutcome.Fail, clip.Judge("ah ah ah"));
 
-        var store = Path.Combine(Directory.CreateTempSubdirectory().FullName, "speed.json");
+        var storePath = Path.Combine(Directory.CreateTempSubdirectory().FullName, "speed.json");
         var gate = new MaintenanceGate([]);
         var heard = new List<string>();
-        var check = new SpeechSpeedCheck(new TranscriptionSpeedStore(store, "driver-1"), _ => new Engine(heard), _ => true,
+        var check = new SpeechSpeedCheck(new TranscriptionSpeedStore(storePath, "driver-1"), _ => new Engine(heard), _ => true,
             () => null, gate, _ => false, () => clip.Samples);
 
         Assert.True(await check.RunAsync("ggml-small-q8_0", default) > 0);
-        Assert.Contains("ggml-small-q8_0|Unverified|driver-1", File.ReadAllText(store));
+        Assert.Contains("ggml-small-q8_0|Unverified|driver-1", File.ReadAllText(storePath));
         Assert.False(File.Exists(Assert.Single(heard)));
 
         // An update apply owns the engines: the check is refused and nothing is decoded.
